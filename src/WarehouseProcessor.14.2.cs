@@ -1,0 +1,8 @@
+using ServersideQoL;
+
+namespace BririVel
+{
+    public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<Sign>>
+    {
+    }
+}
