@@ -11,7 +11,6 @@ using static BririVel.WarehouseText;
 
 namespace BririVel
 {
-    [ServersideQoL.Processor("1f3823e7-1db0-4857-b8b8-e377bd8cd191"), RunAfter<ServersideQoL.Processors.ContainerRegistryProcessor>]
     public sealed partial class WarehouseProcessor : ServersideQoL.Processor<ServersideQoL.ProcessorPrefabInfo<Sign>>
     {
         private readonly HashSet<ServersideQoL.ServersideQoLZDO> _signs = [];

@@ -98,58 +98,6 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         private static bool _followsCreations;
 
         private const string ContainerSignsGuid = "ArgusMagnus.ServersideQoL.ContainerSigns";
-        private readonly HashSet<ServersideQoLZDO> _signs = new HashSet<ServersideQoLZDO>();
-        private readonly Dictionary<ServersideQoLZDO, DateTime> _requestClearAt = new Dictionary<ServersideQoLZDO, DateTime>();
-        private readonly Dictionary<string, DateTime> _orphanBoardSeenAt = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        private readonly Dictionary<string, BoardControl> _boardControls = new Dictionary<string, BoardControl>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<ServersideQoLZDO, DateTime> _helpPendingAt = new Dictionary<ServersideQoLZDO, DateTime>();
-        private readonly Dictionary<string, DateTime> _boardEnsurePendingAt = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<string> _boardReadyGroups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, DateTime> _statsEnsurePendingAt = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<string> _statsReadyGroups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, StatsControl> _statsControls = new Dictionary<string, StatsControl>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, DeliveryNotice> _deliveryNotices = new Dictionary<string, DeliveryNotice>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, BoardVisitState> _boardVisits = new Dictionary<string, BoardVisitState>(StringComparer.OrdinalIgnoreCase);
-        private bool _networkOverviewDirty = true;
-        /// <summary>
-        /// Warehouse ids are matched ignoring case here, so ids that differ only in letter case
-        /// share schedule and dirty state.
-        /// </summary>
-        private readonly Dictionary<string, DateTime> _warehouseNextRun = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<string> _warehousesRunning = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<string> _warehousesDirty = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, WarehouseNode> _knownNodes = new Dictionary<string, WarehouseNode>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, bool> _lastAwake = new Dictionary<string, bool>(StringComparer.Ordinal);
-        private readonly Dictionary<string, DateTime> _lastCompleted = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        /// <summary>
-        /// List keys compare by reference, so a rebuilt list gets its own lookup even if its
-        /// contents are equal.
-        /// </summary>
-        private readonly Dictionary<List<ServersideQoLZDO>, SpatialLookup<ServersideQoLZDO>> _spatialLookups = new Dictionary<List<ServersideQoLZDO>, SpatialLookup<ServersideQoLZDO>>();
-        private readonly Dictionary<string, DateTime> _slowCycleLoggedAt = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        private readonly Dictionary<string, DateTime> _slowSampleAt = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        private readonly Dictionary<string, PerfWindow> _performanceWindows = new Dictionary<string, PerfWindow>(StringComparer.Ordinal);
-        private List<string> _acceptedWarehouseIds = new List<string>();
-        private readonly Dictionary<string, Vector3[]> _panelPositions = new Dictionary<string, Vector3[]>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, Dictionary<string, int>> _warehouseStockSnapshots = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, DateTime> _warehouseStockTimes = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<string> _freshlyReadWarehouses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, string> _globalInputErrors = new Dictionary<string, string>(StringComparer.Ordinal);
-        private readonly Dictionary<string, string> _validatedTopologyParts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, RequestSearchNotice> _requestSearchNotices = new Dictionary<string, RequestSearchNotice>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<ServersideQoLZDO, IInventory> _inventoryIndex = new Dictionary<ServersideQoLZDO, IInventory>();
-        private readonly Dictionary<string, ServersideQoLZDO> _boardAnchors = new Dictionary<string, ServersideQoLZDO>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, Dictionary<string, int>> _noSpace = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, DeliveryNotice> _noSpaceNotices = new Dictionary<string, DeliveryNotice>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<ServersideQoLZDO, StatsCacheEntry> _statsCache = new Dictionary<ServersideQoLZDO, StatsCacheEntry>();
-        private readonly Dictionary<string, string> _skipReported = new Dictionary<string, string>(StringComparer.Ordinal);
-        private readonly Dictionary<string, string> _quarantineReported = new Dictionary<string, string>(StringComparer.Ordinal);
-        private readonly Dictionary<ZDOID, KeyValuePair<uint, PersistedContainer>> _decodedContainers =
-            new Dictionary<ZDOID, KeyValuePair<uint, PersistedContainer>>();
-        private readonly Queue<ServersideQoLZDO> _warmQueue = new Queue<ServersideQoLZDO>();
-        private readonly HashSet<ServersideQoLZDO> _warmQueued = new HashSet<ServersideQoLZDO>();
-        private readonly Dictionary<string, DateTime> _warmDeadline = new Dictionary<string, DateTime>();
-        private readonly Dictionary<string, DateTime> _warmArmedAt = new Dictionary<string, DateTime>();
 
         /// <summary>
         /// Falls back to every tracked sign while no storage-sign list has been built. Initialize
