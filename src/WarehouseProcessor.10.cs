@@ -6,8 +6,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using HarmonyLib;
-using BririVel.Patches;
-using BririVel.Utilities;
 using ServersideQoL;
 using ServersideQoL.Processors;
 using ServersideQoL.Utilities;

@@ -92,7 +92,7 @@ namespace BririVel
                 var days = control?.Days ?? (automaticPage == 0 ? 1 : automaticPage == 3 ? 365 : 30);
                 WriteBoardCell(cells, 1, "<color=white>" + WarehouseLocalization.Text(language, "stats.period") + "\n" + (control?.Days != null ? WarehouseLocalization.Format(language, "stats.days", days) : automaticPage == 0 ? WarehouseLocalization.Text(language, "stats.today") : automaticPage == 1 ? "7 / 30 / " + 365 : WarehouseLocalization.Format(language, "stats.days", days)));
                 WriteBoardCell(cells, 2, $"<color=white>{WarehouseLocalization.Text(language, "board.page")}\n{automaticPage + 1} / {pageCount}");
-                WriteBoardCell(cells, 3, "<color=white>" + WarehouseLocalization.Text(language, "stats.tracked_since") + "\n" + DayLabel(history.StartDayKey, true));
+                WriteBoardCell(cells, 3, "<color=white>" + WarehouseLocalization.Text(language, "stats.tracked_since") + "\n" + DayLabel(history.FirstDayKey, true));
                 // The window and per-item sums are computed once and shared by the pages below.
                 var window = history.Window(days);
                 var incoming = history.SumItems(days, true);

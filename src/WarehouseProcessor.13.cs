@@ -391,10 +391,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         _worldObjects = ObjectsByIdField?.GetValue(current) as Dictionary<ZDOID, ZDO>;
         if (_worldObjects == null) Logger.LogError("ZDOMan.m_objectsByID not found: world-wide warehouse reads (topology, stock of other warehouses) are off.");
         _worldIndex = new WorldObjectIndex(
-            source: () => _worldObjects?.Values ?? Array.Empty<ZDO>(),
-            liveFilter: IsLiveWorldObject,
-            classify: zdo => IsContainerPrefab(zdo.GetPrefab()),
-            classifySign: IsSignObject);
+            allObjects: () => (IEnumerable<ZDO>)_worldObjects?.Values ?? Array.Empty<ZDO>(),
+            isLive: IsLiveWorldObject,
+            isContainer: zdo => IsContainerPrefab(zdo.GetPrefab()),
+            isSign: IsSignObject);
         _worldIndexOwner = current;
         current.m_onZDODestroyed += OnWorldObjectDestroyed;
         PatchWorldObjectCreation();

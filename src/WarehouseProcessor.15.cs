@@ -278,6 +278,7 @@ namespace BririVel
             public ServersideQoL.ServersideQoLZDO Input { get; } = input;
             public float Radius { get; } = radius;
             public string Language { get; } = language;
+            public Vector3 Position => Input.ZDO.GetPosition();
             /// <summary>
             /// A node starts valid, with an empty error text.
             /// </summary>

@@ -58,7 +58,7 @@ namespace BririVel
                     ownerLanguage);
                 return;
             }
-            _localStorage = new HashSet<ServersideQoLZDO>(allCandidates.Where(container => container.ZDO.GetString(WarehouseIdKey, string.Empty).Equals(id, StringComparison.OrdinalIgnoreCase)));
+            _localStorage = new HashSet<ServersideQoLZDO>(StoresForNode(localNode, allCandidates, maxRouteSegment, Instance<ContainerRegistryProcessor>()));
             // Measured with Vector3.Distance, so this stays in metres: radius 10, LabelDistance 3
             // and MarkerDistance 5 give 10 + 5 + 2 = 17.
             float signRadius = localNode.Radius + Math.Max(ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value, ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value) + 2.0f;
@@ -143,14 +143,14 @@ namespace BririVel
             HashSet<ServersideQoLZDO> optedIn = new HashSet<ServersideQoLZDO>(labels.Keys);
             optedIn.UnionWith(automaticDefinitions.Keys);
             // Returns before any item is moved, so a deferred cycle changes nothing in storage.
-            if (DeferForInventoryWarmUp(id, allCandidates.Where(container => container.ZDO.GetString(WarehouseIdKey, string.Empty).Equals(id, StringComparison.OrdinalIgnoreCase))))
+            if (DeferForInventoryWarmUp(id, allCandidates.Where(container => _localStorage.Contains(container))))
             {
                 return;
             }
             List<ServersideQoLZDO> quarantined = new List<ServersideQoLZDO>();
             // Nearest chests first. Chests without a container state stay here for display and
             // counts but are left out of stores.
-            List<ServersideQoLZDO> storageCandidates = allCandidates.Where(container => container.ZDO.GetString(WarehouseIdKey, string.Empty).Equals(id, StringComparison.OrdinalIgnoreCase))
+            List<ServersideQoLZDO> storageCandidates = allCandidates.Where(container => _localStorage.Contains(container))
                     .OrderBy(container => Vector3.SqrMagnitude(container.ZDO.GetPosition() - localNode.Position)).ToList();
             List<ServersideQoLZDO> stores = storageCandidates.Where(candidate =>
                         registry.GetState(candidate) != null
@@ -226,7 +226,7 @@ namespace BririVel
             List<ServersideQoLZDO> typedTargets = stores.Where(candidate =>
             {
                 ContainerState.IInventory targetInventory = InventoryFor(registry, candidate);
-                return targetInventory == null || !IsSingleItemType(targetInventory);
+                return targetInventory == null || !IsSingleItemType(targetInventory, targetInventory.Items.FirstOrDefault());
             }).ToList();
             Dictionary<string, int> notificationShortages = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
             bool fullNeedsProcessed = false;
@@ -249,7 +249,7 @@ namespace BririVel
                         {
                             ContainerState.IInventory targetInventory = InventoryFor(registry, candidate);
                             return targetInventory != null && CanMergeItem(targetInventory, item);
-                        }).OrderBy(target => InventorySpace(InventoryFor(registry, target), item.m_shared.m_name))
+                        }).OrderBy(target => FreeCapacity(InventoryFor(registry, target), item))
                         .ThenByDescending(target => Vector3.SqrMagnitude(target.ZDO.GetPosition() - inputPosition)).Concat(typedTargets).ToList();
                     foreach (ServersideQoLZDO candidate in orderedTargets)
                     {

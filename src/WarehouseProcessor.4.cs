@@ -151,6 +151,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         return spaceInExistingStacks + Math.Max(0, emptySlots) * maxStack;
     }
 
+    /// <summary>
+    /// A chest takes an item into storage of its own kind when it is empty or holds only that
+    /// item type, and has room for at least one more of it.
+    /// </summary>
+    private static bool CanMergeItem(ContainerState.IInventory inventory, ItemDrop.ItemData item)
+        => IsSingleItemType(inventory, item) && FreeCapacity(inventory, item) > 0;
+
     private void ReleaseAutomaticLabel(ServersideQoLZDO chest, string token, List<ServersideQoLZDO> containers, float labelRange2)
     {
         foreach (ServersideQoLZDO sign in StorageSigns
@@ -287,7 +294,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             // A chest counts as occupied when it holds at least one non-empty stack.
             if (hasItem) occupied++;
         }
-        stats.SetSnapshot(snapshot, occupied, stores.Count);
+        stats.SetSnapshot(stores, store => InventoryFor(registry, store)?.Items);
     }
 
     private void ReportSkippedCycle(string id, string? reason, string? displayKey, string language)

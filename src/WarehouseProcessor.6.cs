@@ -7,7 +7,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using ServersideQoL;
 using ServersideQoL.Processors;
-using ServersideQoL.Processors.ContainerState;
+using static ServersideQoL.Processors.ContainerState;
 using UnityEngine;
 using ItemData = ItemDrop.ItemData;
 
@@ -75,7 +75,7 @@ namespace BririVel
                 && WarehouseContainerPolicy.CanManage(
                     endpoints.Contains(x),
                     ignored.Contains(x),
-                    IsPrivateContainer(x))
+                    IsPrivateContainer(x), false, true)
                 && Distance2(x, node.Input) <= radius2
                 && ContainsOnlyWarehouseItems(InventoryFor(registry, x))).ToList();
         }

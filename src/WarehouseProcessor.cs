@@ -103,7 +103,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         /// Falls back to every tracked sign while no storage-sign list has been built. Initialize
         /// resets it to null.
         /// </summary>
-        private IEnumerable<ServersideQoLZDO> StorageSigns => _storageSigns ?? _signs;
+        private IEnumerable<ServersideQoLZDO> StorageSigns => _storageSigns ?? (IEnumerable<ServersideQoLZDO>)_signs;
 
         protected override void Initialize()
         {

@@ -123,11 +123,52 @@ internal sealed class WarehouseStatsHistory
         return result;
     }
 
+    /// <summary>
+    /// Fits a least-squares line through the occupied chest counts of the days in the window that
+    /// recorded a capacity, against calendar days, so a gap keeps its length. growthPerDay is its
+    /// slope; daysToFull is how long that slope takes to fill today's free chests: 0 when already
+    /// full, infinity when occupancy is not growing. Fewer than minDays (at least 2) such days give
+    /// false, with growth 0 and infinity.
+    /// </summary>
+    public bool TryCapacityForecast(int lookbackDays, out double growthPerDay, out double daysToFull, int minDays = 2)
+    {
+        growthPerDay = 0; daysToFull = double.PositiveInfinity;
+        var points = Window(lookbackDays).Where(d => d.Capacity > 0).ToList();
+        if (points.Count < Math.Max(2, minDays)) return false;
+        var origin = ParseKey(points[0].Key);
+        var xs = points.Select(d => (ParseKey(d.Key) - origin).TotalDays).ToList();
+        double meanX = xs.Average(), meanY = points.Average(d => (double)d.Occupied);
+        double spread = xs.Sum(x => (x - meanX) * (x - meanX));
+        if (spread <= 0) return false;
+        growthPerDay = xs.Select((x, i) => (x - meanX) * (points[i].Occupied - meanY)).Sum() / spread;
+        var last = points[points.Count - 1];
+        var free = last.Capacity - last.Occupied;
+        daysToFull = free <= 0 ? 0 : growthPerDay > 0 ? free / growthPerDay : double.PositiveInfinity;
+        return true;
+    }
+
     public string Serialize()
     {
         // Serializing counts as saving, so Changed is cleared.
         Prune(); Changed = false;
         return string.Join("\n", _days.Values.Select(d => string.Join("|", d.Key, d.Input, d.Output, d.Stock, d.Occupied, d.Capacity, FormatMap(d.Inputs), FormatMap(d.Outputs))));
+    }
+
+    /// <summary>
+    /// One row per kept day, oldest first: ISO date, input, output, stock, occupied chests and
+    /// chests, then that day's items in and out as "name xN" lists named through itemName. Fields
+    /// holding a comma, quote or line break are quoted; nothing is changed or marked saved.
+    /// </summary>
+    public string ToCsv(Func<string, string> itemName)
+    {
+        string Items(Dictionary<string, int> map) => string.Join("; ", map.OrderByDescending(x => x.Value).ThenBy(x => x.Key, StringComparer.Ordinal)
+            .Select(x => (itemName?.Invoke(x.Key) is { Length: > 0 } name ? name : x.Key) + " x" + x.Value.ToString(CultureInfo.InvariantCulture)));
+        static string Field(string value) => value.IndexOfAny([',', '"', '\r', '\n']) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
+        var lines = new List<string> { "Date,Input,Output,Stock,OccupiedChests,Chests,ItemsIn,ItemsOut" };
+        foreach (var d in _days.Values)
+            lines.Add(string.Join(",", new[] { d.Input, d.Output, d.Stock, d.Occupied, d.Capacity }.Select(x => x.ToString(CultureInfo.InvariantCulture))
+                .Prepend(ParseKey(d.Key).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).Append(Field(Items(d.Inputs))).Append(Field(Items(d.Outputs)))));
+        return string.Join("\r\n", lines) + "\r\n";
     }
 
     private Day Today()
