@@ -221,12 +221,13 @@ namespace BririVel
             int missingStateTargets = 0;
             int blockedTargets = 0;
             int noMoveTargets = 0;
-            // Chests that are not single-type, or whose inventory cannot be read, are added after
-            // the matching chests as a fallback for every item.
+            ScanScope scanScope = new ScanScope { id = id, owner = this, registry = registry, labels = labels };
+            // Misc chests, chests that are not single-type, and chests whose inventory cannot be
+            // read are added after the matching chests as a fallback for every item.
             List<ServersideQoLZDO> typedTargets = stores.Where(candidate =>
             {
                 ContainerState.IInventory targetInventory = InventoryFor(registry, candidate);
-                return targetInventory == null || !IsSingleItemType(targetInventory, targetInventory.Items.FirstOrDefault());
+                return scanScope.IsMiscChest(candidate) || targetInventory == null || !IsSingleItemType(targetInventory, targetInventory.Items.FirstOrDefault());
             }).ToList();
             Dictionary<string, int> notificationShortages = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
             bool fullNeedsProcessed = false;
@@ -242,14 +243,18 @@ namespace BririVel
                     if (!IsWarehouseItem(item)) continue;
                     Vector3 inputPosition = input.ZDO.GetPosition();
                     int remainingFromInput = item.m_stack;
-                    // Chests with the least space for this item come first, and the farthest first
-                    // among ties, so partly filled chests fill up before emptier ones.
+                    // A labelled chest takes what its label names, an unlabelled one what it
+                    // already holds alone. Chests holding the item rank first, then numbered
+                    // labels by fill priority, then the least space for this item, and the
+                    // farthest first among ties, so partly filled chests fill up before emptier ones.
+                    LabelScope labelScope = new LabelScope { itemScope = new ItemScope { scope = scanScope, item = item } };
                     List<ServersideQoLZDO> orderedTargets = stores
                         .Where(candidate =>
                         {
                             ContainerState.IInventory targetInventory = InventoryFor(registry, candidate);
-                            return targetInventory != null && CanMergeItem(targetInventory, item);
-                        }).OrderBy(target => FreeCapacity(InventoryFor(registry, target), item))
+                            return targetInventory != null && labelScope.Accepts(candidate) && CanMergeItem(targetInventory, item);
+                        }).OrderByDescending(labelScope.MatchRank).ThenBy(labelScope.itemScope.FillPriorityOf)
+                        .ThenBy(target => FreeCapacity(InventoryFor(registry, target), item))
                         .ThenByDescending(target => Vector3.SqrMagnitude(target.ZDO.GetPosition() - inputPosition)).Concat(typedTargets).ToList();
                     foreach (ServersideQoLZDO candidate in orderedTargets)
                     {

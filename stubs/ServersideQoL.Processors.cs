@@ -215,7 +215,7 @@ namespace ServersideQoL.Utilities
 
         public IEnumerable<T> Values => _sectors.Values;
 
-        public Vector2i SectorOf(Vector3 position) =>
+        Vector2i SectorOf(Vector3 position) =>
             new Vector2i((int)MathF.Floor(position.x / _sectorSize), (int)MathF.Floor(position.z / _sectorSize));
 
         internal T GetOrAdd(Vector3 position)
