@@ -334,7 +334,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             ServersideQoLZDO.ZDOVars vars = sign.Vars;
             string text = PlainText(vars.GetText("")).Trim();
             string lastRendered = sign.ZDO.GetString(RequestRenderedTextKey);
-            bool parsedCommand = RequestPolicy.TryStripKeyword(text, WarehouseLocalization.TargetKeywords(), out _);
+            // The command is read from the marker's payload when the text still holds the marker,
+            // as Process reads it.
+            System.Text.RegularExpressions.Match marker = Marker.Match(text);
+            bool parsedCommand = RequestPolicy.TryStripKeyword(marker.Success ? marker.Groups["payload"].Value : text, WarehouseLocalization.TargetKeywords(), out _);
             // A sign whose text differs from the last rendered text is rewritten only if it holds
             // a target command.
             if (!string.Equals(text, lastRendered, StringComparison.Ordinal) && !parsedCommand) continue;

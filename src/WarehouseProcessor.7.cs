@@ -246,7 +246,8 @@ namespace BririVel
                     if (locallyAvailable == 0)
                     {
                         string suggestions = BuildRequestSuggestions(id, language, query);
-                        if (!string.IsNullOrWhiteSpace(suggestions)) line = line + "\n" + suggestions;
+                        // With no suggestion it gives the not-found text this line already holds.
+                        if (!string.IsNullOrWhiteSpace(suggestions) && suggestions != WarehouseLocalization.Format(language, "request.not_found", query)) line = line + "\n" + suggestions;
                     }
                     lines.Add(line);
                 }

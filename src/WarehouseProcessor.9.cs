@@ -287,8 +287,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 	internal static bool IsRequestPrompt(string payload)
 	{
 		var trimmed = (payload ?? string.Empty).Trim();
-		// A bare "REQ" or a "REQ" first line counts as a prompt alongside the translated titles.
-		return WarehouseLocalization.StartsWithAnyTranslation(trimmed, "request.idle", "request.title")
+		// A bare "REQ" or a "REQ" first line counts as a prompt alongside the translated titles;
+		// the shopping list stands in for the prompt on a sign with targets.
+		return WarehouseLocalization.StartsWithAnyTranslation(trimmed, "request.idle", "request.title", "shopping.title")
 		       || trimmed.Equals("REQ", StringComparison.OrdinalIgnoreCase)
 		       || trimmed.StartsWith("REQ\n", StringComparison.OrdinalIgnoreCase);
 	}
