@@ -172,7 +172,7 @@ internal static class Program
         Console.WriteLine($"--- t={GameHost.Now:0.#}s: {string.Join(' ', p).Replace("\n", "\\n")}");
         switch (p[0])
         {
-            case "write": GameHost.SetSignText(Signs[p[1]], p.Length > 2 ? p[2] : ""); break;
+            case "write": GameHost.SetSignText(SignAt(p[1]), p.Length > 2 ? p[2] : ""); break;
             case "put": Put(p[1], p.Skip(2)); break;
             case "take":
                 foreach (string[] item in p.Skip(2).Select(i => i.Split(':')))
@@ -214,6 +214,10 @@ internal static class Program
             Console.WriteLine($"chest {name}: {(items.Length == 0 ? "empty" : items)}");
         }
     }
+
+    // A named sign, or a placed one addressed by its position "x,y,z" (the sign nearest to it).
+    private static ZDO SignAt(string name) => Signs.TryGetValue(name, out ZDO sign) ? sign
+        : GameHost.Objects.Where(IsSign).OrderBy(z => (z.GetPosition() - Position(name.Split(','), 0)).sqrMagnitude).First();
 
     private static bool IsAlive(ZDO zdo) => GameHost.Objects.Contains(zdo);
 

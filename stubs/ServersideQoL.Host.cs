@@ -8,9 +8,10 @@
 //   ProcessorHost.Tick(float seconds)        advances the game clock (GameHost.Advance) in steps of at most
 //                                            0.5 s; after each step one pass: destroyed objects raise Destroyed,
 //                                            then each processor, in order, runs Process on each of its objects
-//                                            that is due: new, changed (its ZDO's DataRevision moved since its
-//                                            last Process), scheduled (ScheduleReprocessing) and now due, or,
-//                                            with nothing scheduled, not processed for 10 s. Tick(0): one pass.
+//                                            that is due: first the new and changed ones (its ZDO's DataRevision
+//                                            moved since its last Process), then those scheduled
+//                                            (ScheduleReprocessing) and now due, or, with nothing scheduled,
+//                                            not processed for 10 s. Tick(0): one pass.
 //   ProcessorHost.Stop()                     drops the processors and the tracking (then Add/Start again to
 //                                            restart on the same world; objects get new wrappers).
 //   ProcessorHost.Started                    true between Start and Stop.
@@ -192,6 +193,8 @@ namespace ServersideQoL
             List<ZDO> objects = s_world.Objects.ToList();
             foreach (Running running in s_running.ToList())
             {
+                // Changed objects (a player's edit arrives as a change) run before the scheduled ones.
+                foreach (bool changedOnly in new[] { true, false })
                 foreach (ZDO zdo in objects)
                 {
                     if (!zdo.IsValid()) continue;
@@ -202,9 +205,9 @@ namespace ServersideQoL
                         if (info == null) continue;
                         running.Objects[wrapper] = tracked = new Tracked { Info = info };
                     }
-                    bool due = tracked.Fresh || zdo.DataRevision != tracked.Revision
-                        || (tracked.DueAt is double at ? now >= at : now - tracked.LastRun >= PeriodicSeconds);
-                    if (!due) continue;
+                    bool changed = tracked.Fresh || zdo.DataRevision != tracked.Revision;
+                    bool due = changed || (tracked.DueAt is double at ? now >= at : now - tracked.LastRun >= PeriodicSeconds);
+                    if (!due || (changedOnly && !changed)) continue;
                     if (s_exclusive.TryGetValue(wrapper, out Processor owner) && owner != running.Processor) continue;
                     Run(running, wrapper, tracked, peers, now);
                     FlushDestroyed();
