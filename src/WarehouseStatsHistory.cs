@@ -7,7 +7,7 @@ using ServersideQoL;
 namespace BririVel;
 
 /// <summary>
-/// Daily warehouse statistics keyed by yyyyMMdd integers, kept for the last 365 days including
+/// Daily warehouse statistics keyed by yyyyMMdd integers, kept for the last 90 days including
 /// today; Changed marks unsaved edits.
 /// </summary>
 internal sealed class WarehouseStatsHistory
@@ -181,8 +181,8 @@ internal sealed class WarehouseStatsHistory
 
     private void Prune()
     {
-        // Keeps today plus the 364 days before it, 365 in all: the longest period the boards show.
-        var minimum = Key(WarehouseClock.UtcNow.Date.AddDays(-364));
+        // Keeps today plus the 89 days before it, 90 in all.
+        var minimum = Key(WarehouseClock.UtcNow.Date.AddDays(-89));
         foreach (var key in _days.Keys.Where(x => x < minimum).ToList()) { _days.Remove(key); Changed = true; }
     }
 

@@ -27,17 +27,17 @@ namespace BririVel.Tests
         }
 
         [Fact]
-        public void WindowsCountCalendarDaysAndAYearIsKept()
+        public void WindowsCountCalendarDaysAndNinetyDaysAreKept()
         {
             WarehouseClock.Source = () => Today;
             var history = WarehouseStatsHistory.Parse(string.Join("\n",
                 Line(0, 1, inputs: "a=1"), Line(6, 2, inputs: "a=2"), Line(7, 4, inputs: "a=4"), Line(13, 8), Line(14, 16),
-                Line(200, 32), Line(365, 64)));
+                Line(60, 32), Line(90, 64)));
             Assert.True(history.Changed);
             Assert.Equal(3, history.Window(7).Sum(d => d.Input));
             Assert.Equal(12, history.PreviousWindow(7).Sum(d => d.Input));
             Assert.Equal(63, history.Window(365).Sum(d => d.Input));
-            Assert.Equal(201, history.TrackedDays);
+            Assert.Equal(61, history.TrackedDays);
             Assert.Equal(3, history.SumItems(7, true)["a"]);
         }
 
