@@ -148,6 +148,11 @@ namespace BririVel
                 return;
             }
             List<ServersideQoLZDO> quarantined = new List<ServersideQoLZDO>();
+            // Opted-in chests in the radius that could be managed but hold non-warehouse items are
+            // left out of storage (StoresForNode); HoldsOnlyWarehouseItems collects them for the
+            // report.
+            ScanScope quarantineScope = new ScanScope { owner = this, registry = registry, optedIn = optedIn, input = input, radius2 = radius2, endpoints = endpoints, ignored = ignored, quarantined = quarantined };
+            foreach (ServersideQoLZDO chest in allCandidates.Where(quarantineScope.OptedInInRange).Where(quarantineScope.CanManageContainer)) quarantineScope.HoldsOnlyWarehouseItems(chest);
             // Nearest chests first. Chests without a container state stay here for display and
             // counts but are left out of stores.
             List<ServersideQoLZDO> storageCandidates = allCandidates.Where(container => _localStorage.Contains(container))
@@ -260,6 +265,7 @@ namespace BririVel
                     {
                         if (transferBudget <= 0) break;
                         if (remainingFromInput <= 0) break;
+                        if (candidate.Vars.GetInUse(false)) continue;
                         matchingTargets++;
                         ContainerState state = registry.GetState(candidate);
                         if (state == null) { missingStateTargets++; continue; }

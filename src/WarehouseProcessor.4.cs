@@ -152,11 +152,11 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     }
 
     /// <summary>
-    /// A chest takes an item into storage of its own kind when it is empty or holds only that
-    /// item type, and has room for at least one more of it.
+    /// A chest can take an item when it has room for at least one more of it; which chests may
+    /// take it at all is decided by their label (LabelScope.Accepts).
     /// </summary>
     private static bool CanMergeItem(ContainerState.IInventory inventory, ItemDrop.ItemData item)
-        => IsSingleItemType(inventory, item) && FreeCapacity(inventory, item) > 0;
+        => FreeCapacity(inventory, item) > 0;
 
     private void ReleaseAutomaticLabel(ServersideQoLZDO chest, string token, List<ServersideQoLZDO> containers, float labelRange2)
     {

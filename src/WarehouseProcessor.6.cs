@@ -145,8 +145,10 @@ namespace BririVel
                     continue;
                 // A label carrying a content count is used without it. The sign text itself is
                 // rewritten only when caches are being rebuilt and this server owns the sign or
-                // can claim it.
-                if (TryStripContentCount(plain, out string cleaned))
+                // can claim it. On a managed label the number is its fill priority ("Wood 3"),
+                // kept by RefreshAutomaticLabels, so it is not stripped.
+                if (!sign.ZDO.GetBool(AutoLabelManagedKey, false)
+                    && TryStripContentCount(plain, out string cleaned))
                 {
                     text = "<color=white>" + cleaned;
                     if (rememberItemTokens)
