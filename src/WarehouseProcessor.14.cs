@@ -160,11 +160,11 @@ namespace BririVel
         {
             if (!ContainerSignsLoaded || managed.Count == 0) return;
 
-            // Only label signs placed by this warehouse count. Each is tied to its nearest
+            // Only label signs not placed by this warehouse count. Each is tied to its nearest
             // container within range.
             foreach (var pair in ChooseChestLabels(StorageSigns
                 .Where(sign => IsLabelText(sign.Vars.GetText("") ?? string.Empty))
-                .Where(sign => PlacedByWarehouse(sign))
+                .Where(sign => !PlacedByWarehouse(sign))
                 .Select(sign => (Sign: sign,
                     Chest: containers
                         .Where(container => Distance2(sign, container) <= range2)
