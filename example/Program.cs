@@ -108,6 +108,10 @@ internal static class Program
                 break;
             case "plugin": Plugins.Add(p[1]); break;
             case "config": Settings.Add((p[1], p[2])); break;
+            case "file": // a file the server's admin put under the data root (a translation ...): file <path in root> <source>
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_root, p[1])));
+                File.Copy(p[2], Path.Combine(_root, p[1]), true);
+                break;
             case "language": GameHost.SetLanguage(p[1]); break;
             case "chest":
                 Chests[p[1]] = GameHost.Spawn(_chestPrefab, Position(p, 2));

@@ -411,14 +411,6 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
 			existing.ZDO.Set("BririVel.HelpWarehouse", id);
 			_helpPendingAt.Remove(inputSign);
-			if (!string.Equals(existing.Vars.GetText(), text, StringComparison.Ordinal))
-			{
-				if (!existing.IsOwnerOrUnassigned())
-				{
-					existing.ClaimOwnership();
-				}
-				existing.Vars.SetText(text);
-			}
 			return;
 		}
 		// Creation is deferred. The first call only records the time, and a sign is placed after 5
@@ -442,7 +434,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 		var rotation = inputSign.ZDO.GetRotation();
 		// Placed 1.2 units along the input sign's own x axis, so the offset follows its rotation.
 		var position = inputSign.ZDO.GetPosition() + rotation * new Vector3(1.2f, 0f, 0f);
-		var created = PlacePiece(position, Prefabs.Sign, rotation, Processor.CreatorMarkers.CreatorOnly);
+		var created = PlacePiece(position, Prefabs.Sign, rotation, CreatorMarkers.Time | CreatorMarkers.Robe | CreatorMarkers.Tool);
 		if (created == null)
 		{
 			return;
