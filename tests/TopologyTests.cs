@@ -89,13 +89,15 @@ namespace BririVel.Tests
             world.Start();
             world.Run(10);
             Assert.Equal(16, GameHost.Objects.Count(o => o.GetPosition().z == -10 && o.GetPosition().x is >= -14 and <= -9));
-            Assert.Equal(3, SignsAt(30, 2, -10).Length);
+            ZDO[] stack = SignsAt(30, 2, -10);
+            Assert.Equal(3, stack.Length);
 
             GameHost.AddItems(input, "Wood", 30);
             GameHost.SetSignText(clean, "[WH:CLEAN]");
             GameHost.SetSignText(board, "[WH:DELETE]");
             world.Run(0.5);
-            Assert.Empty(SignsAt(30, 2, -10));
+            // The stack is gone; the boards place their missing cells again later.
+            Assert.DoesNotContain(GameHost.Objects, stack.Contains);
             Assert.Equal(0, GameHost.Objects.Count(o => o.GetPosition().z == -10 && o.GetPosition().x is >= -14 and <= -9));
 
             world.Run(10);
