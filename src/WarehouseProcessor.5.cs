@@ -21,7 +21,7 @@ namespace BririVel
           HashSet<string> wantedBoardGroups=new HashSet<string>(_signs.Where(sign=>sign.ZDO.GetString(BoardWarehouseKey,string.Empty).Equals(oldId,StringComparison.OrdinalIgnoreCase)||sign.ZDO.GetString(BoardWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)).Select(sign=>sign.ZDO.GetString(BoardGroupKey,string.Empty)).Where(group=>!String.IsNullOrWhiteSpace(group)),StringComparer.Ordinal);
           HashSet<string> wantedStatisticsGroups=new HashSet<string>(_signs.Where(sign=>sign.ZDO.GetString(StatsWarehouseKey,string.Empty).Equals(oldId,StringComparison.OrdinalIgnoreCase)||sign.ZDO.GetString(StatsWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)).Select(sign=>sign.ZDO.GetString(StatsGroupKey,string.Empty)).Where(group=>!String.IsNullOrWhiteSpace(group)),StringComparer.Ordinal);
           foreach(ServersideQoLZDO sign in _signs.Where(sign=>!ReferenceEquals(sign,inputSign)).ToList())
-          { bool match=false; foreach(int key in new[]{RequestWarehouseKey,InfoWarehouseKey,BoardWarehouseKey,StatsWarehouseKey,HelpWarehouseKey})
+          { bool match=false; foreach(int key in new[]{RequestWarehouseKey,InfoWarehouseKey,BoardWarehouseKey,StatsWarehouseKey,HelpWarehouseKey,AutoLabelWarehouseKey})
             { if(sign.ZDO.GetString(key,string.Empty).Equals(oldId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,key,newId);match=true;} }
             string boardGroup=sign.ZDO.GetString(BoardGroupKey,string.Empty);
             if(!String.IsNullOrWhiteSpace(boardGroup)&&wantedBoardGroups.Contains(boardGroup)&&!sign.ZDO.GetString(BoardWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,BoardWarehouseKey,newId);match=true;}

@@ -40,7 +40,8 @@ namespace BririVel.Tests
             using var world = new TestWorld();
             world.Chest(0, 0);
             ZDO inSign = world.Sign(0, 0, "[WH:Main:IN]\nR=30");
-            world.Chest(5, 0, ("Wood", 30)); world.Sign(5, 0, "Wood");
+            // A blank sign: the chest gets an automatic label of this warehouse, which the rename carries.
+            world.Chest(5, 0, ("Wood", 30)); world.Sign(5, 0, "");
             ZDO output = world.Chest(0, -5); ZDO outSign = world.Sign(0, -5, "[WH:Main:OUT]");
             ZDO request = world.Sign(-2, -5.5f, "[WH:Main:REQ]");
             ZDO info = world.Sign(-4, -5.5f, "[WH:Main:INFO]");
