@@ -89,7 +89,7 @@ namespace BepInEx.Bootstrap
             var plugin = (BaseUnityPlugin)Activator.CreateInstance(pluginType, true);
             PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
             new ManualLogSource("BepInEx").LogInfo(
-                $"Loading [{plugin.Info.Metadata.Name} {plugin.Info.Metadata.Version}]");
+                $"Loading plug-in {plugin.Info.Metadata.Name} {plugin.Info.Metadata.Version}");
             // Like the engine, the loader calls Awake by name, whatever its access.
             pluginType.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                 null, Type.EmptyTypes, null)?.Invoke(plugin, null);
@@ -117,7 +117,7 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        void Write(string level, object data) => Console.WriteLine($"{level} {SourceName}: {data}");
     }
 }
 
@@ -225,7 +225,7 @@ namespace BepInEx.Configuration
 
     /// <summary>
     /// A config file in INI form: "[Section]" lines, then "Key = value" lines, each setting preceded by
-    /// its description as "## ..." and "# Default value: ..." comments. Values in the file are read at
+    /// its description and default as "# ..." comments. Values in the file are read at
     /// construction; binding a setting keeps a saved value, and every bind and every set writes the
     /// file again. Lines of settings not bound in this run are kept.
     /// </summary>
@@ -300,9 +300,8 @@ namespace BepInEx.Configuration
                     if (_entries.TryGetValue(id, out var entry))
                     {
                         foreach (string line in entry.Description.Description.Split('\n'))
-                            if (line.Length > 0) text.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
-                        text.Append("# Setting type: ").Append(entry.DefaultValue?.GetType().Name ?? "String").Append('\n');
-                        text.Append("# Default value: ").Append(ConfigEntryBase.Serialize(entry.DefaultValue)).Append('\n');
+                            if (line.Length > 0) text.Append("# ").Append(line.TrimEnd('\r')).Append('\n');
+                        text.Append("# (default ").Append(ConfigEntryBase.Serialize(entry.DefaultValue)).Append(")\n");
                         text.Append(id.Key).Append(" = ").Append(ConfigEntryBase.Serialize(entry.BoxedValue)).Append("\n\n");
                     }
                     else
