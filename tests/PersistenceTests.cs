@@ -17,6 +17,23 @@ namespace BririVel.Tests
         }
 
         [Fact]
+        public void PluginStartsWithItsConfigFileAndDataFolder()
+        {
+            using var world = new TestWorld();
+            string config = Path.Combine(world.Root, "config", WarehousePlugin.Guid + ".cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "[Localization]\nLanguage = German\n");
+            world.Chest(0, 0);
+            world.Sign(0, 0, "[WH:Main:IN]");
+            var request = world.Sign(-2, -5, "[WH:Main:REQ]");
+            Assert.Contains("BririVel Plus 1.1.0: localization", Logged(() => world.Start()));
+            Assert.True(File.Exists(world.DataFile("BririVel-performance.log")));
+            Assert.Contains("MaxMovesPerCycle = 250", File.ReadAllText(config));
+            world.Run(5);
+            Assert.StartsWith("<color=#80ffff>ANFORDERUNG", TestWorld.Text(request));
+        }
+
+        [Fact]
         public void StockCacheOtherWarehousesStockAndPerformanceLog()
         {
             using var world = new TestWorld();
