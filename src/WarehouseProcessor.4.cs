@@ -278,22 +278,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
     private void SnapshotStatistics(WarehouseStatsHistory stats, List<ServersideQoLZDO> stores, ContainerRegistryProcessor registry)
     {
-        var snapshot = new Dictionary<string, int>(StringComparer.Ordinal);
-        int occupied = 0;
-        foreach (ServersideQoLZDO store in stores)
-        {
-            bool hasItem = false;
-            var inventory = InventoryFor(registry, store);
-            foreach (ItemDrop.ItemData item in inventory?.Items ?? Enumerable.Empty<ItemDrop.ItemData>())
-            {
-                if (item is not { m_stack:>0 } || item.m_shared == null) continue;
-                hasItem = true;
-                string token = item.m_shared.m_name;
-                snapshot[token] = snapshot.TryGetValue(token, out int old) ? old + item.m_stack : item.m_stack;
-            }
-            // A chest counts as occupied when it holds at least one non-empty stack.
-            if (hasItem) occupied++;
-        }
+        // A chest counts as occupied when it holds at least one non-empty stack.
         stats.SetSnapshot(stores, store => InventoryFor(registry, store)?.Items);
     }
 
