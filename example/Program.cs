@@ -90,7 +90,7 @@ internal static class Program
             case "item":
                 GameHost.DefineItem(p[1], p[2], Name(p[3]), Name(p[4]), p.Length > 5 ? int.Parse(p[5]) : 50,
                     p.Length > 6 ? Enum.Parse<ItemDrop.ItemData.ItemType>(p[6]) : ItemDrop.ItemData.ItemType.Material,
-                    1, p.Length > 7 ? F(p[7]) : 0f, p.Length > 8 ? F(p[8]) : 0f);
+                    p.Length > 9 ? int.Parse(p[9]) : 1, p.Length > 7 ? F(p[7]) : 0f, p.Length > 8 ? F(p[8]) : 0f);
                 break;
             case "recipe":
                 GameHost.DefineRecipe(p[1], p[2], int.Parse(p[3]), Requirements(p.Skip(4)));
