@@ -69,7 +69,6 @@ public readonly partial struct ZDOID : IEquatable<ZDOID>
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
     public static ZDOID None => default;
-    public bool IsNone() => UserID == 0 && ID == 0;
 
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object obj) => obj is ZDOID z && Equals(z);
@@ -127,7 +126,6 @@ public sealed partial class ZDO
     public int GetPrefab() => _prefab;
 
     public Vector3 GetPosition() => _position;
-    public void SetPosition(Vector3 position) { _position = position; Changed(); }
 
     public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rotation) { _rotation = rotation; Changed(); }
@@ -157,7 +155,6 @@ public sealed partial class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => _ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(_vectors, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(_quaternions, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(_bytes, hash, defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
@@ -210,8 +207,6 @@ public sealed partial class ZDOMan
     /// <summary>A new object with the next id, created through CreateNewZDO(ZDOID, Vector3, int).</summary>
     public ZDO CreateNewZDO(Vector3 position, int prefabHash) =>
         CreateNewZDO(new ZDOID(SessionID, ++m_nextUid), position, prefabHash);
-
-    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
     /// <summary>Removes the object from the world, marks it invalid and tells m_onZDODestroyed.</summary>
     public void DestroyZDO(ZDO zdo)

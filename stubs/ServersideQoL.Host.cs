@@ -5,6 +5,8 @@
 //   ProcessorHost.Add<T>() -> T              creates processor T (once); ContainerRegistryProcessor is built in.
 //   ProcessorHost.Start()                    initialises the processors in [RunAfter<T>] order (Initialize) on
 //                                            the current world (ZDOMan.instance) and starts tracking its objects.
+//                                            A processor whose settings (ConfigBase of its assembly) say
+//                                            Enabled = false is neither initialised nor processed.
 //   ProcessorHost.Tick(float seconds)        advances the game clock (GameHost.Advance) in steps of at most
 //                                            0.5 s; after each step one pass: destroyed objects raise Destroyed,
 //                                            then each processor, in order, runs Process on each of its objects
@@ -55,6 +57,8 @@ namespace ServersideQoL
         static readonly Dictionary<ServersideQoLZDO, Processor> s_exclusive = new();
         static readonly Queue<ZDO> s_destroyed = new();
         static readonly Dictionary<ZNetPeer, Peer> s_peers = new();
+        static readonly Dictionary<System.Reflection.Assembly, Func<bool>> s_enabledSwitches = new();
+        static readonly HashSet<Processor> s_disabled = new();
         static ZDOMan s_world;
 
         public static bool Started => s_world != null;
@@ -92,6 +96,7 @@ namespace ServersideQoL
             s_running = new List<Running>();
             s_added.Clear();
             s_exclusive.Clear();
+            s_disabled.Clear();
             s_destroyed.Clear();
             ServersideQoLZDO.ForgetAll();
         }
@@ -121,6 +126,10 @@ namespace ServersideQoL
 
         public static void SetInUse(ZDO container, bool inUse, Peer peer = null) =>
             GameHost.SetInUse(container, inUse, peer?.ZNetPeer);
+
+        /// <summary>The Enabled setting of the processors in the assembly (the settings created last).</summary>
+        internal static void SetEnabledSwitch(System.Reflection.Assembly assembly, Func<bool> enabled) =>
+            s_enabledSwitches[assembly] = enabled;
 
         internal static T Get<T>() where T : Processor =>
             s_added.OfType<T>().FirstOrDefault()
@@ -156,6 +165,12 @@ namespace ServersideQoL
 
         static void Initialize(Processor processor)
         {
+            if (s_enabledSwitches.TryGetValue(processor.GetType().Assembly, out Func<bool> enabled) && !enabled())
+            {
+                s_disabled.Add(processor);
+                s_log.LogInfo(processor.GetType().Name + " is disabled by its settings.");
+                return;
+            }
             try { processor.RunInitialize(); }
             catch (Exception e) { s_log.LogError(processor.GetType().Name + ".Initialize failed: " + e); }
         }
@@ -191,7 +206,7 @@ namespace ServersideQoL
             double now = GameHost.Now;
             IReadOnlyList<Peer> peers = GameHost.Players.Select(PeerFor).ToArray();
             List<ZDO> objects = s_world.Objects.ToList();
-            foreach (Running running in s_running.ToList())
+            foreach (Running running in s_running.Where(r => !s_disabled.Contains(r.Processor)).ToList())
             {
                 // Changed objects (a player's edit arrives as a change) run before the scheduled ones.
                 foreach (bool changedOnly in new[] { true, false })

@@ -25,7 +25,8 @@ namespace ServersideQoL
     }
 
     /// <summary>
-    /// Base of a processor's settings. The settings object that is created last becomes Instance.
+    /// Base of a processor's settings. The settings object that is created last becomes Instance;
+    /// its Enabled switches the processors of its assembly on or off when the host starts them.
     /// </summary>
     public abstract class ConfigBase<T> where T : ConfigBase<T>
     {
@@ -37,6 +38,7 @@ namespace ServersideQoL
         {
             Logger = logger;
             Instance = (T)this;
+            ProcessorHost.SetEnabledSwitch(GetType().Assembly, () => Enabled.Value);
         }
 
         public abstract ConfigEntry<bool> Enabled { get; }

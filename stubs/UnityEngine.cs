@@ -98,23 +98,6 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        /// <summary>Rotation by angles in degrees: about z, then x, then y.</summary>
-        public static Quaternion Euler(float x, float y, float z)
-        {
-            float r = MathF.PI / 360f;
-            float cx = MathF.Cos(x * r), sx = MathF.Sin(x * r);
-            float cy = MathF.Cos(y * r), sy = MathF.Sin(y * r);
-            float cz = MathF.Cos(z * r), sz = MathF.Sin(z * r);
-            Quaternion qx = new Quaternion(sx, 0f, 0f, cx), qy = new Quaternion(0f, sy, 0f, cy), qz = new Quaternion(0f, 0f, sz, cz);
-            return qy * qx * qz;
-        }
-
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
-            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-            a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-            a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-
         /// <summary>Rotates a vector (q v q*).</summary>
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace BririVel.Tests
@@ -31,6 +32,26 @@ namespace BririVel.Tests
             Assert.Contains("MaxMovesPerCycle = 250", File.ReadAllText(config));
             world.Run(5);
             Assert.StartsWith("<color=#80ffff>ANFORDERUNG", TestWorld.Text(request));
+        }
+
+        [Fact]
+        public void EnabledFalseInTheConfigFileSwitchesTheWarehouseOff()
+        {
+            using var world = new TestWorld();
+            string config = Path.Combine(world.Root, "config", WarehousePlugin.Guid + ".cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "[Warehouse]\nEnabled = false\n");
+            var input = world.Chest(0, 0, ("Wood", 20));
+            world.Sign(0, 0, "[WH:Main:IN]");
+            world.Chest(5, 0);
+            world.Sign(5, 0, "Wood");
+            var request = world.Sign(-2, -5, "[WH:Main:REQ] Wood 3");
+            int objects = GameHost.Objects.Count();
+            world.Start();
+            world.Run(10);
+            Assert.Equal(20, TestWorld.Count(input, "Wood"));
+            Assert.Equal("[WH:Main:REQ] Wood 3", TestWorld.Text(request));
+            Assert.Equal(objects, GameHost.Objects.Count());
         }
 
         [Fact]
