@@ -21,9 +21,7 @@ namespace BririVel.Tests
         public void PluginStartsWithItsConfigFileAndDataFolder()
         {
             using var world = new TestWorld();
-            string config = Path.Combine(world.Root, "config", WarehousePlugin.Guid + ".cfg");
-            Directory.CreateDirectory(Path.GetDirectoryName(config));
-            File.WriteAllText(config, "[Localization]\nLanguage = German\n");
+            string config = world.WriteConfig("[Localization]\nLanguage = German\n");
             world.Chest(0, 0);
             world.Sign(0, 0, "[WH:Main:IN]");
             var request = world.Sign(-2, -5, "[WH:Main:REQ]");
@@ -38,9 +36,7 @@ namespace BririVel.Tests
         public void EnabledFalseInTheConfigFileSwitchesTheWarehouseOff()
         {
             using var world = new TestWorld();
-            string config = Path.Combine(world.Root, "config", WarehousePlugin.Guid + ".cfg");
-            Directory.CreateDirectory(Path.GetDirectoryName(config));
-            File.WriteAllText(config, "[Warehouse]\nEnabled = false\n");
+            world.WriteConfig("[Warehouse]\nEnabled = false\n");
             var input = world.Chest(0, 0, ("Wood", 20));
             world.Sign(0, 0, "[WH:Main:IN]");
             world.Chest(5, 0);

@@ -74,6 +74,15 @@ namespace BririVel.Tests
             while (GameHost.Now + 1e-9 < end) ProcessorHost.Tick((float)Math.Min(0.5, end - GameHost.Now));
         }
 
+        /// <summary>Writes the plug-in's config file before the start, as a player's edit would; returns its path.</summary>
+        public string WriteConfig(string text)
+        {
+            string config = Path.Combine(Root, "config", WarehousePlugin.Guid + ".cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, text);
+            return config;
+        }
+
         public string DataFile(string name) => Path.Combine(Root, "config", "BririVelPlus", name);
 
         public void Dispose()
