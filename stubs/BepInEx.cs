@@ -3,7 +3,7 @@
 //
 // Driver API (stand-in only; the example program and the tests use it):
 //   Chainloader.LoadPlugin(Type pluginType, string bepInExRoot) -> BaseUnityPlugin
-//       sets Paths (root, root/config, root/plugins), creates the plug-in (it carries
+//       sets Paths (root/config, root/plugins), creates the plug-in (it carries
 //       [BepInPlugin(guid, name, version)]), adds it to PluginInfos, calls its Awake.
 //   Chainloader.AddLoaded(string guid)   registers another loaded plug-in by GUID.
 //   Chainloader.Reset()                  forgets every loaded plug-in.
@@ -21,7 +21,6 @@ namespace BepInEx
     /// <summary>The loader's folders. The chain loader sets them when it loads a plug-in.</summary>
     public static class Paths
     {
-        public static string BepInExRootPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
         public static string PluginPath { get; internal set; }
     }
@@ -80,7 +79,6 @@ namespace BepInEx.Bootstrap
         public static BaseUnityPlugin LoadPlugin(Type pluginType, string bepInExRoot)
         {
             string root = Path.GetFullPath(bepInExRoot);
-            Paths.BepInExRootPath = root;
             Paths.ConfigPath = Path.Combine(root, "config");
             Paths.PluginPath = Path.Combine(root, "plugins");
             Directory.CreateDirectory(Paths.ConfigPath);
@@ -127,13 +125,11 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
     }
 
@@ -147,16 +143,12 @@ namespace BepInEx.Configuration
     /// <summary>A bound setting. Setting Value writes the config file.</summary>
     public abstract class ConfigEntryBase
     {
-        public string Section { get; }
-        public string Key { get; }
         public ConfigDescription Description { get; }
         public abstract object DefaultValue { get; }
         public abstract object BoxedValue { get; }
 
-        private protected ConfigEntryBase(string section, string key, ConfigDescription description)
+        private protected ConfigEntryBase(ConfigDescription description)
         {
-            Section = section;
-            Key = key;
             Description = description;
         }
 
@@ -179,8 +171,8 @@ namespace BepInEx.Configuration
         readonly T _default;
         T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(section, key, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(description)
         {
             _file = file;
             _default = defaultValue;
@@ -249,7 +241,7 @@ namespace BepInEx.Configuration
             if (_entries.TryGetValue(id, out var existing))
                 return existing as ConfigEntry<T>
                     ?? throw new InvalidOperationException($"[{section}] {key} is already bound with another type.");
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(null));
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription ?? new ConfigDescription(null));
             if (_orphans.Remove(id, out string saved)) entry.SetSerialized(saved);
             else _order.Add(id);
             _entries[id] = entry;

@@ -68,8 +68,6 @@ public readonly partial struct ZDOID : IEquatable<ZDOID>
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
-    public static ZDOID None => default;
-
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object obj) => obj is ZDOID z && Equals(z);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -108,7 +106,6 @@ public sealed partial class ZDO
     readonly Dictionary<int, long> _longs = new Dictionary<int, long>();
     readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
     readonly Dictionary<int, Vector3> _vectors = new Dictionary<int, Vector3>();
-    readonly Dictionary<int, Quaternion> _quaternions = new Dictionary<int, Quaternion>();
     readonly Dictionary<int, byte[]> _bytes = new Dictionary<int, byte[]>();
 
     internal ZDO(ZDOID uid, Vector3 position, int prefab, long owner)
@@ -146,33 +143,23 @@ public sealed partial class ZDO
     public string GetString(int hash, string defaultValue = "") => Get(_strings, hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(_ints, hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0) => Get(_longs, hash, defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(_floats, hash, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     /// <summary>Bools are kept as ints (1/0).</summary>
     public bool GetBool(int hash, bool defaultValue = false) => _ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(_vectors, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(_bytes, hash, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     // okForNotOwner: accepted for the callers' sake; this stand-in writes whoever owns the object.
     public void Set(int hash, string value, bool okForNotOwner = false) => Put(_strings, hash, value ?? string.Empty);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, int value, bool okForNotOwner = false) => Put(_ints, hash, value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, long value, bool okForNotOwner = false) => Put(_longs, hash, value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, float value, bool okForNotOwner = false) => Put(_floats, hash, value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, bool value, bool okForNotOwner = false) => Put(_ints, hash, value ? 1 : 0);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, Vector3 value, bool okForNotOwner = false) => Put(_vectors, hash, value);
-    public void Set(int hash, Quaternion value, bool okForNotOwner = false) => Put(_quaternions, hash, value);
     public void Set(int hash, byte[] value, bool okForNotOwner = false) => Put(_bytes, hash, value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + _prefab + " at " + _position;
 }

@@ -235,7 +235,6 @@ namespace ServersideQoL
             Time = 1,
             Robe = 2,
             Tool = 4,
-            CreatorOnly = 8,
             /// <summary>The marks of pieces placed by a warehouse.</summary>
             Warehouse = Time | Robe | Tool,
         }
