@@ -50,11 +50,11 @@ namespace BririVel
             });
         }
 
-        static string Memo(Dictionary<string, string> memo, string key, Func<string, string> compute)
+        internal static TValue Memo<TValue>(Dictionary<string, TValue> memo, string key, Func<string, TValue> compute)
         {
-            if (memo.TryGetValue(key, out string cached)) return cached;
+            if (memo.TryGetValue(key, out TValue cached)) return cached;
             if (memo.Count >= MemoLimit) memo.Clear();
-            string value = compute(key);
+            TValue value = compute(key);
             memo[key] = value;
             return value;
         }
