@@ -13,7 +13,7 @@ namespace BririVel.Tests
         static ZDO Cell(ZDO anchor, int cell, float columnSpacing)
         {
             Vector3 at = anchor.GetPosition() + new Vector3(cell % 4 * -columnSpacing, (3 - cell / 4) * 0.5f, 0);
-            return GameHost.Objects.Single(z => GameHost.PrefabName(z) == TestWorld.SignPrefab && (z.GetPosition() - at).sqrMagnitude < 0.01f);
+            return TestWorld.SignsAt(at).Single();
         }
 
         /// <summary>What the board's 16 cells show, without colour tags, one cell per line pair.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using BririVel;
 using ServersideQoL;
@@ -65,6 +66,11 @@ namespace BririVel.Tests
         }
 
         public static string Text(ZDO sign) => GameHost.GetSignText(sign);
+
+        /// <summary>The signs standing at the spot (within a tenth of a metre).</summary>
+        public static ZDO[] SignsAt(Vector3 at) => GameHost.Objects
+            .Where(o => GameHost.PrefabName(o) == SignPrefab && (o.GetPosition() - at).sqrMagnitude < 0.01f)
+            .ToArray();
 
         public static int Count(ZDO chest, string item) => GameHost.CountItems(chest, item);
 

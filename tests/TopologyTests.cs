@@ -8,9 +8,7 @@ namespace BririVel.Tests
 {
     public class TopologyTests
     {
-        private static ZDO[] SignsAt(float x, float y, float z) => GameHost.Objects
-            .Where(o => GameHost.PrefabName(o) == TestWorld.SignPrefab && (o.GetPosition() - new Vector3(x, y, z)).sqrMagnitude < 0.01f)
-            .ToArray();
+        private static ZDO[] SignsAt(float x, float y, float z) => TestWorld.SignsAt(new Vector3(x, y, z));
 
         private static string TextAt(float x, float y, float z) => TestWorld.Text(SignsAt(x, y, z).Single());
 
