@@ -240,7 +240,7 @@ internal static class TranslationGate
         report.Missing.Sort(StringComparer.OrdinalIgnoreCase); report.Unknown.Sort(StringComparer.OrdinalIgnoreCase); report.InvalidPlaceholders.Sort(StringComparer.OrdinalIgnoreCase); return report;
     }
     private static string[] PlaceholderSet(string value)
-    {return Placeholder.Matches(value??string.Empty).Cast<Match>().Select(match=>match.Groups[1].Value).OrderBy(index=>index,StringComparer.Ordinal).ToArray();}
+    {return Placeholder.Matches(value??string.Empty).Cast<Match>().Select(match=>match.Groups[1].Value).Distinct().OrderBy(index=>index,StringComparer.Ordinal).ToArray();}
 }
 
 internal static class WarehouseClock

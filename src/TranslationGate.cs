@@ -48,8 +48,8 @@ namespace BririVel
                     report.Missing.Add(requiredPair.Key);
                     continue;
                 }
-                // Indexes are compared as sorted lists with repeats. Reordering is allowed, but
-                // "{0} {0}" against "{0}" fails.
+                // Indexes are compared as sorted sets. Reordering and repeats are allowed, so
+                // "{0} {0}" against "{0}" passes, but "{1}" against "{0}" fails.
                 string[] expected = PlaceholderSet(requiredPair.Value);
                 string[] actual = PlaceholderSet(translated);
                 if (!expected.SequenceEqual(actual))
@@ -69,6 +69,7 @@ namespace BririVel
             return Placeholder.Matches(value ?? string.Empty)
                 .Cast<Match>()
                 .Select(match => match.Groups[1].Value)
+                .Distinct()
                 .OrderBy(index => index, StringComparer.Ordinal)
                 .ToArray();
         }

@@ -140,10 +140,10 @@ namespace BririVel
                         "#ffb347"));
                     messages.Add(SignedMetric(language, "stats.balance",
                         incomingTotal - outgoingTotal));
-                    // The per-day figure is input plus output over the window; page 0 defaults to
-                    // a 1-day window, where that equals one day's throughput.
+                    // The per-day figure is input plus output averaged over the window's days; page
+                    // 0 defaults to a 1-day window, where that equals one day's throughput.
                     messages.Add(Metric(language, "stats.per_day",
-                        FormatAmount(incomingTotal + outgoingTotal), "#80ffff"));
+                        FormatAmount((incomingTotal + outgoingTotal) / selectedDays), "#80ffff"));
                     messages.Add(ItemMessage(language, "stats.top_input", incoming,
                         "#80ff80"));
                     messages.Add(ItemMessage(language, "stats.top_output", outgoing,

@@ -112,7 +112,8 @@ namespace BririVel
                         lines.Add(Metric(language, "stats.input", FormatAmount(input), "#80ff80"));
                         lines.Add(Metric(language, "stats.output", FormatAmount(output), "#ffb347"));
                         lines.Add(SignedMetric(language, "stats.balance", input - output));
-                        lines.Add(Metric(language, "stats.per_day", FormatAmount(input + output), "#80ffff"));
+                        // Input plus output averaged over the period's days: 50 moved in 7 days shows 7.
+                        lines.Add(Metric(language, "stats.per_day", FormatAmount((input + output) / days), "#80ffff"));
                         lines.Add(ItemMessage(language, "stats.top_input", incoming, "#80ff80"));
                         lines.Add(ItemMessage(language, "stats.top_output", outgoing, "#ffb347"));
                         lines.Add(Metric(language, "stats.current", FormatAmount(stock), "#80ffff"));

@@ -202,10 +202,9 @@ namespace BririVel {
             int diagnosticTargetOwnershipBlocked = 0, diagnosticMoveReturnedZero = 0;
             if (inputHasStock && !inputWasInUse && inputOwnershipGranted) {
                 foreach (var i in inventory.Items.ToList()) {
-                    // Leaving on the first null or empty slot stops the scan there, so items in
-                    // slots after it wait for a later cycle.
-                    if (moveBudget <= 0 || i is null) break;
-                    if (i.m_stack <= 0) break;
+                    // A null or empty slot is skipped, so items in slots after it are still stored.
+                    if (moveBudget <= 0) break;
+                    if (i is null || i.m_stack <= 0) continue;
                     if (!IsWarehouseItem(i)) continue;
                     int transferable = i.m_stack;
                     // A target must be opted in through a label or blank sign, or must already

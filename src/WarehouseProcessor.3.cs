@@ -176,9 +176,10 @@ namespace BririVel
             ServersideQoLZDO statsSign = statsSigns.FirstOrDefault(); StatsCacheEntry historyEntry = statsSign == null ? null : TakeStatsHistory(statsSign); WarehouseStatsHistory history = historyEntry == null ? null : historyEntry.History; if (history != null) SnapshotStatistics(history, storageCandidates, registry);
             Mark("statsLoad");
             // Keyed by the internal item name with ordinal comparison, unlike the localized,
-            // case-insensitive names used for notices.
+            // case-insensitive names used for notices. A chest without a container state adds
+            // nothing.
             Dictionary<string, int> currentStockCounts = storageCandidates.SelectMany(container =>
-                    registry.GetState(container).Inventory.Items.Where(IsWarehouseItem))
+                    registry.GetState(container)?.Inventory.Items.Where(IsWarehouseItem) ?? Enumerable.Empty<ItemDrop.ItemData>())
                 .GroupBy(item => item.m_shared.m_name).ToDictionary(group => group.Key, group => group.Sum(item => item.m_stack), StringComparer.Ordinal);
             // Replaced and saved only on a change, so the stored time marks the last stock change,
             // not the last cycle.
@@ -244,7 +245,7 @@ namespace BririVel
                 foreach (ItemDrop.ItemData item in warehouseInputItems)
                 {
                     if (transferBudget <= 0) break;
-                    if (item == null || item.m_stack <= 0) break;
+                    if (item == null || item.m_stack <= 0) continue;
                     if (!IsWarehouseItem(item)) continue;
                     Vector3 inputPosition = input.ZDO.GetPosition();
                     int remainingFromInput = item.m_stack;

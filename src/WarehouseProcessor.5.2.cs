@@ -20,8 +20,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         {
             var group = node.Sign.ZDO.GetString(HelpGroupKey);
             // The help sign is the child sign that shares this marker's group id; if there is
-            // none, the marker is skipped.
-            var child = _signs.FirstOrDefault(sign => sign.ZDO.GetBool(HelpChildKey)
+            // none, or the marker has no group id, the marker is skipped.
+            var child = _signs.FirstOrDefault(sign => !string.IsNullOrWhiteSpace(group) && sign.ZDO.GetBool(HelpChildKey)
                 && sign.ZDO.GetString(HelpGroupKey) == group);
             var german = WarehouseLocalization.Resolve(node.Language) == "de";
             var errorText = FormatInputError(node.Error, german, minimum, ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value);
@@ -89,7 +89,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             var german = WarehouseLocalization.Resolve(ResolveLanguage(match.Groups["payload"].Value)) == "de";
             var detail = FormatInputError(error, german, minimum, markerDistance);
             var group = sign.ZDO.GetString(HelpGroupKey);
-            var child = _signs.FirstOrDefault(item => item.ZDO.GetBool(HelpChildKey) && item.ZDO.GetString(HelpGroupKey) == group);
+            var child = _signs.FirstOrDefault(item => !string.IsNullOrWhiteSpace(group) && item.ZDO.GetBool(HelpChildKey) && item.ZDO.GetString(HelpGroupKey) == group);
             if (child is null) continue;
             var text = string.Format("<color=#ff6666>{0}\n{1}\n<color=white>MIN {2:0} M\n{3}",
                 german ? "LAGER GESPERRT" : "WAREHOUSE LOCKED", detail, minimum,

@@ -177,7 +177,7 @@ namespace BririVel
         { float minimum = UnityEngine.Mathf.Max(1f,ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value);
           foreach(WarehouseNode node in nodes)
           { string group=node.Sign.ZDO.GetString(HelpGroupKey,string.Empty);
-            ServersideQoLZDO help=_signs.FirstOrDefault(x=>x.ZDO.GetBool(HelpChildKey,false)&&x.ZDO.GetString(HelpGroupKey,string.Empty)==group);
+            ServersideQoLZDO help=_signs.FirstOrDefault(x=>!String.IsNullOrWhiteSpace(group)&&x.ZDO.GetBool(HelpChildKey,false)&&x.ZDO.GetString(HelpGroupKey,string.Empty)==group);
             // German is used only when the language resolves to "de". Anything else falls back to
             // English.
             bool german=WarehouseLocalization.Resolve(node.Language)=="de";
@@ -214,7 +214,7 @@ namespace BririVel
             if(!match.Success||!match.Groups["role"].Value.Equals("IN",StringComparison.OrdinalIgnoreCase))continue;
             bool german=WarehouseLocalization.Resolve(ResolveLanguage(match.Groups["payload"].Value))=="de"; string localizedError=FormatInputError(error,german,minimum,markerDistance);
             string group=sign.ZDO.GetString(HelpGroupKey,string.Empty);
-            ServersideQoLZDO help=_signs.FirstOrDefault(item=>item.ZDO.GetBool(HelpChildKey,false)&&item.ZDO.GetString(HelpGroupKey,string.Empty)==group);
+            ServersideQoLZDO help=_signs.FirstOrDefault(item=>!String.IsNullOrWhiteSpace(group)&&item.ZDO.GetBool(HelpChildKey,false)&&item.ZDO.GetString(HelpGroupKey,string.Empty)==group);
             if(help==null)continue;
             string text="<color=#ff6666>"+(german?"LAGER GESPERRT":"WAREHOUSE LOCKED")+"\n"+localizedError+"\n"+string.Format("<color=white>MIN {0:0} M\n{1}",minimum,german?"IN KORRIGIEREN":"CORRECT IN MARKER");
             ServersideQoLZDO.ZDOVars _unpaired_help=help.Vars;

@@ -326,7 +326,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             .SelectMany(store => InventoryFor(registry, store)?.Items ?? Enumerable.Empty<ItemDrop.ItemData?>())
             .Where(item => item is not null && item.m_stack > 0 && ItemMatchesQuery(item, query))
             .Sum(item => item!.m_stack);
-        var matchedAny = locallyAvailable > 0;
+        var matchedAny = false;
         foreach (var store in stores)
         {
             if (moves <= 0 || requested <= 0) break;
@@ -348,9 +348,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                 stats?.AddOutput(item.m_shared.m_name, transferred);
             }
         }
-        // Result order: all moved, some moved, matches found but nothing moved (taken as output
-        // full), no match at all.
-        var result = moved == amount ? WarehouseLocalization.Format(language, "request.done", label, moved) : moved > 0 ? WarehouseLocalization.Format(language, "request.partial", label, moved, amount) : matchedAny ? WarehouseLocalization.Format(language, "request.output_full", label) : WarehouseLocalization.Format(language, "request.not_found", query);
+        // Result order: all moved, some moved, matches reached but nothing moved (taken as output
+        // full), matches only in chests in use, not owned or past the move budget (busy), no
+        // match at all.
+        var result = moved == amount ? WarehouseLocalization.Format(language, "request.done", label, moved) : moved > 0 ? WarehouseLocalization.Format(language, "request.partial", label, moved, amount) : matchedAny ? WarehouseLocalization.Format(language, "request.output_full", label) : locallyAvailable > 0 ? WarehouseLocalization.Format(language, "request.busy", query) : WarehouseLocalization.Format(language, "request.not_found", query);
         Logger.LogInfo($"Warehouse '{id}': withdrawal '{query}' moved {moved}/{amount} item(s).{(locallyAvailable < amount ? $" Local stock {locallyAvailable}/{amount}; informational world lookup may follow." : string.Empty)}");
         return result;
     }

@@ -299,7 +299,7 @@ namespace BririVel
                 item != null && item.m_stack > 0 && token != null &&
                 string.Equals(item.m_shared?.m_name, token, StringComparison.Ordinal);
             locallyAvailable = available.Where(matches).Sum(item => item.m_stack);
-            bool found = locallyAvailable > 0;
+            bool found = false;
 
             // Stores holding the most of the chosen item are drawn from first.
             IEnumerable<ServersideQoLZDO> ordered = stores.OrderByDescending(store =>
@@ -315,7 +315,7 @@ namespace BririVel
                 {
                     if (moves <= 0 || remaining <= 0) break;
                     // A matching stack counts as found even if Move returns zero. This is what
-                    // separates "output full" from "not found".
+                    // separates "output full" from stock that could not be reached.
                     found = true;
                     displayName = LocalizedItemName(item, language);
                     int step = Move(inventory, output, item, remaining);
@@ -327,14 +327,18 @@ namespace BririVel
                 }
             }
 
-            // "done" needs the full amount; any smaller positive amount is "partial".
+            // "done" needs the full amount; any smaller positive amount is "partial". Stock held
+            // only in chests in use or not owned, or left after the move budget is spent, is
+            // "busy".
             string result = moved == amount
                 ? WarehouseLocalization.Format(language, "request.done", displayName, moved)
                 : moved > 0
                     ? WarehouseLocalization.Format(language, "request.partial", displayName, moved, amount)
                     : found
                         ? WarehouseLocalization.Format(language, "request.output_full", displayName)
-                        : WarehouseLocalization.Format(language, "request.not_found", query);
+                        : locallyAvailable > 0
+                            ? WarehouseLocalization.Format(language, "request.busy", query)
+                            : WarehouseLocalization.Format(language, "request.not_found", query);
             Logger.LogInfo(
                 $"Warehouse '{id}': withdrawal '{query}' moved {moved}/{amount} item(s)." +
                 (locallyAvailable < amount

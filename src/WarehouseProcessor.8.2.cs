@@ -236,7 +236,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     // Request status/help replies are also text written by this processor, so
     // they must not be mistaken for a new request.
     internal static bool IsStatus(string payload) => WarehouseLocalization.StartsWithAnyTranslation(payload,
-        "request.done", "request.partial", "request.output_full", "request.not_found", "request.wildcard_too_many",
+        "request.done", "request.partial", "request.output_full", "request.busy", "request.not_found", "request.wildcard_too_many",
         "request.craft_header", "request.craft_header_level", "request.craft_unknown", "request.craft_max_level",
         "request.error", "request.error_example", "request.suggestions", "request.shown_on_board");
 

@@ -271,6 +271,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 			"request.done",
 			"request.partial",
 			"request.output_full",
+			"request.busy",
 			"request.not_found",
 			"request.wildcard_too_many",
 			"request.craft_header",

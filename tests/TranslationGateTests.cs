@@ -29,7 +29,7 @@ namespace BririVel.Tests
 
             var broken = TranslationGate.Validate(english, new Dictionary<string, string>
             {
-                ["a"] = "Entregado: {0}", ["b"] = "{0} {0}", ["c"] = "Libre {0}", ["d"] = "{0} días",
+                ["a"] = "Entregado: {0}", ["b"] = "{1}", ["c"] = "Libre {0}", ["d"] = "{0} días",
             });
             Assert.False(broken.IsValid);
             Assert.Equal(new[] { "a", "b", "c" }, broken.InvalidPlaceholders);
