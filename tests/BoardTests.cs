@@ -96,8 +96,9 @@ namespace BririVel.Tests
             // The overview with the manual 7 days: 50 moved in 7 days is 7 a day.
             GameHost.SetSignText(Cell(stats, 2, 1.02f), "overview");
             world.Run(2);
-            Assert.Contains("PERIOD\n7 days\nPAGE\n1 / 4", Board(stats, 1.02f));
-            Assert.Contains("Moved\n7\n", Board(stats, 1.02f));
+            string overview = Board(stats, 1.02f);
+            Assert.Contains("PERIOD\n7 days\nPAGE\n1 / 4", overview);
+            Assert.Contains("Moved\n7\n", overview);
 
             GameHost.SaveWorld();
             string[] csv = File.ReadAllLines(world.DataFile("BririVel-statistics-MAIN.csv"));
