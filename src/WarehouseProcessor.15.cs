@@ -62,6 +62,7 @@ namespace BririVel
         private readonly HashSet<string> _freshlyReadWarehouses = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _globalInputErrors = new(StringComparer.Ordinal);
         private readonly Dictionary<string, string> _validatedTopologyParts = new(StringComparer.Ordinal);
+        private readonly HashSet<string> _localTopologyKeys = new(StringComparer.Ordinal);
         private readonly Dictionary<string, RequestSearchNotice> _requestSearchNotices = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>

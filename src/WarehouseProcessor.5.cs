@@ -95,11 +95,13 @@ namespace BririVel
             facts["M:"+key]=$"{match.Groups["id"].Value}:{sign.ZDO.GetPosition().ToString("R")}:{ParseInputRadius(match.Groups["payload"].Value).ToString("R",CultureInfo.InvariantCulture)}"; }
           foreach(WarehouseNode node in nodes)
             facts["N:"+node.Sign.ZDO.m_uid.ToString()]=$"{node.Input.ZDO.m_uid.ToString()}:{node.Input.ZDO.GetPosition().ToString("R")}";
-          // A fact counts as changed when it is new, or when it differs from a stored fact that is
-          // not a pending "~" value. A pending node fact is tolerated until the fast path promotes
-          // it. With nothing changed, FirstOrDefault gives a default pair whose Key is null.
+          // A fact counts as changed when it is new, when it differs from a stored fact that is
+          // not a pending "~" value, or when a fact of the last pass is gone (a removed IN marker
+          // or input chest). A pending node fact is tolerated until the fast path promotes it.
+          // With nothing changed, FirstOrDefault gives a default pair whose Key is null.
           KeyValuePair<string,string> changedFact=facts.FirstOrDefault(pair=>!_validatedTopologyParts.TryGetValue(pair.Key,out string previousFact)||(previousFact!=pair.Value&&!previousFact.StartsWith("~",StringComparison.Ordinal)));
-          string changed=changedFact.Key;
+          string changed=changedFact.Key??_localTopologyKeys.FirstOrDefault(key=>!facts.ContainsKey(key));
+          _localTopologyKeys.Clear(); _localTopologyKeys.UnionWith(facts.Keys);
           bool hasPendingIn=inputSigns.Any(id=>!_globalInputErrors.ContainsKey(id));
           bool full=GlobalScanPolicy.ShouldValidateTopology(hasPendingIn,changed!=null,WarehouseClock.UtcNow,_globalInputValidationAt);
           if(full)

@@ -69,6 +69,11 @@ namespace BririVel.Tests
             GameHost.SetSignText(inSign, "[WH:North:IN]\nR=30");
             world.Run(3);
             Assert.Equal("<color=white>[WH:Depot:OUT]", TestWorld.Text(outSign));
+
+            // With that IN marker gone, the one 100 m away is no longer too close.
+            GameHost.Destroy(inSign);
+            world.Run(3);
+            Assert.StartsWith("<color=#80ffff>WAREHOUSE NORTH\n", TextAt(101.2f, 0.5f, 0.5f));
         }
 
         [Fact]
