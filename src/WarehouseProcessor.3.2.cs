@@ -36,8 +36,9 @@ namespace BririVel {
             UpdateUnpairedInputSigns(nodes);
             _cycleTopologyMs = cycleWatch.ElapsedMilliseconds;
             // The id is matched case-insensitively, so "main" and "MAIN" address the same
-            // warehouse.
-            var node = nodes.FirstOrDefault(n => n.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+            // warehouse. A valid node of the id comes first, so a rejected duplicate marker does
+            // not stop the accepted one.
+            var node = nodes.Where(n => n.Id.Equals(id, StringComparison.OrdinalIgnoreCase)).OrderBy(n => !n.Valid).FirstOrDefault();
             if (node is null || !node.Valid) return;
             _localStorage = new(containers.Where(c => node.Contains(c)));
             // Signs may stand outside the storage radius, so the search adds the larger of label

@@ -44,9 +44,10 @@ namespace BririVel
             _cycleTopologyMs = cycleStopwatch.ElapsedMilliseconds;
             Mark("helpSigns");
             // Searches all discovered nodes, including invalid ones, so an invalid local node is
-            // reported as locked with its error rather than as missing.
-            WarehouseNode localNode = discoveredNodes.FirstOrDefault(node =>
-                node.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+            // reported as locked with its error rather than as missing. A valid node of the id
+            // comes first, so a rejected duplicate marker does not lock the accepted one.
+            WarehouseNode localNode = discoveredNodes.Where(node =>
+                node.Id.Equals(id, StringComparison.OrdinalIgnoreCase)).OrderBy(node => !node.Valid).FirstOrDefault();
             if (localNode == null || !localNode.Valid)
             {
                 ReportSkippedCycle(

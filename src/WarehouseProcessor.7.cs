@@ -51,11 +51,12 @@ namespace BririVel
                     // Chests whose label matches come before misc chests, then those with most
                     // free space (no state sorts last via int.MinValue), then the nearest. Squared
                     // distance is enough for ordering. The keys are read once when enumeration
-                    // starts, so free space does not update after each move.
+                    // starts, so free space does not update after each move. Items in a misc chest
+                    // only go to a chest whose label matches, not to another misc chest.
                     IEnumerable<ServersideQoLZDO> candidates = stores
                         .Where(store => !store.ZDO.m_uid.Equals(sourceZdo.ZDO.m_uid))
                         .Where(store => labels.TryGetValue(store, out string destinationLabel) &&
-                            (IsMiscChest(store, labels) ||
+                            ((IsMiscChest(store, labels) && !IsMiscChest(sourceZdo, labels)) ||
                              LabelMatches(store, destinationLabel, item, registry)))
                         .OrderBy(store => IsMiscChest(store, labels) ? 1 : 0)
                         .ThenByDescending(store => registry.GetState(store)?.FreeSpace ?? int.MinValue)

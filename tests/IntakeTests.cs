@@ -109,6 +109,12 @@ namespace BririVel.Tests
             world.Run(65);
             Assert.Equal(new[] { 0, 500 },
                 new[] { TestWorld.Count(first, "Wood"), TestWorld.Count(second, "Wood") }.OrderBy(n => n));
+
+            // Resin has no labelled chest: the janitor leaves it in the misc chests it is in.
+            ZDO miscA = world.Chest(0, 10, ("Resin", 5)); world.Sign(0, 10, "misc");
+            ZDO miscB = world.Chest(5, 10, ("Resin", 7)); world.Sign(5, 10, "misc");
+            world.Run(35);
+            Assert.Equal(new[] { 5, 7 }, new[] { TestWorld.Count(miscA, "Resin"), TestWorld.Count(miscB, "Resin") });
         }
 
         [Fact]

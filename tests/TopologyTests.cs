@@ -36,7 +36,9 @@ namespace BririVel.Tests
         public void HelpSignsShowTopologyAndRenameRelinksSigns()
         {
             using var world = new TestWorld();
-            world.Chest(0, 0);
+            // Placed first, so this sign comes before Main's IN sign in the sign order.
+            world.Chest(400, 0); ZDO duplicate = world.Sign(400, 0, "note");
+            ZDO input = world.Chest(0, 0);
             ZDO inSign = world.Sign(0, 0, "[WH:Main:IN]\nR=30");
             // A blank sign: the chest gets an automatic label of this warehouse, which the rename carries.
             world.Chest(5, 0, ("Wood", 30)); world.Sign(5, 0, "");
@@ -44,7 +46,6 @@ namespace BririVel.Tests
             ZDO request = world.Sign(-2, -5.5f, "[WH:Main:REQ]");
             ZDO info = world.Sign(-4, -5.5f, "[WH:Main:INFO]");
             world.Chest(100, 0); ZDO near = world.Sign(100, 0, "note");
-            world.Chest(400, 0); ZDO duplicate = world.Sign(400, 0, "note");
             world.Start();
             // The help sign comes with the general help text; the next cycle writes the status.
             world.Run(35);
@@ -56,6 +57,10 @@ namespace BririVel.Tests
             world.Run(40);
             Assert.Equal("<color=#ff6666>WAREHOUSE LOCKED\nTOO CLOSE TO MAIN: 100 M (MIN. 210 M)\n<color=white>MIN 210 M\nCORRECT IN MARKER", TextAt(101.2f, 0.5f, 0.5f));
             Assert.StartsWith("<color=#ff6666>LAGER GESPERRT\nNAME BEREITS VERGEBEN\n", TextAt(401.2f, 0.5f, 0.5f));
+            // The rejected duplicate does not lock Main: what goes into its IN chest is still stored.
+            GameHost.AddItems(input, "Wood", 4);
+            world.Run(3);
+            Assert.Equal(0, TestWorld.Count(input, "Wood"));
 
             GameHost.SetSignText(inSign, "[WH:Depot:IN]\nR=30");
             world.Run(3);
