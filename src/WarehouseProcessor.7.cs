@@ -30,7 +30,8 @@ namespace BririVel
                 // moves is a budget shared with the caller and is decremented per successful
                 // transfer.
                 if (moves <= 0 || !labels.TryGetValue(sourceZdo, out string sourceLabel)) continue;
-                if (!runMiscJanitor && IsMiscChest(sourceZdo, labels)) continue;
+                bool sourceIsMisc = IsMiscChest(sourceZdo, labels);
+                if (!runMiscJanitor && sourceIsMisc) continue;
 
                 ContainerState sourceState = registry.GetState(sourceZdo);
                 ContainerState.IInventory sourceInventory = InventoryFor(registry, sourceZdo);
@@ -56,7 +57,7 @@ namespace BririVel
                     IEnumerable<ServersideQoLZDO> candidates = stores
                         .Where(store => !store.ZDO.m_uid.Equals(sourceZdo.ZDO.m_uid))
                         .Where(store => labels.TryGetValue(store, out string destinationLabel) &&
-                            ((IsMiscChest(store, labels) && !IsMiscChest(sourceZdo, labels)) ||
+                            ((!sourceIsMisc && IsMiscChest(store, labels)) ||
                              LabelMatches(store, destinationLabel, item, registry)))
                         .OrderBy(store => IsMiscChest(store, labels) ? 1 : 0)
                         .ThenByDescending(store => registry.GetState(store)?.FreeSpace ?? int.MinValue)
