@@ -1,8 +1,0 @@
-using ServersideQoL;
-
-namespace BririVel
-{
-    public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<Sign>>
-    {
-    }
-}
