@@ -26,7 +26,7 @@ namespace BririVel
             _cycleSigns = _signs.Count;
             // Holds the square of MarkerDistance (5 gives 25), so it is a squared distance, not
             // metres.
-            float maxRouteSegment = ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value * ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value;
+            float maxRouteSegment = WarehouseConfig.Instance.MarkerDistance.Value * WarehouseConfig.Instance.MarkerDistance.Value;
             MarkStart();
             List<WarehouseNode> discoveredNodes = DiscoverWarehouseNodes(allCandidates, maxRouteSegment);
             Mark("nodes");
@@ -62,7 +62,7 @@ namespace BririVel
             _localStorage = new HashSet<ServersideQoLZDO>(StoresForNode(localNode, allCandidates, maxRouteSegment, Instance<ContainerRegistryProcessor>()));
             // Measured with Vector3.Distance, so this stays in metres: radius 10, LabelDistance 3
             // and MarkerDistance 5 give 10 + 5 + 2 = 17.
-            float signRadius = localNode.Radius + Math.Max(ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value, ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value) + 2.0f;
+            float signRadius = localNode.Radius + Math.Max(WarehouseConfig.Instance.LabelDistance.Value, WarehouseConfig.Instance.MarkerDistance.Value) + 2.0f;
             _storageSigns = _signs.Where(sign => Vector3.Distance(sign.ZDO.GetPosition(), localNode.Position) <= signRadius).ToList();
             Mark("localSets");
             HashSet<ServersideQoLZDO> endpoints = new HashSet<ServersideQoLZDO>();
@@ -74,7 +74,7 @@ namespace BririVel
             List<ServersideQoLZDO> statsSigns = new List<ServersideQoLZDO>();
             List<FillOrder> fillOrders = new List<FillOrder>();
             // Squared like maxRouteSegment: a LabelDistance of 3 gives 9.
-            float signDistance = ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value * ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value;
+            float signDistance = WarehouseConfig.Instance.LabelDistance.Value * WarehouseConfig.Instance.LabelDistance.Value;
             foreach (ServersideQoLZDO sign in _signs)
             {
                 Match match = Marker.Match(PlainText(sign.Vars.GetText(String.Empty))); string explicitRequest = sign.ZDO.GetString(RequestWarehouseKey, string.Empty); string explicitInfo = sign.ZDO.GetString(InfoWarehouseKey, string.Empty); string explicitBoard = sign.ZDO.GetString(BoardWarehouseKey, string.Empty); string explicitStats = sign.ZDO.GetString(StatsWarehouseKey, string.Empty);
@@ -87,8 +87,8 @@ namespace BririVel
                 // Explicit roles are checked in a fixed order: REQ, then INFO, BOARD, STATS. A
                 // marker REQ uses only the payload group, while an explicit REQ uses the whole
                 // trimmed text.
-                if (!explicitRequestSign && !explicitInfoSign && !explicitBoardSign && !explicitStatsSign && !(match.Success && match.Groups["id"].Value.Equals(id, StringComparison.OrdinalIgnoreCase))) continue; string role = explicitRequestSign ? "REQ" : explicitInfoSign ? "INFO" : explicitBoardSign ? "BOARD" : explicitStatsSign ? "STATS" : match.Groups["role"].Value.ToUpperInvariant(); string payload = role == "REQ" ? (explicitRequestSign ? PlainText(sign.Vars.GetText(String.Empty)).Trim() : match.Groups["payload"].Value.Trim()) : PlainText(sign.Vars.GetText(String.Empty)).Trim(); string requestKey = payload;
-                if (role == "REQ") { requests.Add(new Request(sign, requestKey)); continue; }
+                if (!explicitRequestSign && !explicitInfoSign && !explicitBoardSign && !explicitStatsSign && !(match.Success && match.Groups["id"].Value.Equals(id, StringComparison.OrdinalIgnoreCase))) continue; string role = explicitRequestSign ? "REQ" : explicitInfoSign ? "INFO" : explicitBoardSign ? "BOARD" : explicitStatsSign ? "STATS" : match.Groups["role"].Value.ToUpperInvariant(); string payload = role == "REQ" ? (explicitRequestSign ? PlainText(sign.Vars.GetText(String.Empty)).Trim() : match.Groups["payload"].Value.Trim()) : PlainText(sign.Vars.GetText(String.Empty)).Trim();
+                if (role == "REQ") { requests.Add(new Request(sign, payload)); continue; }
                 if (role == "INFO") { reportSigns.Add(sign); continue; }
                 if (role == "BOARD") { boardSigns.Add(sign); continue; }
                 if (role == "STATS") { statsSigns.Add(sign); continue; }
@@ -167,7 +167,7 @@ namespace BririVel
             // At least one move per cycle. The same budget is passed by ref through janitor,
             // delivery, requests, refill and compaction, so earlier steps use up what later ones
             // can do.
-            int transferBudget = Math.Max(1, ConfigBase<WarehouseConfig>.Instance.MaxMoves.Value);
+            int transferBudget = Math.Max(1, WarehouseConfig.Instance.MaxMoves.Value);
             int janitorMoves = CorrectMisfiledItems(id, stores, labels, registry, ref transferBudget);
             if (janitorMoves > 0) Logger.LogInfo($"Warehouse '{id}' janitor refiled {janitorMoves} valid misplaced item(s) in total.");
             Mark("janitor");
@@ -285,7 +285,7 @@ namespace BririVel
                         // once costs 1.
                         transferBudget--;
                         touchedStores.Add(candidate);
-                        if (newAutomaticLabel && ConfigBase<WarehouseConfig>.Instance.AutoCreateLabels.Value)
+                        if (newAutomaticLabel && WarehouseConfig.Instance.AutoCreateLabels.Value)
                         {
                             string text = CreateAutomaticLabel(id, candidate, item, automaticDefinitions, ownerLanguage);
                             if (!string.IsNullOrEmpty(text)) labels[candidate] = text;
@@ -322,7 +322,7 @@ namespace BririVel
             if (delivered > 0)
             {
                 _deliveryNotices[id] = new DeliveryNotice(deliveredByItem,
-                    WarehouseClock.UtcNow.AddSeconds(Math.Max(2, ConfigBase<WarehouseConfig>.Instance.DeliveryNoticeSeconds.Value)));
+                    WarehouseClock.UtcNow.AddSeconds(Math.Max(2, WarehouseConfig.Instance.DeliveryNoticeSeconds.Value)));
                 Logger.LogInfo($"Warehouse '{id}': stored {delivered} item(s) into " +
                                $"{touchedStores.Count} chest(s); {stores.Count} candidate chest(s) scanned.");
             }
@@ -352,7 +352,7 @@ namespace BririVel
             ContainerState state,
             IReadOnlyList<Peer> peers)
         {
-            float minimumSeconds = ConfigBase<WarehouseConfig>.Instance.StaleInputLockSeconds.Value;
+            float minimumSeconds = WarehouseConfig.Instance.StaleInputLockSeconds.Value;
             // A value of zero or below turns stale-lock release off.
             if (minimumSeconds <= 0.0f)
             {
@@ -375,7 +375,7 @@ namespace BririVel
             // A negative distance setting is treated as 0, which makes the owner count as nearby
             // only at the exact spot.
             float playerDistance = Mathf.Max(0.0f,
-                ConfigBase<WarehouseConfig>.Instance.StaleInputLockPlayerDistance.Value);
+                WarehouseConfig.Instance.StaleInputLockPlayerDistance.Value);
             long ownerId = input.ZDO.GetOwner();
             // The owner is matched by peer uid. A disconnected owner is never nearby, so the lock
             // is freed once the minimum time has passed.
@@ -386,7 +386,7 @@ namespace BririVel
             // 300, an owner who is away loses the lock at 60 s, and one who stays nearby keeps it
             // until 300 s.
             float hardLimit = Mathf.Max(minimumSeconds,
-                ConfigBase<WarehouseConfig>.Instance.StaleInputLockMaxSeconds.Value);
+                WarehouseConfig.Instance.StaleInputLockMaxSeconds.Value);
             if (heldSeconds < minimumSeconds || (ownerNearby && heldSeconds < hardLimit))
             {
                 return false;
