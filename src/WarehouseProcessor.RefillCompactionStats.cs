@@ -15,25 +15,25 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     private void RefillChests(string id, string language, List<FillOrder> fills, ServersideQoLZDO input, float radius,
         List<ServersideQoLZDO> stores, ContainerRegistryProcessor registry, WarehouseStatsHistory stats, ref int moves)
     {
-        foreach (FillOrder chest in fills)
+        foreach (FillOrder fill in fills)
         {
             if (moves <= 0)
                 break;
             // Squared distances are compared, so the radius is squared too.
-            if (Distance2(chest.Chest, input) > radius * radius ||
-                chest.Chest.Vars.GetInUse(false) || !TryParseTargets(PlainText(chest.Payload), out Dictionary<string, int> targets))
+            if (Distance2(fill.Chest, input) > radius * radius ||
+                fill.Chest.Vars.GetInUse(false) || !TryParseTargets(PlainText(fill.Payload), out Dictionary<string, int> targets))
                 continue;
-            var fillState = registry.GetState(chest.Chest);
-            var fillInventory = InventoryFor(registry, chest.Chest);
+            var fillState = registry.GetState(fill.Chest);
+            var fillInventory = InventoryFor(registry, fill.Chest);
             if (fillState == null || fillInventory == null)
                 continue;
-            List<ItemDrop.ItemData> unusual = stores.SelectMany(store => InventoryFor(registry, store)?.Items ?? Enumerable.Empty<ItemDrop.ItemData>()).Where(item => item is { m_stack: > 0, m_shared: not null }).ToList();
+            List<ItemDrop.ItemData> storedItems = stores.SelectMany(store => InventoryFor(registry, store)?.Items ?? Enumerable.Empty<ItemDrop.ItemData>()).Where(item => item is { m_stack: > 0, m_shared: not null }).ToList();
             foreach (var target in targets)
             {
                 if (moves <= 0)
                     break;
                 // A token found in storage wins over one found only in the FILL chest.
-                string? itemToken = ChooseRequestToken(unusual, target.Key) ?? ChooseRequestToken(fillInventory.Items, target.Key);
+                string? itemToken = ChooseRequestToken(storedItems, target.Key) ?? ChooseRequestToken(fillInventory.Items, target.Key);
                 if (itemToken == null) continue;
                 int available = fillInventory.Items.Where(item => item?.m_shared?.m_name == itemToken).Sum(item => item.m_stack);
                 // Only the shortfall is fetched. For example, a target of 50 with 20 present asks
@@ -104,13 +104,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             if (pair.Value.Count < 2) continue;
             // The source is the highest fill priority, with int.MaxValue ranked as 1, and the
             // fewest items among equal priorities.
-            var first = pair.Value.OrderByDescending(x => FillPriority(x.chest, id, pair.Key) == int.MaxValue ? 1 : FillPriority(x.chest,id,pair.Key)).ThenBy(x=>x.count).First();
-            var destinations = pair.Value.Where(x => !ReferenceEquals(x.chest, first.chest))
+            var sourceHolder = pair.Value.OrderByDescending(x => FillPriority(x.chest, id, pair.Key) == int.MaxValue ? 1 : FillPriority(x.chest,id,pair.Key)).ThenBy(x=>x.count).First();
+            var destinations = pair.Value.Where(x => !ReferenceEquals(x.chest, sourceHolder.chest))
                 .OrderBy(x=>FillPriority(x.chest,id,pair.Key)).ThenByDescending(x=>x.count).ToList();
             // Compaction only starts when the destinations together can hold the whole source
             // count. A partial merge would just spread the items around.
-            if (destinations.Sum(x=>FreeCapacity(InventoryFor(registry, x.chest), first.sample)) < first.count) continue;
-            var source = registry.GetState(first.chest); var sourceInventory = InventoryFor(registry, first.chest);
+            if (destinations.Sum(x=>FreeCapacity(InventoryFor(registry, x.chest), sourceHolder.sample)) < sourceHolder.count) continue;
+            var source = registry.GetState(sourceHolder.chest); var sourceInventory = InventoryFor(registry, sourceHolder.chest);
             if (source == null || sourceInventory == null || !Own(source)) continue;
             int movedTotal = 0;
             foreach (var destination in destinations)
@@ -127,11 +127,11 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             if (movedTotal != 0)
             {
                 bool released = sourceInventory.Items.All(x => x is not { m_stack:>0 });
-                string emptied = LocalizedTokenName(pair.Key, LanguageForWarehouse(id));
-                Logger.LogInfo($"Warehouse '{id}': compacted {movedTotal} x '{emptied}' into {destinations.Count} chest(s)" +
+                string itemName = LocalizedTokenName(pair.Key, LanguageForWarehouse(id));
+                Logger.LogInfo($"Warehouse '{id}': compacted {movedTotal} x '{itemName}' into {destinations.Count} chest(s)" +
                     (released ? "; one chest is free again." : "."));
                 if (released)
-                    ReleaseAutomaticLabel(first.chest, pair.Key, containers, labelRange2);
+                    ReleaseAutomaticLabel(sourceHolder.chest, pair.Key, containers, labelRange2);
                 // At most one token is compacted per call. The next token waits for the next
                 // 60-second window.
                 break;
@@ -146,7 +146,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         int maxStack = Math.Max(1, item.m_shared.m_maxStackSize);
         // Example with a max stack of 50: stacks of 30 and 45 leave 20 + 5 = 25. Three empty slots
         // add 150, for 175 in total.
-        int spaceInExistingStacks = inventory.Items.Where(value => CanStack(value, item)).Sum(value => Math.Max(0, maxStack - value.m_stack));
+        int spaceInExistingStacks = inventory.Items.Where(stack => CanStack(stack, item)).Sum(stack => Math.Max(0, maxStack - stack.m_stack));
         int emptySlots = inventory.Inventory.GetWidth() * inventory.Inventory.GetHeight() - inventory.Items.Count;
         return spaceInExistingStacks + Math.Max(0, emptySlots) * maxStack;
     }
@@ -194,7 +194,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (changed)
         {
             _noSpaceNotices[id] = new DeliveryNotice(current,
-                WarehouseClock.UtcNow.AddSeconds(Math.Max(2f, ConfigBase<WarehouseConfig>.Instance.DeliveryNoticeSeconds.Value)));
+                WarehouseClock.UtcNow.AddSeconds(Math.Max(2f, WarehouseConfig.Instance.DeliveryNoticeSeconds.Value)));
             Logger.LogWarning($"Warehouse '{id}': no room for " +
                 string.Join(", ", current.Select(x => x.Key + " x" + x.Value)) +
                 "; items stay in IN. Add storage chests or a SONSTIGES chest.");
@@ -221,7 +221,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         DateTime now = WarehouseClock.UtcNow;
         // Each anchor is written at most once per 60 seconds. Later changes wait in the cache
         // until the next write or the flush at world save.
-        if (entry.History.Changed && (now - entry.WrittenAt).TotalSeconds >= 60)
+        if (entry.History.Changed && (now - entry.WrittenAt).TotalSeconds >= StatsWriteSeconds)
         {
             string serialized = entry.History.Serialize();
             if (!anchor.IsOwnerOrUnassigned()) anchor.ClaimOwnership();
@@ -314,7 +314,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             // Signs without a cell number fall under -1. Only the first sign per cell is written.
             var byCell = group.GroupBy(sign => sign.ZDO.GetInt(stats ? StatsCellKey : BoardCellKey, -1))
                 .ToDictionary(x => x.Key, x => x.First());
-            int cells = stats ? 16 : 16;
+            int cells = stats ? StatsCellCount : BoardCellCount;
             for (int cell = 0; cell < cells; cell++)
             {
                 // Cells 0 to 2 show title, INACTIVE and reason. All other cells show a dash.
@@ -327,8 +327,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     {
         // Example with configured 30 and minimum 5: "R=2,5" gives 5, "RADIUS=50" gives 30, and no
         // match gives 30.
-        float configured = Mathf.Max(10f, ConfigBase<WarehouseConfig>.Instance.Radius.Value);
-        float minimum = Mathf.Clamp(ConfigBase<WarehouseConfig>.Instance.MinimumRadius.Value, 1f, configured);
+        float configured = Mathf.Max(10f, WarehouseConfig.Instance.Radius.Value);
+        float minimum = Mathf.Clamp(WarehouseConfig.Instance.MinimumRadius.Value, 1f, configured);
         // "R" or "RADIUS" must start the text or follow whitespace. A comma decimal is accepted.
         Match match = Regex.Match(payload ?? string.Empty, @"(?:^|\s)R(?:ADIUS)?\s*=\s*(?<radius>\d+(?:[\.,]\d+)?)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
