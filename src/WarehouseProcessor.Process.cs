@@ -63,16 +63,12 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         var m = Marker.Match(text);
         if (newSign && m.Success) _warehousesDirty.Add(m.Groups["id"].Value);
         if (!m.Success) RestoreChestSignLinks(zdo, text);
-        string storedRequestWarehouseId = zdo.ZDO.GetString(RequestWarehouseKey, "");
-        string storedInfoWarehouseId = zdo.ZDO.GetString(InfoWarehouseKey, "");
-        string storedBoardWarehouseId = zdo.ZDO.GetString(BoardWarehouseKey, "");
-        string storedStatsWarehouseId = zdo.ZDO.GetString(StatsWarehouseKey, "");
         // The IDs kept on the ZDO stay in use when the text no longer matches a marker. Live
         // feedback replaces the marker, and the sign must still be routed to its warehouse.
-        string requestWarehouseId = storedRequestWarehouseId;
-        string infoWarehouseId = storedInfoWarehouseId;
-        string boardWarehouseId = storedBoardWarehouseId;
-        string statsWarehouseId = storedStatsWarehouseId;
+        string requestWarehouseId = zdo.ZDO.GetString(RequestWarehouseKey, "");
+        string infoWarehouseId = zdo.ZDO.GetString(InfoWarehouseKey, "");
+        string boardWarehouseId = zdo.ZDO.GetString(BoardWarehouseKey, "");
+        string statsWarehouseId = zdo.ZDO.GetString(StatsWarehouseKey, "");
         if (m.Success && m.Groups["role"].Value.Equals("REQ", StringComparison.OrdinalIgnoreCase))
         {
             requestWarehouseId = m.Groups["id"].Value;
@@ -94,7 +90,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             if (string.IsNullOrWhiteSpace(zdo.ZDO.GetString(BoardGroupKey, ""))) zdo.ZDO.Set(BoardGroupKey, Guid.NewGuid().ToString("N"));
             // Cell 12 marks the anchor sign of a group. HasBoardAnchor and the page logic test for
             // this value.
-            zdo.ZDO.Set(BoardCellKey, 12, false);
+            zdo.ZDO.Set(BoardCellKey, BoardAnchorCell, false);
             EnsureBoard(zdo, boardWarehouseId);
         }
         if (m.Success && m.Groups["role"].Value.Equals("STATS", StringComparison.OrdinalIgnoreCase))
@@ -102,7 +98,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             statsWarehouseId = m.Groups["id"].Value;
             zdo.ZDO.Set(StatsWarehouseKey, statsWarehouseId);
             if (string.IsNullOrWhiteSpace(zdo.ZDO.GetString(StatsGroupKey, ""))) zdo.ZDO.Set(StatsGroupKey, Guid.NewGuid().ToString("N"));
-            zdo.ZDO.Set(StatsCellKey, 12, false);
+            zdo.ZDO.Set(StatsCellKey, StatsAnchorCell, false);
             EnsureStatsBoard(zdo, statsWarehouseId);
         }
         if (m.Success && m.Groups["role"].Value.Equals("IN", StringComparison.OrdinalIgnoreCase))
@@ -242,8 +238,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             }
             // Only the anchor (cell 12) rebuilds the board and runs the warehouse. Page signs only
             // capture control input.
-            if (cell == 12) EnsureBoard(zdo, boardWarehouseId);
-            if (cell == 12) ProcessWarehouse(boardWarehouseId, peers, false);
+            if (cell == BoardAnchorCell) EnsureBoard(zdo, boardWarehouseId);
+            if (cell == BoardAnchorCell) ProcessWarehouse(boardWarehouseId, peers, false);
             // Half of BoardPageSeconds, clamped to 0.5–1 s. For example, 5 gives 1, 1.4 gives 0.7
             // and 0.6 gives 0.5.
             return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, WarehouseConfig.Instance.BoardPageSeconds.Value / 2f)));
@@ -251,9 +247,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (!string.IsNullOrWhiteSpace(statsWarehouseId))
         {
             int cell = zdo.ZDO.GetInt(StatsCellKey, -1);
-            if (cell == 12) EnsureStatsBoard(zdo, statsWarehouseId);
+            if (cell == StatsAnchorCell) EnsureStatsBoard(zdo, statsWarehouseId);
             // A stats page with the control flag set also triggers a run.
-            if (cell == 12 || zdo.ZDO.GetBool(StatsControlKey, false)) ProcessWarehouse(statsWarehouseId, peers, false);
+            if (cell == StatsAnchorCell || zdo.ZDO.GetBool(StatsControlKey, false)) ProcessWarehouse(statsWarehouseId, peers, false);
             return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, WarehouseConfig.Instance.BoardPageSeconds.Value / 2f)));
         }
         if (m.Success || IgnoreMarker.IsMatch(text)) WriteWhite(zdo, text);
@@ -271,13 +267,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (_boardAnchors.TryGetValue(group, out var cachedAnchor) &&
             _signs.Contains(cachedAnchor) &&
             cachedAnchor.ZDO.GetString(BoardGroupKey, "") == group &&
-            cachedAnchor.ZDO.GetInt(BoardCellKey, -1) == 12)
+            cachedAnchor.ZDO.GetInt(BoardCellKey, -1) == BoardAnchorCell)
         {
             return true;
         }
 
         var anchor = _signs.FirstOrDefault(sign => sign.ZDO.GetString(BoardGroupKey, "") == group &&
-                                                   sign.ZDO.GetInt(BoardCellKey, -1) == 12);
+                                                   sign.ZDO.GetInt(BoardCellKey, -1) == BoardAnchorCell);
         if (anchor is not null) _boardAnchors[group] = anchor;
         else _boardAnchors.Remove(group);
         return anchor is not null;
@@ -367,7 +363,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         // scanned.
         if (_panelPositions.TryGetValue(id, out var positions))
         {
-            foreach (var peer in peers) if (peer is not null) foreach (var p in positions) if ((peer.RefPos - p).sqrMagnitude <= distance2) return true;
+            foreach (var peer in peers) if (peer is not null) foreach (var position in positions) if ((peer.RefPos - position).sqrMagnitude <= distance2) return true;
             return false;
         }
         return _signs.Any(sign =>
