@@ -226,10 +226,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             }
         }
 
-        private static string DataDirectory => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "BririVelPlus");
+        private static string DataDirectory => System.IO.Path.Combine(Paths.ConfigPath, "BririVelPlus");
 
         private static string OriginalStockCachePath =>
-            System.IO.Path.Combine(BepInEx.Paths.PluginPath, "BririVel", "BririVel-stock-cache.tsv");
+            System.IO.Path.Combine(Paths.PluginPath, "BririVel", "BririVel-stock-cache.tsv");
 
         private void InitializePerformanceLog()
         {
