@@ -18,8 +18,7 @@ namespace BririVel;
 public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<Sign>> {
     protected override ProcessResult Process(ServersideQoLZDO zdo, IReadOnlyList<Peer> peers, ProcessorPrefabInfo<Sign> prefabInfo) {
         zdo.Fields<Piece>().Set(() => x => x.m_canBeRemoved, true);
-        var vars = zdo.Vars;
-        var text = PlainText(vars.GetText(""));
+        var text = PlainText(zdo.Vars.GetText(""));
 
         if (CleanMarker.IsMatch(text)) {
             // Only signs placed by the warehouse and lying almost on top of this one count as part
@@ -92,7 +91,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                 zdo.ZDO.Set(BoardGroupKey, Guid.NewGuid().ToString("N"));
             // Cell 12 marks the anchor sign of a board; only the anchor rebuilds the board and
             // runs the warehouse, while other cells only capture input.
-            zdo.ZDO.Set(BoardCellKey, 12);
+            zdo.ZDO.Set(BoardCellKey, BoardAnchorCell);
             EnsureBoard(zdo, board);
         }
         if (match.Success && match.Groups["role"].Value.Equals("STATS", StringComparison.OrdinalIgnoreCase)) {
@@ -100,7 +99,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             zdo.ZDO.Set(StatsWarehouseKey, stats);
             if (string.IsNullOrWhiteSpace(zdo.ZDO.GetString(StatsGroupKey, string.Empty)))
                 zdo.ZDO.Set(StatsGroupKey, Guid.NewGuid().ToString("N"));
-            zdo.ZDO.Set(StatsCellKey, 12);
+            zdo.ZDO.Set(StatsCellKey, StatsAnchorCell);
             EnsureStatsBoard(zdo, stats);
         }
         if (match.Success && match.Groups["role"].Value.Equals("IN", StringComparison.OrdinalIgnoreCase)) {
@@ -132,7 +131,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             if (string.IsNullOrWhiteSpace(editable)) {
                 _requestClearAt.Remove(zdo);
                 WriteRequestPrompt(zdo, request, LanguageForWarehouse(request));
-                return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+                return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
             }
             if (editable.StartsWith("SOLL ", StringComparison.OrdinalIgnoreCase) || editable.StartsWith("TARGET ", StringComparison.OrdinalIgnoreCase)) {
                 // 5 and 7 are the lengths of "SOLL " and "TARGET " including the trailing space.
@@ -146,18 +145,18 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                     var targetLanguage = LanguageForWarehouse(request);
                     WriteRequestText(zdo, "<color=#ff6666>" + WarehouseLocalization.Text(targetLanguage, "request.error_example") + "\n<color=white>" + WarehouseLocalization.Text(targetLanguage, "request.target") + " Wood 1000");
                 }
-                return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+                return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
             }
             if (IsRequestPrompt(editable)) {
                 ProcessWarehouse(request, peers);
-                return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+                return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
             }
             // Text unchanged since it was last rendered means no user edit. A status result is
             // shown until its clear time, then the prompt returns and a forced run refreshes the
             // sign.
             if (!string.IsNullOrWhiteSpace(rendered) && string.Equals(editable, rendered, StringComparison.Ordinal)) {
                 if (IsStatus(editable) && !_requestClearAt.ContainsKey(zdo))
-                    _requestClearAt[zdo] = WarehouseClock.UtcNow.AddSeconds(RequestDisplayPolicy.ClampResultSeconds(ConfigBase<WarehouseConfig>.Instance.RequestResultSeconds.Value));
+                    _requestClearAt[zdo] = WarehouseClock.UtcNow.AddSeconds(RequestDisplayPolicy.ClampResultSeconds(WarehouseConfig.Instance.RequestResultSeconds.Value));
                 if (_requestClearAt.TryGetValue(zdo, out var clearAt) && WarehouseClock.UtcNow >= clearAt) {
                     _requestClearAt.Remove(zdo);
                     WriteRequestPrompt(zdo, request, LanguageForWarehouse(request));
@@ -165,32 +164,32 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                 } else {
                     ProcessWarehouse(request, peers);
                 }
-                return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+                return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
             }
             if (IsStatus(editable)) {
                 // A status without a clear time gets one on first sight, so it is cleared after
                 // RequestResultSeconds even across later calls.
                 if (!_requestClearAt.TryGetValue(zdo, out var clearAt)) {
-                    clearAt = WarehouseClock.UtcNow.AddSeconds(RequestDisplayPolicy.ClampResultSeconds(ConfigBase<WarehouseConfig>.Instance.RequestResultSeconds.Value));
+                    clearAt = WarehouseClock.UtcNow.AddSeconds(RequestDisplayPolicy.ClampResultSeconds(WarehouseConfig.Instance.RequestResultSeconds.Value));
                     _requestClearAt[zdo] = clearAt;
                 }
                 if (WarehouseClock.UtcNow >= clearAt) {
                     WriteRequestPrompt(zdo, request, LanguageForWarehouse(request));
                     _requestClearAt.Remove(zdo);
                 }
-                return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+                return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
             }
 
             // Any other text is treated as a new user edit, so a pending clear is dropped and the
             // warehouse runs at once.
             _requestClearAt.Remove(zdo);
             ProcessWarehouse(request, peers, force: true);
-            return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+            return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
         }
 
         if (!string.IsNullOrWhiteSpace(info)) {
             ProcessWarehouse(info, peers);
-            return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+            return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
         }
 
         if (!string.IsNullOrWhiteSpace(board)) {
@@ -200,7 +199,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             if (!string.IsNullOrWhiteSpace(boardGroup)) {
                 // A board group without its cell-12 anchor is tolerated for 10 s, covering anchors
                 // not yet loaded, before all its signs are destroyed.
-                var hasOperationalAnchor = _signs.Any(sign => sign.ZDO.GetString(BoardGroupKey, string.Empty) == boardGroup && sign.ZDO.GetInt(BoardCellKey, -1) == 12);
+                var hasOperationalAnchor = _signs.Any(sign => sign.ZDO.GetString(BoardGroupKey, string.Empty) == boardGroup && sign.ZDO.GetInt(BoardCellKey, -1) == BoardAnchorCell);
                 if (hasOperationalAnchor) {
                     _orphanBoardSeenAt.Remove(boardGroup);
                 } else if (!_orphanBoardSeenAt.TryGetValue(boardGroup, out var firstSeen)) {
@@ -216,13 +215,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                     return ProcessResult.DEQUEUE;
                 }
             }
-            if (boardCell == 12)
+            if (boardCell == BoardAnchorCell)
                 EnsureBoard(zdo, board);
-            if (boardCell == 12)
+            if (boardCell == BoardAnchorCell)
                 ProcessWarehouse(board, peers);
             // Boards are polled at half the page time, kept between 0.5 and 1 s, so page flips are
             // not missed. A page time of 4 gives 1 s; 1.2 gives 0.6 s.
-            return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value / 2f)));
+            return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, WarehouseConfig.Instance.BoardPageSeconds.Value / 2f)));
         }
 
         if (!string.IsNullOrWhiteSpace(stats)) {
@@ -235,28 +234,28 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                     _signs.Remove(sign);
                     sign.Destroy();
                 }
-                zdo.ZDO.Set(StatsCellKey, 12);
+                zdo.ZDO.Set(StatsCellKey, StatsAnchorCell);
                 // Clearing these group entries makes the rebuild start from scratch instead of
                 // treating the old layout as ready.
                 _statsReadyGroups.Remove(statsGroup);
                 _statsEnsurePendingAt.Remove(statsGroup);
                 Logger.LogInfo($"Warehouse '{stats}': migrated 3x3 statistics board to 4x4.");
-                statsCell = 12;
+                statsCell = StatsAnchorCell;
             }
-            if (statsCell == 12)
+            if (statsCell == StatsAnchorCell)
                 EnsureStatsBoard(zdo, stats);
             // Non-anchor statistics signs also run the warehouse when they carry the control flag,
             // so input on them takes effect.
-            if (statsCell == 12 || zdo.ZDO.GetBool(StatsControlKey, false))
+            if (statsCell == StatsAnchorCell || zdo.ZDO.GetBool(StatsControlKey, false))
                 ProcessWarehouse(stats, peers);
-            return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value / 2f)));
+            return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, WarehouseConfig.Instance.BoardPageSeconds.Value / 2f)));
         }
 
         if (match.Success || IgnoreMarker.IsMatch(text))
             WriteWhite(zdo, text);
         if (match.Success)
             ProcessWarehouse(match.Groups["id"].Value, peers);
-        return ScheduleReprocessing(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value));
+        return ScheduleReprocessing(Mathf.Max(1f, WarehouseConfig.Instance.ScanInterval.Value));
     }
 
     private string LanguageForWarehouse(string id) {
@@ -273,7 +272,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     internal static string ResolveLanguage(string payload) {
         // A valid standalone LANG directive overrides the global default.
         var match = Regex.Match(payload ?? string.Empty, @"(?:^|[\r\n])\s*LANG(?:UAGE)?\s*=\s*(?<language>[A-Za-z][A-Za-z0-9_-]*)\s*(?:$|[\r\n])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        return WarehouseLocalization.Resolve(match.Success ? match.Groups["language"].Value : ConfigBase<WarehouseConfig>.Instance.Language.Value);
+        return WarehouseLocalization.Resolve(match.Success ? match.Groups["language"].Value : WarehouseConfig.Instance.Language.Value);
     }
 
     private void ProcessWarehouse(string id, IReadOnlyList<Peer> peers, bool force = false) {
@@ -305,7 +304,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         // The dirty flag is cleared only once a run is allowed, so a marker added during a skipped
         // call still forces the next run.
         _warehousesDirty.Remove(warehouse);
-        var normalInterval = Math.Max(1.0, (double)ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value);
+        var normalInterval = Math.Max(1.0, WarehouseConfig.Instance.ScanInterval.Value);
         // A visible board drives faster edits/transfers. Once no player is within
         // BoardWakeDistance, keep a much slower safety cycle rather than stopping
         // item movement and inventory persistence permanently.
@@ -353,7 +352,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (peers == null || peers.Count == 0)
             return false;
         // Squared distances avoid a square root per peer; the wake distance is at least 1.
-        var distance2 = Mathf.Pow(Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.BoardWakeDistance.Value), 2f);
+        var distance2 = Mathf.Pow(Mathf.Max(1f, WarehouseConfig.Instance.BoardWakeDistance.Value), 2f);
         return _signs.Any(sign => {
             var boardId = sign.ZDO.GetString(BoardWarehouseKey, string.Empty);
             var statsId = sign.ZDO.GetString(StatsWarehouseKey, string.Empty);
