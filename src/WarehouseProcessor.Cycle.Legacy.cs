@@ -21,7 +21,7 @@ namespace BririVel {
             var containers = AllContainers();
             _cycleContainers = containers.Count;
             _cycleSigns = _signs.Count;
-            float markerDistance = ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value;
+            float markerDistance = WarehouseConfig.Instance.MarkerDistance.Value;
             float maxDistance2 = markerDistance * markerDistance;
 
             var nodes = DiscoverWarehouseNodes(containers, maxDistance2);
@@ -44,8 +44,8 @@ namespace BririVel {
             // Signs may stand outside the storage radius, so the search adds the larger of label
             // and marker distance plus 2. For example, radius 20, label 3 and marker 5 give 27.
             float signRadius = node.Radius + Math.Max(
-                ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value,
-                ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value) + 2f;
+                WarehouseConfig.Instance.LabelDistance.Value,
+                WarehouseConfig.Instance.MarkerDistance.Value) + 2f;
             _storageSigns = _signs
                 .Where(s => s.Vars.GetPosition().SqDist(node.Position) <= signRadius * signRadius)
                 .ToList();
@@ -56,7 +56,7 @@ namespace BririVel {
             var statisticsBoards = new List<ServersideQoLZDO>();
             var infoBoards = new List<ServersideQoLZDO>();
             var boards = new List<ServersideQoLZDO>();
-            float labelDistance = ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value;
+            float labelDistance = WarehouseConfig.Instance.LabelDistance.Value;
             float maxLabelDistance2 = labelDistance * labelDistance;
             foreach (var sign in _signs) {
                 var match = Marker.Match(PlainText(sign.Vars.GetText()));
@@ -110,7 +110,7 @@ namespace BririVel {
             }
             if (input is null) return;
 
-            var registry = Processor.Instance<ContainerRegistryProcessor>();
+            var registry = Instance<ContainerRegistryProcessor>();
             var state = registry.GetState(input);
             if (state is null) return;
 
@@ -148,7 +148,7 @@ namespace BririVel {
             _cycleStores = stores.Count;
             // At least one move is allowed even when MaxMoves is set to zero or below. The same
             // budget is shared by the janitor, intake and requests, in that order.
-            int moveBudget = Math.Max(1, ConfigBase<WarehouseConfig>.Instance.MaxMoves.Value);
+            int moveBudget = Math.Max(1, WarehouseConfig.Instance.MaxMoves.Value);
             int corrected = CorrectMisfiledItems(id, stores, labels, registry, ref moveBudget);
             if (corrected > 0)
                 Logger.LogInfo($"Warehouse '{id}' janitor refiled {corrected} valid misplaced item(s) in total.");
@@ -202,18 +202,18 @@ namespace BririVel {
             int diagnosticMatchingTargets = 0, diagnosticMissingTargetStates = 0;
             int diagnosticTargetOwnershipBlocked = 0, diagnosticMoveReturnedZero = 0;
             if (inputHasStock && !inputWasInUse && inputOwnershipGranted) {
-                foreach (var i in inventory.Items.ToList()) {
+                foreach (var item in inventory.Items.ToList()) {
                     // A null or empty slot is skipped, so items in slots after it are still stored.
                     if (moveBudget <= 0) break;
-                    if (i is null || i.m_stack <= 0) continue;
-                    if (!IsWarehouseItem(i)) continue;
-                    int transferable = i.m_stack;
+                    if (item is null || item.m_stack <= 0) continue;
+                    if (!IsWarehouseItem(item)) continue;
+                    int transferable = item.m_stack;
                     // A target must be opted in through a label or blank sign, or must already
                     // hold only this item type. Labelled chests rank first, then other opted-in
                     // chests, then unsigned chests holding one item type.
                     foreach (var target in stores
                                  .Where(target => optedIn.Contains(target) ||
-                                                  IsSingleItemType(InventoryFor(registry, target), i))
+                                                  IsSingleItemType(InventoryFor(registry, target), item))
                                  .OrderByDescending(target => labels.ContainsKey(target) ? 2
                                      : optedIn.Contains(target) ? 1 : 0)) {
                         if (moveBudget <= 0) break;
@@ -229,21 +229,21 @@ namespace BririVel {
                             // Only an unlabelled chest with a single item type can earn an
                             // automatic label.
                             bool exactDestination = !labels.ContainsKey(target) &&
-                                                    IsSingleItemType(targetInventory, i);
-                            int stored = Move(inventory, targetInventory, i, transferable);
+                                                    IsSingleItemType(targetInventory, item);
+                            int stored = Move(inventory, targetInventory, item, transferable);
                             if (stored <= 0)
                                 ++diagnosticMoveReturnedZero;
                             if (stored > 0) {
-                                string deliveredName = LocalizedItemName(i, language);
+                                string deliveredName = LocalizedItemName(item, language);
                                 deliveryMix[deliveredName] = deliveryMix.TryGetValue(deliveredName, out int prior) ? prior + stored : stored;
                                 deliveredStacks += stored;
-                                stats?.AddInput(i.m_shared.m_name, stored);
+                                stats?.AddInput(item.m_shared.m_name, stored);
                                 transferable -= stored;
                                 moveBudget--;
                                 usedTargets.Add(target);
-                                if (exactDestination && ConfigBase<WarehouseConfig>.Instance.AutoCreateLabels.Value) {
+                                if (exactDestination && WarehouseConfig.Instance.AutoCreateLabels.Value) {
                                     string blankLabel = CreateAutomaticLabel(
-                                        target, i, blankSigns, language);
+                                        target, item, blankSigns, language);
                                     if (!string.IsNullOrEmpty(blankLabel)) labels[target] = blankLabel;
                                 }
                             }
@@ -273,7 +273,7 @@ namespace BririVel {
                 // The delivery notice lasts at least 2 seconds, whatever the configured value.
                 _deliveryNotices[id] = new(deliveryMix,
                     WarehouseClock.UtcNow.AddSeconds(Math.Max(2f,
-                        ConfigBase<WarehouseConfig>.Instance.DeliveryNoticeSeconds.Value)));
+                        WarehouseConfig.Instance.DeliveryNoticeSeconds.Value)));
                 Logger.LogInfo($"Warehouse '{id}': stored {deliveredStacks} item(s) into " +
                                $"{usedTargets.Count} chest(s); {stores.Count} candidate chest(s) scanned.");
             }
@@ -305,7 +305,7 @@ namespace BririVel {
         bool TryReleaseStaleInputLock(
             string id, ServersideQoLZDO input, ContainerState state,
             IReadOnlyList<Peer> peers) {
-            float staleLimit = ConfigBase<WarehouseConfig>.Instance.StaleInputLockSeconds.Value;
+            float staleLimit = WarehouseConfig.Instance.StaleInputLockSeconds.Value;
             // A limit of zero or below turns stale-lock release off entirely.
             if (staleLimit <= 0) return false;
             ZDOID key = input.ZDO.m_uid;
@@ -318,7 +318,7 @@ namespace BririVel {
             double age = (now - since).TotalSeconds;
             Vector3 position = input.ZDO.GetPosition();
             float trustedDistance = Mathf.Max(0,
-                ConfigBase<WarehouseConfig>.Instance.StaleInputLockPlayerDistance.Value);
+                WarehouseConfig.Instance.StaleInputLockPlayerDistance.Value);
             long owner = input.ZDO.GetOwner();
             // Only a connected owner near the chest can delay release, and only until the hard
             // limit. The hard limit is never lower than the stale limit.
@@ -326,7 +326,7 @@ namespace BririVel {
             bool ownerIsNearby = player is not null &&
                 (player.RefPos - position).sqrMagnitude <= trustedDistance * trustedDistance;
             float hardLimit = Mathf.Max(staleLimit,
-                ConfigBase<WarehouseConfig>.Instance.StaleInputLockMaxSeconds.Value);
+                WarehouseConfig.Instance.StaleInputLockMaxSeconds.Value);
             // For example, with a stale limit of 30 s and a hard limit of 120 s, a nearby owner
             // holds the lock until 120 s, while an absent or distant owner loses it at 30 s.
             if (age < staleLimit || (ownerIsNearby && age < hardLimit)) return false;
@@ -354,8 +354,8 @@ namespace BririVel {
         internal static float ParseInputRadius(string payload) {
             // The maximum is never below 10. The minimum is clamped into 1..max, so a configured
             // minimum above max becomes max.
-            float max = Math.Max(10f, ConfigBase<WarehouseConfig>.Instance.Radius.Value);
-            float minimumSetting = ConfigBase<WarehouseConfig>.Instance.MinimumRadius.Value;
+            float max = Math.Max(10f, WarehouseConfig.Instance.Radius.Value);
+            float minimumSetting = WarehouseConfig.Instance.MinimumRadius.Value;
             float min = Mathf.Clamp(minimumSetting, 1f, max);
             // Accepts "R=" or "RADIUS=" at the start of the text or after whitespace, and takes
             // either a dot or a comma as the decimal separator. For example, "r = 7,5" gives 7.5
