@@ -60,30 +60,30 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (newSign)
             zdo.Destroyed += destroyed => _signs.Remove(destroyed);
 
-        var m = Marker.Match(text);
-        if (newSign && m.Success) _warehousesDirty.Add(m.Groups["id"].Value);
-        if (!m.Success) RestoreChestSignLinks(zdo, text);
+        var match = Marker.Match(text);
+        if (newSign && match.Success) _warehousesDirty.Add(match.Groups["id"].Value);
+        if (!match.Success) RestoreChestSignLinks(zdo, text);
         // The IDs kept on the ZDO stay in use when the text no longer matches a marker. Live
         // feedback replaces the marker, and the sign must still be routed to its warehouse.
         string requestWarehouseId = zdo.ZDO.GetString(RequestWarehouseKey, "");
         string infoWarehouseId = zdo.ZDO.GetString(InfoWarehouseKey, "");
         string boardWarehouseId = zdo.ZDO.GetString(BoardWarehouseKey, "");
         string statsWarehouseId = zdo.ZDO.GetString(StatsWarehouseKey, "");
-        if (m.Success && m.Groups["role"].Value.Equals("REQ", StringComparison.OrdinalIgnoreCase))
+        if (match.Success && match.Groups["role"].Value.Equals("REQ", StringComparison.OrdinalIgnoreCase))
         {
-            requestWarehouseId = m.Groups["id"].Value;
+            requestWarehouseId = match.Groups["id"].Value;
             zdo.ZDO.Set(RequestWarehouseKey, requestWarehouseId);
             SaveChestSignLinks(zdo);
         }
-        if (m.Success && m.Groups["role"].Value.Equals("INFO", StringComparison.OrdinalIgnoreCase))
+        if (match.Success && match.Groups["role"].Value.Equals("INFO", StringComparison.OrdinalIgnoreCase))
         {
-            infoWarehouseId = m.Groups["id"].Value;
+            infoWarehouseId = match.Groups["id"].Value;
             zdo.ZDO.Set(InfoWarehouseKey, infoWarehouseId);
             SaveChestSignLinks(zdo);
         }
-        if (m.Success && m.Groups["role"].Value.Equals("BOARD", StringComparison.OrdinalIgnoreCase))
+        if (match.Success && match.Groups["role"].Value.Equals("BOARD", StringComparison.OrdinalIgnoreCase))
         {
-            boardWarehouseId = m.Groups["id"].Value;
+            boardWarehouseId = match.Groups["id"].Value;
             zdo.ZDO.Set(BoardWarehouseKey, boardWarehouseId);
             // The group ID is created only once, so the pages keep their group across
             // reprocessing.
@@ -93,18 +93,18 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             zdo.ZDO.Set(BoardCellKey, BoardAnchorCell, false);
             EnsureBoard(zdo, boardWarehouseId);
         }
-        if (m.Success && m.Groups["role"].Value.Equals("STATS", StringComparison.OrdinalIgnoreCase))
+        if (match.Success && match.Groups["role"].Value.Equals("STATS", StringComparison.OrdinalIgnoreCase))
         {
-            statsWarehouseId = m.Groups["id"].Value;
+            statsWarehouseId = match.Groups["id"].Value;
             zdo.ZDO.Set(StatsWarehouseKey, statsWarehouseId);
             if (string.IsNullOrWhiteSpace(zdo.ZDO.GetString(StatsGroupKey, ""))) zdo.ZDO.Set(StatsGroupKey, Guid.NewGuid().ToString("N"));
             zdo.ZDO.Set(StatsCellKey, StatsAnchorCell, false);
             EnsureStatsBoard(zdo, statsWarehouseId);
         }
-        if (m.Success && m.Groups["role"].Value.Equals("IN", StringComparison.OrdinalIgnoreCase))
+        if (match.Success && match.Groups["role"].Value.Equals("IN", StringComparison.OrdinalIgnoreCase))
         {
-            string inputWarehouseId = m.Groups["id"].Value.Trim();
-            float inputRadius = ParseInputRadius(m.Groups["payload"].Value);
+            string inputWarehouseId = match.Groups["id"].Value.Trim();
+            float inputRadius = ParseInputRadius(match.Groups["payload"].Value);
             // A rename that the policy allows moves the existing signs to the new ID. A first
             // claim is stored only when no other IN marker uses the name. Otherwise the stored ID
             // stays, and a conflict may be logged.
@@ -123,8 +123,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             {
                 Logger.LogWarning($"Warehouse rename to '{inputWarehouseId}' was not applied: another IN marker already uses that name.");
             }
-            zdo.ZDO.Set(InputRadiusKey, ParseInputRadius(m.Groups["payload"].Value));
-            EnsureHelpSign(zdo, inputWarehouseId, ResolveLanguage(m.Groups["payload"].Value));
+            zdo.ZDO.Set(InputRadiusKey, ParseInputRadius(match.Groups["payload"].Value));
+            EnsureHelpSign(zdo, inputWarehouseId, ResolveLanguage(match.Groups["payload"].Value));
         }
         if (!string.IsNullOrWhiteSpace(requestWarehouseId))
         {
@@ -132,7 +132,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             // feedback is active, the visible white text replaces the service
             // marker, so retain the remembered warehouse ID without treating the
             // residual white status text as a new request.
-            string requestText = m.Success ? m.Groups["payload"].Value.Trim() : text.Trim();
+            string requestText = match.Success ? match.Groups["payload"].Value.Trim() : text.Trim();
             string renderedRequestText = zdo.ZDO.GetString(RequestRenderedTextKey, "");
             // An empty request stops any pending result timer and shows the prompt again.
             if (string.IsNullOrWhiteSpace(requestText))
@@ -252,8 +252,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             if (cell == StatsAnchorCell || zdo.ZDO.GetBool(StatsControlKey, false)) ProcessWarehouse(statsWarehouseId, peers, false);
             return ScheduleReprocessing(Mathf.Min(1f, Mathf.Max(0.5f, WarehouseConfig.Instance.BoardPageSeconds.Value / 2f)));
         }
-        if (m.Success || IgnoreMarker.IsMatch(text)) WriteWhite(zdo, text);
-        if (m.Success) ProcessWarehouse(m.Groups["id"].Value, peers);
+        if (match.Success || IgnoreMarker.IsMatch(text)) WriteWhite(zdo, text);
+        if (match.Success) ProcessWarehouse(match.Groups["id"].Value, peers);
         return ScheduleReprocessing(Mathf.Max(1, WarehouseConfig.Instance.ScanInterval.Value));
     }
 
