@@ -308,10 +308,10 @@ namespace BririVel {
             float staleLimit = WarehouseConfig.Instance.StaleInputLockSeconds.Value;
             // A limit of zero or below turns stale-lock release off entirely.
             if (staleLimit <= 0) return false;
-            ZDOID key = input.ZDO.m_uid;
+            ZDOID inputId = input.ZDO.m_uid;
             DateTime now = WarehouseClock.UtcNow;
-            if (!_inputInUseSince.TryGetValue(key, out DateTime since)) {
-                _inputInUseSince[key] = now;
+            if (!_inputInUseSince.TryGetValue(inputId, out DateTime since)) {
+                _inputInUseSince[inputId] = now;
                 Logger.LogInfo($"Warehouse '{id}': IN chest is marked in use; watching for a stale lock.");
                 return false;
             }
@@ -338,7 +338,7 @@ namespace BririVel {
                 return false;
             }
             input.Vars.SetInUse(false);
-            _inputInUseSince.Remove(key);
+            _inputInUseSince.Remove(inputId);
             string reason = player is null
                 ? "its owner is not connected"
                 : ownerIsNearby

@@ -287,8 +287,8 @@ namespace BririVel
                         touchedStores.Add(candidate);
                         if (newAutomaticLabel && WarehouseConfig.Instance.AutoCreateLabels.Value)
                         {
-                            string text = CreateAutomaticLabel(id, candidate, item, automaticDefinitions, ownerLanguage);
-                            if (!string.IsNullOrEmpty(text)) labels[candidate] = text;
+                            string label = CreateAutomaticLabel(id, candidate, item, automaticDefinitions, ownerLanguage);
+                            if (!string.IsNullOrEmpty(label)) labels[candidate] = label;
                         }
                     }
                     // Items left over only because the budget ran out are not reported as a lack
