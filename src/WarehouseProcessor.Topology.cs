@@ -15,42 +15,42 @@ namespace BririVel
     public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<Sign>>
     {
         private void MigrateWarehouseSigns(ServersideQoLZDO inputSign, string oldId, string newId, float radius)
-        { int n=0; string thisGroup=inputSign.ZDO.GetString(HelpGroupKey,string.Empty);
+        { int touched=0; string thisGroup=inputSign.ZDO.GetString(HelpGroupKey,string.Empty);
           // Group membership is captured before the loop rewrites any keys. Including newId also
           // picks up boards that were already moved over.
           HashSet<string> wantedBoardGroups=new HashSet<string>(_signs.Where(sign=>sign.ZDO.GetString(BoardWarehouseKey,string.Empty).Equals(oldId,StringComparison.OrdinalIgnoreCase)||sign.ZDO.GetString(BoardWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)).Select(sign=>sign.ZDO.GetString(BoardGroupKey,string.Empty)).Where(group=>!String.IsNullOrWhiteSpace(group)),StringComparer.Ordinal);
           HashSet<string> wantedStatisticsGroups=new HashSet<string>(_signs.Where(sign=>sign.ZDO.GetString(StatsWarehouseKey,string.Empty).Equals(oldId,StringComparison.OrdinalIgnoreCase)||sign.ZDO.GetString(StatsWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)).Select(sign=>sign.ZDO.GetString(StatsGroupKey,string.Empty)).Where(group=>!String.IsNullOrWhiteSpace(group)),StringComparer.Ordinal);
           foreach(ServersideQoLZDO sign in _signs.Where(sign=>!ReferenceEquals(sign,inputSign)).ToList())
-          { bool match=false; foreach(int key in new[]{RequestWarehouseKey,InfoWarehouseKey,BoardWarehouseKey,StatsWarehouseKey,HelpWarehouseKey,AutoLabelWarehouseKey})
-            { if(sign.ZDO.GetString(key,string.Empty).Equals(oldId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,key,newId);match=true;} }
+          { bool signTouched=false; foreach(int key in new[]{RequestWarehouseKey,InfoWarehouseKey,BoardWarehouseKey,StatsWarehouseKey,HelpWarehouseKey,AutoLabelWarehouseKey})
+            { if(sign.ZDO.GetString(key,string.Empty).Equals(oldId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,key,newId);signTouched=true;} }
             string boardGroup=sign.ZDO.GetString(BoardGroupKey,string.Empty);
-            if(!String.IsNullOrWhiteSpace(boardGroup)&&wantedBoardGroups.Contains(boardGroup)&&!sign.ZDO.GetString(BoardWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,BoardWarehouseKey,newId);match=true;}
+            if(!String.IsNullOrWhiteSpace(boardGroup)&&wantedBoardGroups.Contains(boardGroup)&&!sign.ZDO.GetString(BoardWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,BoardWarehouseKey,newId);signTouched=true;}
             string statisticsGroup=sign.ZDO.GetString(StatsGroupKey,string.Empty);
-            if(!String.IsNullOrWhiteSpace(statisticsGroup)&&wantedStatisticsGroups.Contains(statisticsGroup)&&!sign.ZDO.GetString(StatsWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,StatsWarehouseKey,newId);match=true;}
+            if(!String.IsNullOrWhiteSpace(statisticsGroup)&&wantedStatisticsGroups.Contains(statisticsGroup)&&!sign.ZDO.GetString(StatsWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,StatsWarehouseKey,newId);signTouched=true;}
             // This requires a non-blank group, otherwise every help child with an empty group
             // would be retargeted.
-            if(!String.IsNullOrWhiteSpace(thisGroup)&&sign.ZDO.GetBool(HelpChildKey,false)&&sign.ZDO.GetString(HelpGroupKey,string.Empty)==thisGroup&&!sign.ZDO.GetString(HelpWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,HelpWarehouseKey,newId);match=true;}
-            ServersideQoLZDO.ZDOVars _migrate=sign.Vars;
-            string text=PlainText(_migrate.GetText());
-            Match already=Marker.Match(text);
+            if(!String.IsNullOrWhiteSpace(thisGroup)&&sign.ZDO.GetBool(HelpChildKey,false)&&sign.ZDO.GetString(HelpGroupKey,string.Empty)==thisGroup&&!sign.ZDO.GetString(HelpWarehouseKey,string.Empty).Equals(newId,StringComparison.OrdinalIgnoreCase)){SetWarehouseKey(sign,HelpWarehouseKey,newId);signTouched=true;}
+            ServersideQoLZDO.ZDOVars vars=sign.Vars;
+            string text=PlainText(vars.GetText());
+            Match marker=Marker.Match(text);
             // Only non-IN markers naming the old id are rewritten. IN marker text is left
             // unchanged.
-            if(already.Success&&!already.Groups["role"].Value.Equals("IN",StringComparison.OrdinalIgnoreCase)&&already.Groups["id"].Value.Equals(oldId,StringComparison.OrdinalIgnoreCase))
+            if(marker.Success&&!marker.Groups["role"].Value.Equals("IN",StringComparison.OrdinalIgnoreCase)&&marker.Groups["id"].Value.Equals(oldId,StringComparison.OrdinalIgnoreCase))
             {
                 // The role is uppercased and the payload kept, so "[wh:old:req] wood" becomes
                 // "[WH:NEW:REQ] wood". Text outside the matched groups is not carried over.
-                string replacement="[WH:"+newId+":"+already.Groups["role"].Value.ToUpperInvariant()+"]"+already.Groups["payload"].Value;
+                string replacement="[WH:"+newId+":"+marker.Groups["role"].Value.ToUpperInvariant()+"]"+marker.Groups["payload"].Value;
                 if(!sign.IsOwnerOrUnassigned()) sign.ClaimOwnership();
                 
-            _migrate = sign.Vars;
-            _migrate.SetText(replacement);
-                match=true;
+            vars = sign.Vars;
+            vars.SetText(replacement);
+                signTouched=true;
             }
             // This counts signs, not keys, so a sign changed in several ways counts once.
-            if(match)n++; }
+            if(signTouched)touched++; }
           // The input sign was excluded from the loop, so its own key is set here.
           MigrateWarehouseRuntimeState(oldId,newId); _warehousesDirty.Add(newId); inputSign.ZDO.Set(HelpWarehouseKey,newId);
-          Logger.LogInfo($"Warehouse renamed '{oldId}' -> '{newId}': migrated {n} linked sign(s), including {wantedBoardGroups.Count} stock-board and {wantedStatisticsGroups.Count} statistics-board group(s) by persistent group identity (legacy radius {radius:0.#} m); board state and statistics history retained.") ; }
+          Logger.LogInfo($"Warehouse renamed '{oldId}' -> '{newId}': migrated {touched} linked sign(s), including {wantedBoardGroups.Count} stock-board and {wantedStatisticsGroups.Count} statistics-board group(s) by persistent group identity (legacy radius {radius:0.#} m); board state and statistics history retained.") ; }
         private void MigrateWarehouseRuntimeState(string oldId,string newId)
         { bool hadSnapshot=_warehouseStockSnapshots.TryGetValue(oldId,out Dictionary<string,int> snapshot); if(hadSnapshot){_warehouseStockSnapshots.Remove(oldId);_warehouseStockSnapshots.Remove(newId);_warehouseStockSnapshots[newId]=snapshot;}
           // Any stock time under the new id is dropped, even when the old id had none.
@@ -73,8 +73,8 @@ namespace BririVel
         private List<WarehouseNode> DiscoverWarehouseNodes(List<ServersideQoLZDO> containers,float markerRange2)
         { List<WarehouseNode> result=new List<WarehouseNode>();
           foreach(ServersideQoLZDO sign in _signs)
-          { ServersideQoLZDO.ZDOVars _discover=sign.Vars;
-            Match match=Marker.Match(PlainText(_discover.GetText()));
+          { ServersideQoLZDO.ZDOVars vars=sign.Vars;
+            Match match=Marker.Match(PlainText(vars.GetText()));
             if(!match.Success||!match.Groups["role"].Value.Equals("IN",StringComparison.OrdinalIgnoreCase))continue;
             ServersideQoLZDO input=NearestContainer(sign,containers,markerRange2);
             // Markers without a chest in range are skipped here. The parsed radius is stored on
@@ -82,14 +82,14 @@ namespace BririVel
             if(input==null)continue; float radius=ParseInputRadius(match.Groups["payload"].Value); sign.ZDO.Set(InputRadiusKey,radius); result.Add(new WarehouseNode(match.Groups["id"].Value,sign,input,radius,ResolveLanguage(match.Groups["payload"].Value))); }
           return result; }
         private void ValidateWarehouseNodes(List<WarehouseNode> nodes,float markerRange2)
-        { HashSet<string> inputSigns=new HashSet<string>(StringComparer.Ordinal);
+        { HashSet<string> inputUids=new HashSet<string>(StringComparer.Ordinal);
           Dictionary<string,string> facts=new Dictionary<string,string>(StringComparer.Ordinal)
-          { {"CFG",ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value.ToString("R",CultureInfo.InvariantCulture)} };
+          { {"CFG",WarehouseConfig.Instance.MinimumWarehouseDistance.Value.ToString("R",CultureInfo.InvariantCulture)} };
           foreach(ServersideQoLZDO sign in _signs)
-          { ServersideQoLZDO.ZDOVars _facts=sign.Vars;
-            Match match=Marker.Match(PlainText(_facts.GetText()));
+          { ServersideQoLZDO.ZDOVars vars=sign.Vars;
+            Match match=Marker.Match(PlainText(vars.GetText()));
             if(!match.Success||!match.Groups["role"].Value.Equals("IN",StringComparison.OrdinalIgnoreCase))continue;
-            string key=sign.ZDO.m_uid.ToString(); inputSigns.Add(key);
+            string key=sign.ZDO.m_uid.ToString(); inputUids.Add(key);
             // Any change to id, position or radius makes the marker count as changed and triggers
             // revalidation.
             facts["M:"+key]=$"{match.Groups["id"].Value}:{sign.ZDO.GetPosition().ToString("R")}:{ParseInputRadius(match.Groups["payload"].Value).ToString("R",CultureInfo.InvariantCulture)}"; }
@@ -102,7 +102,7 @@ namespace BririVel
           KeyValuePair<string,string> changedFact=facts.FirstOrDefault(pair=>!_validatedTopologyParts.TryGetValue(pair.Key,out string previousFact)||(previousFact!=pair.Value&&!previousFact.StartsWith("~",StringComparison.Ordinal)));
           string changed=changedFact.Key??_localTopologyKeys.FirstOrDefault(key=>!facts.ContainsKey(key));
           _localTopologyKeys.Clear(); _localTopologyKeys.UnionWith(facts.Keys);
-          bool hasPendingIn=inputSigns.Any(id=>!_globalInputErrors.ContainsKey(id));
+          bool hasPendingIn=inputUids.Any(id=>!_globalInputErrors.ContainsKey(id));
           bool full=GlobalScanPolicy.ShouldValidateTopology(hasPendingIn,changed!=null,WarehouseClock.UtcNow,_globalInputValidationAt);
           if(full)
           { if(_validatedTopologyParts.Count>0&&(changed!=null||hasPendingIn))Logger.LogInfo("Warehouse topology revalidation: "+(changed!=null?$"changed '{changed}'":"new IN marker")+".");
@@ -124,8 +124,8 @@ namespace BririVel
           }
           // A known persisted rejection for a marker wins over a fast IN parse.
           foreach(WarehouseNode node in nodes)
-          { string rejected;
-            if(_globalInputErrors.TryGetValue(node.Sign.ZDO.m_uid.ToString(),out rejected)&&!String.IsNullOrWhiteSpace(rejected)){node.Valid=false;node.Error=rejected;} }
+          { string error;
+            if(_globalInputErrors.TryGetValue(node.Sign.ZDO.m_uid.ToString(),out error)&&!String.IsNullOrWhiteSpace(error)){node.Valid=false;node.Error=error;} }
         }
         private void RefreshGlobalInputValidation(float markerRange2,Dictionary<string,string> facts)
         { try
@@ -141,16 +141,16 @@ namespace BririVel
             { Match match=Marker.Match(persisted.Text);
               if(!match.Success||!match.Groups["role"].Value.Equals("IN",StringComparison.OrdinalIgnoreCase))continue;
               ZDO input=spatialLookup.Nearest(persisted.Zdo,markerRange2); string id=match.Groups["id"].Value.Trim();
-              string zdoId=persisted.Zdo.m_uid.ToString(); string markerKey="M:"+zdoId; facts[markerKey]=$"{match.Groups["id"].Value}:{persisted.Zdo.GetPosition().ToString("R")}:{ParseInputRadius(match.Groups["payload"].Value).ToString("R",CultureInfo.InvariantCulture)}";
+              string zdoId=persisted.Zdo.m_uid.ToString(); facts["M:"+zdoId]=$"{match.Groups["id"].Value}:{persisted.Zdo.GetPosition().ToString("R")}:{ParseInputRadius(match.Groups["payload"].Value).ToString("R",CultureInfo.InvariantCulture)}";
               // Node facts from the world scan are stored with a "~" prefix, so a chest pairing
               // seen only in the scan does not force another full pass before the local pairing
               // confirms it.
-              if(input!=null){ string nodeKey="N:"+zdoId; facts[nodeKey]="~"+input.m_uid.ToString()+":"+input.GetPosition().ToString("R"); }
+              if(input!=null){ facts["N:"+zdoId]="~"+input.m_uid.ToString()+":"+input.GetPosition().ToString("R"); }
               if(input==null)
               { _globalInputErrors[persisted.Zdo.m_uid.ToString()]="NO_INPUT"; inputsWithoutChest++; Logger.LogWarning($"IN '{id}' rejected: no input chest found within {Mathf.Sqrt(markerRange2):0.#} m."); continue; }
               candidates.Add(new PersistedInputCandidate(id,persisted.Zdo,input,persisted.Zdo.GetBool(InputCanonicalKey,false))); }
             // The minimum distance is never below 1 m.
-            List<PersistedInputCandidate> accepted=new List<PersistedInputCandidate>(); float minimum=UnityEngine.Mathf.Max(1f,ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value);
+            List<PersistedInputCandidate> accepted=new List<PersistedInputCandidate>(); float minimum=Mathf.Max(1f,WarehouseConfig.Instance.MinimumWarehouseDistance.Value);
             // The sort order decides which of two same-named or too-close markers is accepted,
             // because the first one accepted wins.
             candidates.Sort((left,right)=>WarehouseDuplicatePolicy.Compare(left.Canonical,left.Sign.m_uid.ToString(),right.Canonical,right.Sign.m_uid.ToString()));
@@ -176,14 +176,14 @@ namespace BririVel
             Logger.LogInfo($"Global warehouse topology: {accepted.Count} accepted, {candidates.Count - accepted.Count + inputsWithoutChest} blocked IN marker(s).");
           } catch(Exception error){ Logger.LogWarning("Global warehouse topology validation failed: "+error.Message); } }
         private void UpdateInputHelpSigns(List<WarehouseNode> nodes)
-        { float minimum = UnityEngine.Mathf.Max(1f,ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value);
+        { float minimum = Mathf.Max(1f,WarehouseConfig.Instance.MinimumWarehouseDistance.Value);
           foreach(WarehouseNode node in nodes)
           { string group=node.Sign.ZDO.GetString(HelpGroupKey,string.Empty);
-            ServersideQoLZDO help=_signs.FirstOrDefault(x=>!String.IsNullOrWhiteSpace(group)&&x.ZDO.GetBool(HelpChildKey,false)&&x.ZDO.GetString(HelpGroupKey,string.Empty)==group);
+            ServersideQoLZDO help=_signs.FirstOrDefault(sign=>!String.IsNullOrWhiteSpace(group)&&sign.ZDO.GetBool(HelpChildKey,false)&&sign.ZDO.GetString(HelpGroupKey,string.Empty)==group);
             // German is used only when the language resolves to "de". Anything else falls back to
             // English.
             bool german=WarehouseLocalization.Resolve(node.Language)=="de";
-            string localizedError=FormatInputError(node.Error,german,minimum,ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value);
+            string localizedError=FormatInputError(node.Error,german,minimum,WarehouseConfig.Instance.MarkerDistance.Value);
             string text=node.Valid?$"<color=#80ffff>{(german?"LAGER":"WAREHOUSE")} {node.Id.ToUpperInvariant()}\n<color=white>RADIUS {node.Radius:0.#} M\n<color=#80ff80>{(german?"ABSTAND OK":"DISTANCE OK")}\n<color=white>REQ: {WarehouseLocalization.Text(node.Language,"request.example_item").ToUpperInvariant()} 100":$"<color=#ff6666>{(german?"LAGER GESPERRT":"WAREHOUSE LOCKED")}\n{localizedError}\n<color=white>MIN {minimum:0} M\n{(german?"IN KORRIGIEREN":"CORRECT IN MARKER")}"; if(help==null)continue;
             // The text is written only when it differs, so ownership is not claimed again on every
             // pass.
@@ -205,23 +205,23 @@ namespace BririVel
           return error; }
         private void UpdateUnpairedInputSigns(List<WarehouseNode> nodes)
         { HashSet<string> paired=new HashSet<string>(nodes.Select(node=>node.Sign.ZDO.m_uid.ToString()),StringComparer.Ordinal);
-          float minimum=Mathf.Max(1f,ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value),markerDistance=ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value;
+          float minimum=Mathf.Max(1f,WarehouseConfig.Instance.MinimumWarehouseDistance.Value),markerDistance=WarehouseConfig.Instance.MarkerDistance.Value;
           foreach(ServersideQoLZDO sign in _signs)
           { string key=sign.ZDO.m_uid.ToString(); string error;
             // This only handles IN signs with no paired chest in the fast pass that hold a
             // non-blank stored error.
             if(paired.Contains(key)||!_globalInputErrors.TryGetValue(key,out error)||String.IsNullOrWhiteSpace(error))continue;
-            ServersideQoLZDO.ZDOVars _unpaired=sign.Vars;
-            Match match=Marker.Match(PlainText(_unpaired.GetText()));
+            ServersideQoLZDO.ZDOVars vars=sign.Vars;
+            Match match=Marker.Match(PlainText(vars.GetText()));
             if(!match.Success||!match.Groups["role"].Value.Equals("IN",StringComparison.OrdinalIgnoreCase))continue;
             bool german=WarehouseLocalization.Resolve(ResolveLanguage(match.Groups["payload"].Value))=="de"; string localizedError=FormatInputError(error,german,minimum,markerDistance);
             string group=sign.ZDO.GetString(HelpGroupKey,string.Empty);
             ServersideQoLZDO help=_signs.FirstOrDefault(item=>!String.IsNullOrWhiteSpace(group)&&item.ZDO.GetBool(HelpChildKey,false)&&item.ZDO.GetString(HelpGroupKey,string.Empty)==group);
             if(help==null)continue;
             string text="<color=#ff6666>"+(german?"LAGER GESPERRT":"WAREHOUSE LOCKED")+"\n"+localizedError+"\n"+string.Format("<color=white>MIN {0:0} M\n{1}",minimum,german?"IN KORRIGIEREN":"CORRECT IN MARKER");
-            ServersideQoLZDO.ZDOVars _unpaired_help=help.Vars;
-            if(_unpaired_help.GetText()!=text){ if(!help.IsOwnerOrUnassigned())help.ClaimOwnership();
-              _unpaired_help.SetText(text); }
+            ServersideQoLZDO.ZDOVars helpVars=help.Vars;
+            if(helpVars.GetText()!=text){ if(!help.IsOwnerOrUnassigned())help.ClaimOwnership();
+              helpVars.SetText(text); }
           } }
     }
 }
