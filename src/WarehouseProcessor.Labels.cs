@@ -70,14 +70,14 @@ namespace BririVel
             // A chest must be opted in, allowed by the policy, within the node radius of the input
             // chest and hold only warehouse items. Anything else stays out even if it is inside
             // the radius.
-            return containers.Where(x =>
-                optedIn.Contains(x)
+            return containers.Where(chest =>
+                optedIn.Contains(chest)
                 && WarehouseContainerPolicy.CanManage(
-                    endpoints.Contains(x),
-                    ignored.Contains(x),
-                    IsPrivateContainer(x), false, true)
-                && Distance2(x, node.Input) <= radius2
-                && ContainsOnlyWarehouseItems(InventoryFor(registry, x))).ToList();
+                    endpoints.Contains(chest),
+                    ignored.Contains(chest),
+                    IsPrivateContainer(chest), false, true)
+                && Distance2(chest, node.Input) <= radius2
+                && ContainsOnlyWarehouseItems(InventoryFor(registry, chest))).ToList();
         }
 
         private List<ServersideQoLZDO> StorageSignsForNode(
@@ -167,7 +167,7 @@ namespace BririVel
                     sign, containers, range2);
                 if (chest == null) continue;
                 labels[chest] = labels.TryGetValue(chest, out string old)
-                    ? old + "\u001F" + text
+                    ? old + LabelSeparator + text
                     : text;
                 string itemToken = sign.ZDO.GetString(AutoLabelItemKey, string.Empty);
                 if (rememberItemTokens && !string.IsNullOrWhiteSpace(itemToken))
@@ -270,11 +270,11 @@ namespace BririVel
                 memo = _nearestMemo[containers] = new();
             if (memo.TryGetValue((sign, range2), out var cached))
                 return cached;
-            Vector3 p = sign.ZDO.GetPosition();
+            Vector3 position = sign.ZDO.GetPosition();
             var nearest = Lookup(containers).Nearest(
-                p.x,
-                p.y,
-                p.z,
+                position.x,
+                position.y,
+                position.z,
                 range2);
             memo[(sign, range2)] = nearest;
             return nearest;
@@ -286,11 +286,11 @@ namespace BririVel
         {
             // Signs never linked read NaN here. The squared distance is then NaN and the
             // comparison is false, so they never count as inside.
-            Vector3 p = new Vector3(
+            Vector3 chestPosition = new Vector3(
                 sign.ZDO.GetFloat(AutoChestXKey, float.NaN),
                 sign.ZDO.GetFloat(AutoChestYKey, float.NaN),
                 sign.ZDO.GetFloat(AutoChestZKey, float.NaN));
-            return (p - node.Input.ZDO.GetPosition()).sqrMagnitude
+            return (chestPosition - node.Input.ZDO.GetPosition()).sqrMagnitude
                 <= node.Radius * node.Radius;
         }
 
@@ -394,12 +394,11 @@ namespace BririVel
                 // sign's display name. With neither, the sign is left as it is.
                 if (string.IsNullOrWhiteSpace(token))
                 {
-                    string warehouseItem = InventoryFor(registry, chest)
+                    token = InventoryFor(registry, chest)
                         ?.Items
                         .FirstOrDefault(x=>x!=null
                             && x.m_stack>0
                             && x.m_shared!=null)?.m_shared?.m_name;
-                    token = warehouseItem;
                     if (string.IsNullOrWhiteSpace(token))
                         token = FindTokenByDisplayName(
                             PlainText(sign.Vars.GetText()));
@@ -490,18 +489,18 @@ namespace BririVel
                 || normalizedLabel == Normalize(
                     token?.Replace("$item_", string.Empty)))
                 return true;
-            if (GermanDisplayNames.TryGetValue(token ?? string.Empty, out string d)
-                && normalizedLabel == Normalize(d))
+            if (GermanDisplayNames.TryGetValue(token ?? string.Empty, out string germanName)
+                && normalizedLabel == Normalize(germanName))
                 return true;
             if (EnglishDisplayNames.TryGetValue(
                     token ?? string.Empty,
-                    out string e)
-                && normalizedLabel == Normalize(e))
+                    out string englishName)
+                && normalizedLabel == Normalize(englishName))
                 return true;
             return PrefabNames.TryGetValue(
                     token ?? string.Empty,
-                    out string p)
-                && normalizedLabel == Normalize(p);
+                    out string prefabName)
+                && normalizedLabel == Normalize(prefabName);
         }
 
         private static string FormatAutomaticLabel(
@@ -524,9 +523,9 @@ namespace BririVel
         {
             // Chests not labelled for this exact item token (ordinal) and this warehouse
             // (case-insensitive) get int.MaxValue.
-            if (!_labelItemTokens.TryGetValue(chest, out string label)
+            if (!_labelItemTokens.TryGetValue(chest, out string labelToken)
                 || !string.Equals(
-                    label,
+                    labelToken,
                     itemToken,
                     StringComparison.Ordinal)
                 || !_labelWarehouseIds.TryGetValue(
@@ -582,7 +581,7 @@ namespace BririVel
 
         private bool IsPrivateContainer(ServersideQoLZDO chest)
             => WarehouseContainerPolicy.IsPrivatePrefab(
-                Processor.GetPrefabInfo(chest).PrefabName);
+                GetPrefabInfo(chest).PrefabName);
 
         /// <summary>
         /// Turns label text white on signs whose nearest chest is managed. Blank, delete and clean
