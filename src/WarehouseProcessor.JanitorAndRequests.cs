@@ -18,11 +18,11 @@ namespace BririVel
         {
             int corrected = 0;
             DateTime now = WarehouseClock.UtcNow;
-            DateTime lastJanitorAt;
+            DateTime nextJanitorAt;
             // Misc chests are only tidied as sources once per 30 seconds per warehouse; the first
             // call for a warehouse always runs. Label-specific chests are tidied on every call.
-            bool runMiscJanitor = !_miscJanitorAt.TryGetValue(warehouseId, out lastJanitorAt) ||
-                                  now >= lastJanitorAt;
+            bool runMiscJanitor = !_miscJanitorAt.TryGetValue(warehouseId, out nextJanitorAt) ||
+                                  now >= nextJanitorAt;
             if (runMiscJanitor) _miscJanitorAt[warehouseId] = now.AddSeconds(30);
 
             foreach (ServersideQoLZDO sourceZdo in stores.ToList())
@@ -112,7 +112,7 @@ namespace BririVel
 
             foreach (ServersideQoLZDO chest in quarantined.Take(MaxWildcardItems))
             {
-                Vector3 p = chest.ZDO.GetPosition();
+                Vector3 position = chest.ZDO.GetPosition();
                 ContainerState.IInventory inventory = InventoryFor(registry, chest);
                 // Only the stacks that cause the exclusion are listed. Cheated stacks are flagged
                 // because IsWarehouseItem rejects them.
@@ -122,7 +122,7 @@ namespace BririVel
                     .Select(stack => $"{ItemName(stack)} x{stack.m_stack}" +
                         (stack.m_cheated ? " (cheated)" : string.Empty)));
                 Logger.LogWarning(
-                    $"Warehouse '{warehouseId}': signed chest at {p.x:0.#}/{p.y:0.#}/{p.z:0.#} " +
+                    $"Warehouse '{warehouseId}': signed chest at {position.x:0.#}/{position.y:0.#}/{position.z:0.#} " +
                     $"is excluded from the warehouse because it holds non-warehouse item(s): " +
                     $"{contents}. Nothing was removed.");
             }
@@ -176,7 +176,7 @@ namespace BririVel
                 WriteStatus(request.Sign, WarehouseLocalization.Text(language, "request.no_output"));
                 _requestClearAt[request.Sign] = WarehouseClock.UtcNow.AddSeconds(
                     RequestDisplayPolicy.ClampResultSeconds(
-                        ConfigBase<WarehouseConfig>.Instance.RequestResultSeconds.Value));
+                        WarehouseConfig.Instance.RequestResultSeconds.Value));
                 return;
             }
             // While a player has the output chest open, nothing is written or scheduled, so the
@@ -258,7 +258,7 @@ namespace BririVel
             WriteStatus(request.Sign, string.Join("\n", lines));
             _requestClearAt[request.Sign] = WarehouseClock.UtcNow.AddSeconds(
                 RequestDisplayPolicy.ClampResultSeconds(
-                    ConfigBase<WarehouseConfig>.Instance.RequestResultSeconds.Value));
+                    WarehouseConfig.Instance.RequestResultSeconds.Value));
         }
 
         private static bool IsWithdrawalRequest(Request request)
@@ -461,7 +461,7 @@ namespace BririVel
 
             // Pages hold 12 entries. One page shows for 10 seconds, otherwise 24 seconds per page.
             // 25 entries give 3 pages and 72 seconds.
-            int pages = Math.Max(1, (shown.Count + 12 - 1) / 12);
+            int pages = Math.Max(1, (shown.Count + BoardPageSize - 1) / BoardPageSize);
             double seconds = pages == 1 ? 10d : pages * 8d * 3d;
             // Replaces any earlier search notice for this warehouse.
             _requestSearchNotices[localId] = new RequestSearchNotice(query, shown, WarehouseClock.UtcNow,
