@@ -119,7 +119,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     {
         var valid=network.Where(node=>node.Valid).ToList();
         if(valid.Count==0)return;
-        const float maximumDiscoveryDistance=50f;
+        const float maximumDiscoveryDistance=GroupRecoveryDistance;
         float maximumDiscoveryDistance2=maximumDiscoveryDistance*maximumDiscoveryDistance;
         // Names of valid warehouses and of every IN marker or explicit input key count as
         // assigned, so request, info and marker links naming any of them are left alone even when
@@ -138,14 +138,14 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         {
             // Cell 12 is used as the position anchor for the whole group; a group without that
             // cell gets a null anchor and is skipped.
-            var anchor=group.FirstOrDefault(sign=>sign.ZDO.GetInt(BoardCellKey,-1)==12);
+            var anchor=group.FirstOrDefault(sign=>sign.ZDO.GetInt(BoardCellKey,-1)==BoardAnchorCell);
             var target=NearestUnambiguousWarehouse(anchor,valid,maximumDiscoveryDistance2);
             if(target==null)continue;
             foreach(ServersideQoLZDO sign in group)if(SetWarehouseKey(sign,BoardWarehouseKey,target.Id))recovered++;
         }
         foreach(var group in _signs.Where(sign=>!string.IsNullOrWhiteSpace(sign.ZDO.GetString(StatsGroupKey,string.Empty))).GroupBy(sign=>sign.ZDO.GetString(StatsGroupKey,string.Empty)).ToList())
         {
-            var anchor=group.FirstOrDefault(sign=>sign.ZDO.GetInt(StatsCellKey,-1)==12);
+            var anchor=group.FirstOrDefault(sign=>sign.ZDO.GetInt(StatsCellKey,-1)==StatsAnchorCell);
             var target=NearestUnambiguousWarehouse(anchor,valid,maximumDiscoveryDistance2);
             if(target==null)continue;
             foreach(ServersideQoLZDO sign in group)if(SetWarehouseKey(sign,StatsWarehouseKey,target.Id))recovered++;
@@ -239,7 +239,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         }
         // The signature sorts each part with ordinal order and formats floats with "R" so that the
         // same layout always gives the same string and only real changes force a revalidation.
-        string topologySignature=string.Join(";",nodes.Select(node=>$"{node.Sign.ZDO.m_uid}:{node.Id}:{node.Input.ZDO.m_uid}:{node.Input.ZDO.GetPosition().ToString("R")}:{node.Radius.ToString("R",CultureInfo.InvariantCulture)}").OrderBy(result=>result,StringComparer.Ordinal))+"|"+string.Join(";",inputTopology.OrderBy(result=>result,StringComparer.Ordinal))+"|"+ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value.ToString("R",CultureInfo.InvariantCulture);
+        string topologySignature=string.Join(";",nodes.Select(node=>$"{node.Sign.ZDO.m_uid}:{node.Id}:{node.Input.ZDO.m_uid}:{node.Input.ZDO.GetPosition().ToString("R")}:{node.Radius.ToString("R",CultureInfo.InvariantCulture)}").OrderBy(result=>result,StringComparer.Ordinal))+"|"+string.Join(";",inputTopology.OrderBy(result=>result,StringComparer.Ordinal))+"|"+WarehouseConfig.Instance.MinimumWarehouseDistance.Value.ToString("R",CultureInfo.InvariantCulture);
         // Validation is redone when any IN sign has no stored verdict yet, when the signature of
         // nodes, IN markers and minimum distance changed, or when at least 5 minutes have passed
         // since the last run.
@@ -264,9 +264,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         {
             var persistedContainers=new List<ZDO>();var persistedSigns=new List<PersistedSign>();
             if(!ReadWorldChestsAndSigns(persistedContainers,persistedSigns))return;
-            var persistedLookup=new WarehouseProcessor.PersistedContainerSpatialLookup(persistedContainers);
+            var persistedLookup=new PersistedContainerSpatialLookup(persistedContainers);
             var candidates=new List<PersistedInputCandidate>();
-            int rejected=0;
+            int inputsWithoutChest=0;
             // Errors are cleared only after the world read succeeded, so a failed read keeps the
             // previous verdicts instead of leaving every sign unchecked.
             _globalInputErrors.Clear();
@@ -278,7 +278,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                 string requestedId=match.Groups["id"].Value.Trim();
                 // Markers without a nearby chest are counted as rejected here and never become
                 // candidates, which is why the summary adds them to the blocked count.
-                if(input==null){_globalInputErrors[sign.Zdo.m_uid.ToString()]="NO_INPUT";rejected++;Logger.LogWarning($"IN '{requestedId}' rejected: no input chest found within {Mathf.Sqrt(markerRange2):0.#} m.");continue;}
+                if(input==null){_globalInputErrors[sign.Zdo.m_uid.ToString()]="NO_INPUT";inputsWithoutChest++;Logger.LogWarning($"IN '{requestedId}' rejected: no input chest found within {Mathf.Sqrt(markerRange2):0.#} m.");continue;}
                 // Counts how many stock, statistics, request or info signs within 120 m (14400
                 // squared) already point at this name; this count feeds the conflict order as the
                 // candidate's infrastructure.
@@ -291,7 +291,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             }
             var accepted=new List<PersistedInputCandidate>();
             // The configured minimum is raised to at least 1 m before comparing distances.
-            float minimum=Mathf.Max(1f,ServersideQoL.ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value);
+            float minimum=Mathf.Max(1f,WarehouseConfig.Instance.MinimumWarehouseDistance.Value);
             // Sorting by the duplicate policy first decides which IN marker wins a name or spacing
             // conflict; the accept loop below keeps the first candidate of each clash, so changing
             // this order changes which warehouse survives.
@@ -326,7 +326,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             if(snapshotChanged)SaveStockCache();
             _globalInputValidationAt=WarehouseClock.UtcNow;
             Logger.LogInfo($"Global warehouse topology: {accepted.Count} accepted, "
-                +$"{candidates.Count-accepted.Count+rejected} blocked IN marker(s).");
+                +$"{candidates.Count-accepted.Count+inputsWithoutChest} blocked IN marker(s).");
         }
         catch(Exception ex){Logger.LogWarning("Global warehouse topology validation failed: "+ex.Message);}
     }
