@@ -15,7 +15,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     private void UpdateInputHelpSigns(List<WarehouseNode> nodes)
     {
         // The minimum has a floor of 1 so the locked text never shows a minimum of 0 or below.
-        var minimum = Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value);
+        var minimum = Mathf.Max(1f, WarehouseConfig.Instance.MinimumWarehouseDistance.Value);
         foreach (var node in nodes)
         {
             var group = node.Sign.ZDO.GetString(HelpGroupKey);
@@ -24,7 +24,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             var child = _signs.FirstOrDefault(sign => !string.IsNullOrWhiteSpace(group) && sign.ZDO.GetBool(HelpChildKey)
                 && sign.ZDO.GetString(HelpGroupKey) == group);
             var german = WarehouseLocalization.Resolve(node.Language) == "de";
-            var errorText = FormatInputError(node.Error, german, minimum, ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value);
+            var errorText = FormatInputError(node.Error, german, minimum, WarehouseConfig.Instance.MarkerDistance.Value);
             var claimText = node.Valid
                 ? string.Format("<color=#80ffff>{0} {1}\n<color=white>RADIUS {2:0.#} M\n<color=#80ff80>{3}\n<color=white>REQ: {4} 100",
                     german ? "LAGER" : "WAREHOUSE", node.Id.ToUpperInvariant(), node.Radius,
@@ -75,8 +75,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     private void UpdateUnpairedInputSigns(List<WarehouseNode> nodes)
     {
         var validInputs = new HashSet<string>(nodes.Select(node => node.Sign.ZDO.m_uid.ToString()), StringComparer.Ordinal);
-        var minimum = Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.MinimumWarehouseDistance.Value);
-        var markerDistance = ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value;
+        var minimum = Mathf.Max(1f, WarehouseConfig.Instance.MinimumWarehouseDistance.Value);
+        var markerDistance = WarehouseConfig.Instance.MarkerDistance.Value;
         foreach (var sign in _signs)
         {
             var id = sign.ZDO.m_uid.ToString();
@@ -119,13 +119,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
         var ignored = DiscoverIgnored(containers, markerRange2);
         var linkedSigns = StorageSignsForNode(node);
-        var labels = DiscoverLabels(containers, ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value
-            * ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value, linkedSigns, rememberItemTokens: false);
+        var labels = DiscoverLabels(containers, WarehouseConfig.Instance.LabelDistance.Value
+            * WarehouseConfig.Instance.LabelDistance.Value, linkedSigns, rememberItemTokens: false);
         // A container counts as signed if it has a text label or a blank sign within label
         // distance; only signed containers become stores.
         var signedContainers = new HashSet<ServersideQoLZDO>(labels.Keys);
-        signedContainers.UnionWith(DiscoverBlankSigns(containers, ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value
-            * ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value, linkedSigns).Keys);
+        signedContainers.UnionWith(DiscoverBlankSigns(containers, WarehouseConfig.Instance.LabelDistance.Value
+            * WarehouseConfig.Instance.LabelDistance.Value, linkedSigns).Keys);
         var radius2 = node.Radius * node.Radius;
         return containers.Where(container => signedContainers.Contains(container)
             && CanManageContainer(container, endpoints, ignored, allowMixedOwners: true)
@@ -137,8 +137,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     {
         // The search radius is widened by the larger of label and marker distance plus 2, so signs
         // standing just outside the radius next to edge chests are still found.
-        var signRadius = node.Radius + Math.Max(ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value,
-            ConfigBase<WarehouseConfig>.Instance.MarkerDistance.Value) + 2f;
+        var signRadius = node.Radius + Math.Max(WarehouseConfig.Instance.LabelDistance.Value,
+            WarehouseConfig.Instance.MarkerDistance.Value) + 2f;
         return _signs.Where(sign => Distance2(sign, node.Input) <= signRadius * signRadius
             || LinkedInside(sign, node)).ToList();
     }
@@ -267,8 +267,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
     private ServersideQoLZDO NearestContainer(ServersideQoLZDO sign, List<ServersideQoLZDO> containers, float range2)
     {
-        var p = sign.ZDO.GetPosition();
-        return Lookup(containers).Nearest(p.x, p.y, p.z, range2);
+        var position = sign.ZDO.GetPosition();
+        return Lookup(containers).Nearest(position.x, position.y, position.z, range2);
     }
 
     private static bool LinkedInside(ServersideQoLZDO sign, WarehouseNode node) =>
@@ -303,7 +303,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         }
         // The configured delay has a floor of 5 seconds, so a setting of 0 or less still waits 5
         // seconds before a label is placed.
-        if ((now - pending.Since).TotalSeconds < Math.Max(5f, ConfigBase<WarehouseConfig>.Instance.AutoLabelDelay.Value))
+        if ((now - pending.Since).TotalSeconds < Math.Max(5f, WarehouseConfig.Instance.AutoLabelDelay.Value))
             return null;
 
         var position = AutomaticLabelPosition(chest);
@@ -314,10 +314,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         // to let players take them down.
         sign.Fields<Piece>().Set(() => x => x.m_canBeRemoved, true);
         sign.Vars.SetText("<color=white>" + label);
-        var position2 = chest.ZDO.GetPosition();
-        sign.ZDO.Set(AutoChestXKey, position2.x);
-        sign.ZDO.Set(AutoChestYKey, position2.y);
-        sign.ZDO.Set(AutoChestZKey, position2.z);
+        var chestPosition = chest.ZDO.GetPosition();
+        sign.ZDO.Set(AutoChestXKey, chestPosition.x);
+        sign.ZDO.Set(AutoChestYKey, chestPosition.y);
+        sign.ZDO.Set(AutoChestZKey, chestPosition.z);
         sign.ZDO.Set(AutoLabelManagedKey, true);
         sign.ZDO.Set(AutoLabelItemKey, item?.m_shared?.m_name ?? string.Empty);
         // The destroyed handler is hooked up only when the sign is new to the set, so one sign
