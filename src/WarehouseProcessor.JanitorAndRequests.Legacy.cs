@@ -20,7 +20,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         ContainerRegistryProcessor registry,
         string language)
     {
-        if (!ConfigBase<WarehouseConfig>.Instance.AutoCreateLabels.Value) return;
+        if (!WarehouseConfig.Instance.AutoCreateLabels.Value) return;
         foreach (var store in stores)
         {
             // Chests already labelled or open by a player are dropped from pending labels so a
@@ -71,10 +71,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         foreach (var sign in StorageSigns)
         {
             if (IsRememberedInfo(sign) || IsRememberedBoard(sign) || IsRememberedStats(sign)) continue;
-            var raw = PlainText(sign.Vars.GetText());
-            if (IsBlankLabel(raw) || DeleteMarker.IsMatch(raw) || CleanMarker.IsMatch(raw)) continue;
+            var plain = PlainText(sign.Vars.GetText());
+            if (IsBlankLabel(plain) || DeleteMarker.IsMatch(plain) || CleanMarker.IsMatch(plain)) continue;
             var store = NearestContainer(sign, containers, range2);
-            if (store is not null && managedSet.Contains(store)) WriteWhite(sign, raw);
+            if (store is not null && managedSet.Contains(store)) WriteWhite(sign, plain);
         }
     }
 
@@ -199,13 +199,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
     private static string LocalizedItemName(ItemDrop.ItemData? item, string language)
     {
-        var key = item?.m_shared?.m_name;
+        var token = item?.m_shared?.m_name;
         // Only German has its own name table; every other language falls back to English names,
         // then to the raw item name.
         var catalog = WarehouseLocalization.Resolve(language) == "de"
             ? GermanDisplayNames
             : EnglishDisplayNames;
-        return !string.IsNullOrEmpty(key) && catalog.TryGetValue(key, out var name)
+        return !string.IsNullOrEmpty(token) && catalog.TryGetValue(token, out var name)
             ? name
             : ItemName(item);
     }
@@ -302,7 +302,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         WriteStatus(id, request.Sign, string.Join("\n", results));
         // The result stays on the sign until this time; the configured duration is clamped before
         // use.
-        _requestClearAt[request.Sign] = WarehouseClock.UtcNow.AddSeconds(RequestDisplayPolicy.ClampResultSeconds(ConfigBase<WarehouseConfig>.Instance.RequestResultSeconds.Value));
+        _requestClearAt[request.Sign] = WarehouseClock.UtcNow.AddSeconds(RequestDisplayPolicy.ClampResultSeconds(WarehouseConfig.Instance.RequestResultSeconds.Value));
     }
 
     private string ProcessSingleRequest(
@@ -317,9 +317,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         ref int moves,
         out int locallyAvailable)
     {
-        var requested = amount;
+        var remaining = amount;
         var moved = 0;
-        var label = query;
+        var displayName = query;
         // Local availability counts every store, including ones in use or not owned, so it can
         // exceed what the loop below can actually move.
         locallyAvailable = stores
@@ -329,7 +329,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         var matchedAny = false;
         foreach (var store in stores)
         {
-            if (moves <= 0 || requested <= 0) break;
+            if (moves <= 0 || remaining <= 0) break;
             if (store.Vars.GetInUse()) continue;
             var state = registry.GetState(store);
             if (state is null || !Own(state)) continue;
@@ -337,13 +337,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             var items = source.Items.Where(x => ItemMatchesQuery(x, query)).ToList();
             foreach (var item in items)
             {
-                if (moves <= 0 || requested <= 0) break;
+                if (moves <= 0 || remaining <= 0) break;
                 matchedAny = true;
-                label = LocalizedItemName(item, language);
-                var transferred = Move(source, output, item, requested);
+                displayName = LocalizedItemName(item, language);
+                var transferred = Move(source, output, item, remaining);
                 if (transferred <= 0) continue;
                 moved += transferred;
-                requested -= transferred;
+                remaining -= transferred;
                 moves--;
                 stats?.AddOutput(item.m_shared.m_name, transferred);
             }
@@ -351,7 +351,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         // Result order: all moved, some moved, matches reached but nothing moved (taken as output
         // full), matches only in chests in use, not owned or past the move budget (busy), no
         // match at all.
-        var result = moved == amount ? WarehouseLocalization.Format(language, "request.done", label, moved) : moved > 0 ? WarehouseLocalization.Format(language, "request.partial", label, moved, amount) : matchedAny ? WarehouseLocalization.Format(language, "request.output_full", label) : locallyAvailable > 0 ? WarehouseLocalization.Format(language, "request.busy", query) : WarehouseLocalization.Format(language, "request.not_found", query);
+        var result = moved == amount ? WarehouseLocalization.Format(language, "request.done", displayName, moved) : moved > 0 ? WarehouseLocalization.Format(language, "request.partial", displayName, moved, amount) : matchedAny ? WarehouseLocalization.Format(language, "request.output_full", displayName) : locallyAvailable > 0 ? WarehouseLocalization.Format(language, "request.busy", query) : WarehouseLocalization.Format(language, "request.not_found", query);
         Logger.LogInfo($"Warehouse '{id}': withdrawal '{query}' moved {moved}/{amount} item(s).{(locallyAvailable < amount ? $" Local stock {locallyAvailable}/{amount}; informational world lookup may follow." : string.Empty)}");
         return result;
     }
@@ -439,7 +439,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
         // Pages hold 12 entries, so 36 suggestions give 3 pages and 3 * 8 * 3 = 72 seconds of
         // display; a single page shows for 10 seconds.
-        var pages = Math.Max(1, (suggestions.Count + 12 - 1) / 12);
+        var pages = Math.Max(1, (suggestions.Count + BoardPageSize - 1) / BoardPageSize);
         var durationSeconds = pages == 1 ? 10d : pages * 8d * 3d;
         _requestSearchNotices[localId] = new RequestSearchNotice(
             query,
