@@ -21,13 +21,13 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         // Returns false when the scan fails, when no IN marker has a container in range, or on any
         // exception; existing snapshots are then left as they were.
         Stopwatch clock = Stopwatch.StartNew();
-        long indexed = 0, signsAt = 0, decode = 0;
+        long scanMs = 0, signsMs = 0, decodeMs = 0;
         try
         {
             // On a failed scan both lists come back null, so the null check also covers signs.
             bool index = ResolveWorldIndex(out List<ZDO>? allContainers, out List<PersistedSign>? signs, out int objectCount);
             if (allContainers is null) return false;
-            indexed = clock.ElapsedMilliseconds;
+            scanMs = clock.ElapsedMilliseconds;
 
             // One spatial lookup serves all three sign passes; Nearest takes squared ranges.
             PersistedContainerSpatialLookup lookup = new(allContainers);
@@ -59,8 +59,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             }
 
             // Squared, to match the squared ranges used with Nearest.
-            float labelRange2 = ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value * ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value;
-            HashSet<ZDO> recipeOwners = [];
+            float labelRange2 = WarehouseConfig.Instance.LabelDistance.Value * WarehouseConfig.Instance.LabelDistance.Value;
+            HashSet<ZDO> labelledChests = [];
             // A chest counts as storage only when a plain label sign stands near it. Markers and
             // request, info, board, stats and help signs do not count.
             foreach (PersistedSign sign in signs)
@@ -73,9 +73,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                 if (!string.IsNullOrWhiteSpace(sign.Zdo.GetString(BoardWarehouseKey, string.Empty))) continue;
                 if (!string.IsNullOrWhiteSpace(sign.Zdo.GetString(StatsWarehouseKey, string.Empty))) continue;
                 ZDO? stand = lookup.Nearest(sign.Zdo, labelRange2);
-                if (stand is not null) recipeOwners.Add(stand);
+                if (stand is not null) labelledChests.Add(stand);
             }
-            signsAt = clock.ElapsedMilliseconds - indexed;
+            signsMs = clock.ElapsedMilliseconds - scanMs;
 
             // Inputs with a recorded error are dropped. Duplicate ids, compared
             // case-insensitively, keep the first in sign order.
@@ -85,7 +85,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
             // A chest inside several warehouse radii is eligible once, but below it counts toward
             // every such warehouse.
-            HashSet<ZDO> eligibleStorage = new(recipeOwners.Where(chest => !endpoints.Contains(chest) && !ignored.Contains(chest) &&
+            HashSet<ZDO> eligibleStorage = new(labelledChests.Where(chest => !endpoints.Contains(chest) && !ignored.Contains(chest) &&
                 validNodes.Any(persistedWarehouse => (chest.GetPosition() - persistedWarehouse.Input.GetPosition()).sqrMagnitude <= persistedWarehouse.Radius * persistedWarehouse.Radius)));
             var inventories = new List<PersistedContainer>(eligibleStorage.Count);
             foreach (ZDO chest in eligibleStorage)
@@ -95,7 +95,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                 PersistedContainer? containerInventory = DecodeCached(chest);
                 if (containerInventory is not null) inventories.Add(containerInventory);
             }
-            decode = clock.ElapsedMilliseconds - indexed - signsAt;
+            decodeMs = clock.ElapsedMilliseconds - scanMs - signsMs;
             bool changed = false;
             DateTime now = WarehouseClock.UtcNow;
             foreach (PersistedWarehouse node in validNodes)
@@ -124,7 +124,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                 Logger.LogInfo($"Global read-only stock query: {warehouses.Count} warehouse(s), " +
                     $"{inventories.Count}/{eligibleStorage.Count} eligible stocked container(s), " +
                     $"{objectCount} world objects, {signs.Count} signs; {clock.ElapsedMilliseconds} ms " +
-                    $"({(index ? "index" : "scan")} {indexed}, signs {signsAt}, inventory decode {decode}).");
+                    $"({(index ? "index" : "scan")} {scanMs}, signs {signsMs}, inventory decode {decodeMs}).");
             }
             return changed;
         }
@@ -148,7 +148,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         // failed scan leaves the cache unchanged.
         if (_decodedContainers.Count > 0)
         {
-            var live = new HashSet<ZDOID>(containers.Select(x => x.m_uid));
+            var live = new HashSet<ZDOID>(containers.Select(container => container.m_uid));
             foreach (var stale in _decodedContainers.Keys.Where(uid => !live.Contains(uid)).ToList())
             {
                 _decodedContainers.Remove(stale);
@@ -174,8 +174,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             && entry.Key == revision && entry.Value?.Zdo == chest)
             return entry.Value;
 
-        byte[]? inventory = chest.GetByteArray(ZDOVars.s_items, null);
-        PersistedContainer? decoded = inventory is null || inventory.Length == 0 ? null : ReadPersistedContainer(chest, inventory);
+        byte[]? itemData = chest.GetByteArray(ZDOVars.s_items, null);
+        PersistedContainer? decoded = itemData is null || itemData.Length == 0 ? null : ReadPersistedContainer(chest, itemData);
         _decodedContainers[chest.m_uid] = new KeyValuePair<uint, PersistedContainer?>(revision, decoded);
         return decoded;
     }
@@ -193,16 +193,16 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         {
             ContainerState? state = registry.GetState(zdo);
             if (state is null) return true;
-            var state_type = state.GetType();
+            var stateType = state.GetType();
             // The private field is looked up once per state type, not once per call.
-            if (state_type != _warmStateType)
+            if (stateType != _warmStateType)
             {
-                _warmStateType = state_type;
-                _warmInventoryField = state_type.GetField("_inventory", BindingFlags.Instance | BindingFlags.NonPublic);
+                _warmStateType = stateType;
+                _warmInventoryField = stateType.GetField("_inventory", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (_warmInventoryField == null)
                 {
                     _warmReflectionFailed = true;
-                    Logger.LogWarning($"{state_type.FullName}._inventory not found: inventory warm-up is off.");
+                    Logger.LogWarning($"{stateType.FullName}._inventory not found: inventory warm-up is off.");
                     return true;
                 }
             }
@@ -225,7 +225,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         DateTime now = WarehouseClock.UtcNow;
         if (_warmDeadline.TryGetValue(id, out DateTime deadline) && now >= deadline) { _warmDeadline.Remove(id); return false; }
         // With no pending deadline, a warehouse armed within the last 60 s is not deferred again.
-        if (!_warmDeadline.ContainsKey(id) && _warmArmedAt.TryGetValue(id, out DateTime armed) && (now - armed).TotalSeconds < 60) return false;
+        if (!_warmDeadline.ContainsKey(id) && _warmArmedAt.TryGetValue(id, out DateTime armed) && (now - armed).TotalSeconds < WarmUpRearmSeconds) return false;
         ContainerRegistryProcessor registry = Instance<ContainerRegistryProcessor>();
         int unknown = 0;
         foreach (ServersideQoLZDO zdo in candidates)
@@ -237,7 +237,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (unknown < WarmUpThreshold) { _warmDeadline.Remove(id); return false; }
         if (!_warmDeadline.ContainsKey(id))
         {
-            _warmDeadline[id] = now.AddSeconds(3);
+            _warmDeadline[id] = now.AddSeconds(WarmUpMaxSeconds);
             _warmArmedAt[id] = now;
             Logger.LogInfo($"Warehouse '{id}': decoding {unknown} chest inventories over the next frames before the first cycle.");
         }
@@ -253,10 +253,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (_warmQueue.Count == 0) return;
         int frame = FrameCount();
         if (frame != _warmFrame) { _warmFrame = frame; _warmSpentMs = 0; }
-        if (_warmSpentMs >= 4) return;
+        if (_warmSpentMs >= WarmUpBudgetMs) return;
         ContainerRegistryProcessor registry = Instance<ContainerRegistryProcessor>();
         var lap = Stopwatch.StartNew();
-        while (_warmQueue.Count > 0 && _warmSpentMs + lap.Elapsed.TotalMilliseconds < 4)
+        while (_warmQueue.Count > 0 && _warmSpentMs + lap.Elapsed.TotalMilliseconds < WarmUpBudgetMs)
         {
             var zdo = _warmQueue.Dequeue();
             // Removed from the set before decoding, so a chest that failed can be queued again.
@@ -271,8 +271,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             }
             catch (Exception ex)
             {
-                var p = zdo.ZDO.GetPosition();
-                Logger.LogWarning($"Inventory warm-up: the chest at {p.x:0.#}/{p.y:0.#}/{p.z:0.#} could not be read. {ex}");
+                var position = zdo.ZDO.GetPosition();
+                Logger.LogWarning($"Inventory warm-up: the chest at {position.x:0.#}/{position.y:0.#}/{position.z:0.#} could not be read. {ex}");
             }
         }
         _warmSpentMs += lap.Elapsed.TotalMilliseconds;
@@ -424,8 +424,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     /// </summary>
     static IEnumerable<Piece> BuildPieces() => (ObjectDB.instance?.m_items ?? [])
         .Select(item => item != null ? item.GetComponent<ItemDrop>() : null).Select(drop => drop?.m_itemData?.m_shared?.m_buildPieces).Where(table => table != null)
-        .SelectMany(table => table!.m_pieces, (table, go) => new { table, go }).Where(a => a.go != null).Select(a => a.go!.GetComponent<Piece>())
-        .Where(piece => piece != null && piece.m_enabled && piece.m_resources is not null && piece.m_resources.Any(x => x?.m_resItem != null))
+        .SelectMany(table => table!.m_pieces, (table, go) => new { table, go }).Where(pair => pair.go != null).Select(pair => pair.go!.GetComponent<Piece>())
+        .Where(piece => piece != null && piece.m_enabled && piece.m_resources is not null && piece.m_resources.Any(requirement => requirement?.m_resItem != null))
         .Distinct();
 
     private static void CapturePieceNames(Localization localization, Dictionary<string, string> displayNames)
@@ -443,7 +443,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             Name = r.name, Token = r.m_item.m_itemData.m_shared.m_name, Item = r.m_item.m_itemData, Recipe = r,
             Resources = r.m_resources, MaxLevel = Math.Max(1, r.m_item.m_itemData.m_shared.m_maxQuality),
             Priority = r.m_amount == 1 ? 0 : 1,
-            Aliases = RecipeAliases(r).Where(x => x.Length > 0).ToHashSet()
+            Aliases = RecipeAliases(r).Where(alias => alias.Length > 0).ToHashSet()
         })];
         foreach (Piece piece in BuildPieces())
         {
