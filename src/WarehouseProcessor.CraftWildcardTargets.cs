@@ -25,7 +25,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 	private static List<Recipe> CraftableRecipes()
 	{
 		return (ObjectDB.instance?.m_recipes ?? new List<Recipe>())
-			.Where(r => r != null && r.m_enabled && r.m_item != null && r.m_item.m_itemData?.m_shared != null && r.m_resources != null && r.m_resources.Any(x => x?.m_resItem != null))
+			.Where(r => r != null && r.m_enabled && r.m_item != null && r.m_item.m_itemData?.m_shared != null && r.m_resources != null && r.m_resources.Any(requirement => requirement?.m_resItem != null))
 			.ToList();
 	}
 
@@ -80,9 +80,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 		{
 			var fuzzy = targets
 				.Select(t => new { Target = t, Distance = t.Aliases.Min(alias => LevenshteinDistance(alias, normalized)) })
-				.Where(x => x.Distance <= 2)
-				.OrderBy(x => x.Distance)
-				.ThenBy(x => x.Target.Priority)
+				.Where(candidate => candidate.Distance <= 2)
+				.OrderBy(candidate => candidate.Distance)
+				.ThenBy(candidate => candidate.Target.Priority)
 				.ToList();
 			// Fuzzy matching accepts only a strict winner. Two candidates at the same smallest
 			// distance resolve to nothing.
@@ -114,12 +114,12 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
 		var recipe = target.Recipe;
 		// Upgrade-only resources and ingredients needing zero at this level are skipped.
-		var resources = target.Resources.Where(x => x?.m_resItem != null && !x.m_upgraderResource && x.GetAmount(level) > 0).ToList();
+		var resources = target.Resources.Where(requirement => requirement?.m_resItem != null && !requirement.m_upgraderResource && requirement.GetAmount(level) > 0).ToList();
 		// For either-or recipes, uses the first ingredient whose stock in the stores and output
 		// covers amount × count. If none does, it falls back to the first ingredient.
 		if (recipe != null && recipe.m_requireOnlyOneIngredient && resources.Count > 1)
 		{
-			var chosen = resources.FirstOrDefault(x => StockFor(stores, registry, output, x.m_resItem.name) >= x.GetAmount(level) * count) ?? resources[0];
+			var chosen = resources.FirstOrDefault(requirement => StockFor(stores, registry, output, requirement.m_resItem.name) >= requirement.GetAmount(level) * count) ?? resources[0];
 			resources = new List<Piece.Requirement> { chosen };
 		}
 
@@ -139,7 +139,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 			// requests already reserved, so one stack is never counted twice. For example, 30 wood
 			// in output with 20 reserved gives already = 10.
 			reserved.TryGetValue(itemName, out var alreadyReserved);
-			var already = Math.Max(0, output.Items.Where(x => x?.m_stack > 0 && ItemMatchesQuery(x, itemName)).Sum(x => x.m_stack) - alreadyReserved);
+			var already = Math.Max(0, output.Items.Where(item => item?.m_stack > 0 && ItemMatchesQuery(item, itemName)).Sum(item => item.m_stack) - alreadyReserved);
 			reserved[itemName] = alreadyReserved + wanted;
 			var missing = wanted - already;
 			if (missing <= 0)
@@ -177,10 +177,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 		return stores
 			.Select(store => InventoryFor(registry, store))
 			.Concat(new[] { output })
-			.Where(inv => inv != null)
-			.SelectMany(inv => (IEnumerable<ItemDrop.ItemData>)inv.Items)
-			.Where(x => x?.m_stack > 0 && ItemMatchesQuery(x, query))
-			.Sum(x => x.m_stack);
+			.Where(inventory => inventory != null)
+			.SelectMany(inventory => inventory.Items)
+			.Where(item => item?.m_stack > 0 && ItemMatchesQuery(item, query))
+			.Sum(item => item.m_stack);
 	}
 
 	private string ProcessWildcardRequest(
@@ -340,7 +340,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 		targets = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 		// Accepts up to 20 entries separated by commas, semicolons or newlines. Any unparsable
 		// entry fails the whole set, and a repeated name keeps its last amount, ignoring case.
-		foreach (var line in (payload ?? string.Empty).Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).Take(20))
+		foreach (var line in (payload ?? string.Empty).Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Trim()).Where(entry => entry.Length > 0).Take(20))
 		{
 			if (!TryParseRequest(line, out var request, out var amount))
 			{
@@ -355,7 +355,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
 	private static string SerializeTargets(Dictionary<string, int> targets)
 	{
-		return string.Join("\n", targets.Select(x => x.Key + "\t" + x.Value.ToString(CultureInfo.InvariantCulture)));
+		return string.Join("\n", targets.Select(target => target.Key + "\t" + target.Value.ToString(CultureInfo.InvariantCulture)));
 	}
 
 	/// <summary>
@@ -401,10 +401,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 		           + WarehouseLocalization.Text(language, "help.board");
 		if (existing != null)
 		{
-			const float helpRange = 6.25f;
+			const float helpRange2 = HelpSignRange * HelpSignRange;
 			// Other warehouse-placed help signs within range of this input sign are destroyed, so
 			// only the group's sign remains.
-			foreach (var duplicate in _signs.Where(sign => !ReferenceEquals(sign, existing) && PlacedByWarehouse(sign) && sign.ZDO.GetBool("BririVel.HelpChild", false) && Distance2(sign, inputSign) <= helpRange).ToList())
+			foreach (var duplicate in _signs.Where(sign => !ReferenceEquals(sign, existing) && PlacedByWarehouse(sign) && sign.ZDO.GetBool("BririVel.HelpChild", false) && Distance2(sign, inputSign) <= helpRange2).ToList())
 			{
 				_signs.Remove(duplicate);
 				duplicate.Destroy();
@@ -417,12 +417,12 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 		}
 		// Creation is deferred. The first call only records the time, and a sign is placed after 5
 		// seconds if no help sign exists and none nearby can be adopted.
-		if (!_helpPendingAt.TryGetValue(inputSign, out var first))
+		if (!_helpPendingAt.TryGetValue(inputSign, out var pendingSince))
 		{
 			_helpPendingAt[inputSign] = WarehouseClock.UtcNow;
 			return;
 		}
-		if ((WarehouseClock.UtcNow - first).TotalSeconds < 5d)
+		if ((WarehouseClock.UtcNow - pendingSince).TotalSeconds < 5d)
 		{
 			return;
 		}
