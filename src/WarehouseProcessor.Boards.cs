@@ -20,11 +20,11 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     private static List<ZDO> NearbyHelpSigns(ServersideQoLZDO inputSign)
     {
         Vector3 position = inputSign.ZDO.GetPosition();
-        // The limit is a squared distance: 6.25 means help signs within 2.5 units, nearest first.
+        // The limit is a squared distance: help signs within HelpSignRange (2.5 units), nearest first.
         return WorldObjectsNear(position)
-            .Where(x => x.GetBool("BririVel.HelpChild") && !string.IsNullOrWhiteSpace(x.GetString("BririVel.HelpGroup")))
-            .Select(x => new { x, d = (x.GetPosition() - position).sqrMagnitude })
-            .Where(a => a.d <= 6.25f).OrderBy(a => a.d).Select(a => a.x).ToList();
+            .Where(zdo => zdo.GetBool("BririVel.HelpChild") && !string.IsNullOrWhiteSpace(zdo.GetString("BririVel.HelpGroup")))
+            .Select(zdo => new { zdo, distance2 = (zdo.GetPosition() - position).sqrMagnitude })
+            .Where(candidate => candidate.distance2 <= HelpSignRange * HelpSignRange).OrderBy(candidate => candidate.distance2).Select(candidate => candidate.zdo).ToList();
     }
 
     private static List<ZDO> WorldObjectsNear(Vector3 position)
@@ -53,12 +53,12 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     private static ZDO ChestForSign(ServersideQoLZDO sign)
     {
         Vector3 position = sign.ZDO.GetPosition();
-        // The limit is a squared distance: 2.5600002 is about 1.6 squared, so only the nearest
+        // The limit is a squared distance: ChestSignRange squared, so only the nearest
         // container within about 1.6 units counts.
         return WorldObjectsNear(position)
-            .Where(x => IsContainerPrefab(x.GetPrefab()))
-            .Select(x => new { x, d = (x.GetPosition() - position).sqrMagnitude })
-            .Where(a => a.d <= 2.5600002f).OrderBy(a => a.d).Select(a => a.x).FirstOrDefault();
+            .Where(zdo => IsContainerPrefab(zdo.GetPrefab()))
+            .Select(zdo => new { zdo, distance2 = (zdo.GetPosition() - position).sqrMagnitude })
+            .Where(candidate => candidate.distance2 <= ChestSignRange * ChestSignRange).OrderBy(candidate => candidate.distance2).Select(candidate => candidate.zdo).FirstOrDefault();
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         {
             // Cell 12 is the anchor's own cell, so the anchor wins there. In every other cell the
             // first sign is kept and the rest are destroyed.
-            ServersideQoLZDO keep = duplicates.Key == 12 && duplicates.Contains(anchor) ? anchor : duplicates.First();
+            ServersideQoLZDO keep = duplicates.Key == BoardAnchorCell && duplicates.Contains(anchor) ? anchor : duplicates.First();
             foreach (ServersideQoLZDO duplicate in duplicates.Where(x => x != keep).ToList())
             {
                 _signs.Remove(duplicate);
@@ -178,14 +178,14 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         const float columnSpacing = 1.12f;
         const float rowSpacing = 0.50f;
         int created = 0;
-        for (int cell = 0; cell < 16; cell++)
+        for (int cell = 0; cell < BoardCellCount; cell++)
         {
             // Cell 12 maps to offset (0,0,0), which is the anchor itself. For example, cell 5 is
             // column 1, row 1, giving offset (-1.12, 1.0, 0) before rotation. The grid grows to
             // the anchor's left and upward.
-            if (cell == 12 || existing.ContainsKey(cell)) continue;
-            int column = cell % 4;
-            int row = cell / 4;
+            if (cell == BoardAnchorCell || existing.ContainsKey(cell)) continue;
+            int column = cell % BoardColumns;
+            int row = cell / BoardColumns;
             Vector3 position = root + rotation * new Vector3(column * -columnSpacing, (3 - row) * rowSpacing, 0);
             ServersideQoLZDO placed = PlacePiece(position, Prefabs.Sign, rotation,
                 CreatorMarkers.Time | CreatorMarkers.Robe | CreatorMarkers.Tool);
@@ -230,11 +230,11 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         const float columnSpacing = 1.02f;
         const float rowSpacing = 0.50f;
         int created = 0;
-        for (int cell = 0; cell < 16; cell++)
+        for (int cell = 0; cell < StatsCellCount; cell++)
         {
-            if (cell == 12 || existing.ContainsKey(cell)) continue;
-            int column = cell % 4;
-            int row = cell / 4;
+            if (cell == StatsAnchorCell || existing.ContainsKey(cell)) continue;
+            int column = cell % StatsColumns;
+            int row = cell / StatsColumns;
             Vector3 position = root + rotation * new Vector3(column * -columnSpacing, (3 - row) * rowSpacing, 0);
             ServersideQoLZDO placed = PlacePiece(position, Prefabs.Sign, rotation,
                 CreatorMarkers.Time | CreatorMarkers.Robe | CreatorMarkers.Tool);
@@ -353,18 +353,18 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                         .Sum(item => item.m_stack);
                     return new TargetStatus(target.Key, current, target.Value);
                 })
-                .Where(item => item.Current < item.Target)
-                .OrderBy(item => item.Target <= 0 ? 1 : (double)item.Current / item.Target)
-                .ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
+                .Where(status => status.Current < status.Target)
+                .OrderBy(status => status.Target <= 0 ? 1 : (double)status.Current / status.Target)
+                .ThenBy(status => status.Name, StringComparer.CurrentCultureIgnoreCase)
                 .Take(3)
                 .ToList();
 
             if (deficits.Count == 0)
             {
-                string output = "<color=#80ffff>" + WarehouseLocalization.Text(language, "request.idle") + "\n<color=#80ff80>" +
+                string fulfilled = "<color=#80ffff>" + WarehouseLocalization.Text(language, "request.idle") + "\n<color=#80ff80>" +
                                  WarehouseLocalization.Text(language, "shopping.fulfilled") + "\n<color=white>" +
                                  WarehouseLocalization.Text(language, "request.example_item") + " 100";
-                WriteRequestText(sign, output);
+                WriteRequestText(sign, fulfilled);
                 continue;
             }
 
