@@ -53,11 +53,11 @@ namespace BririVel
         {
             Vector3 position = sign.ZDO.GetPosition();
             return WorldObjectsNear(position)
-                .Where(x => IsContainerPrefab(x.GetPrefab()))
-                .Select(x => new { x, d = (x.GetPosition() - position).sqrMagnitude })
-                .Where(a => a.d <= 1.6f * 1.6f)
-                .OrderBy(a => a.d)
-                .Select(a => a.x)
+                .Where(zdo => IsContainerPrefab(zdo.GetPrefab()))
+                .Select(zdo => new { zdo, distance2 = (zdo.GetPosition() - position).sqrMagnitude })
+                .Where(candidate => candidate.distance2 <= 1.6f * 1.6f)
+                .OrderBy(candidate => candidate.distance2)
+                .Select(candidate => candidate.zdo)
                 .FirstOrDefault();
         }
 
@@ -86,7 +86,7 @@ namespace BririVel
             // Each sign is checked only once while it lives; the handler drops it from the set
             // when it is destroyed, so a rebuilt sign gets checked again.
             if (!_chestLinkChecked.Add(sign)) return;
-            sign.Destroyed += _ => { _chestLinkChecked.Remove(_); };
+            sign.Destroyed += destroyed => { _chestLinkChecked.Remove(destroyed); };
             // A sign that already holds a REQ or INFO link is the source of truth: its link is
             // copied onto the chest, and nothing is read back from it.
             if (!string.IsNullOrWhiteSpace(sign.ZDO.GetString(RequestWarehouseKey, string.Empty)) ||
@@ -155,7 +155,7 @@ namespace BririVel
                          x => x.ZDO.GetInt(BoardCellKey, -1))) {
                 // Cell 12 is where the anchor sign itself sits, so when duplicates claim that cell
                 // the anchor is kept and the others go; otherwise the first one seen survives.
-                ServersideQoLZDO keep = duplicates.Key == 12 && duplicates.Contains(anchor)
+                ServersideQoLZDO keep = duplicates.Key == BoardAnchorCell && duplicates.Contains(anchor)
                     ? anchor : duplicates.First();
                 foreach (ServersideQoLZDO duplicate in duplicates.Where(x => x != keep).ToList()) {
                     _signs.Remove(duplicate);
@@ -172,12 +172,12 @@ namespace BririVel
             Quaternion rotation = anchor.ZDO.GetRotation();
             Vector3 origin = anchor.ZDO.GetPosition();
             int created = 0;
-            for (int cell = 0; cell < 16; cell++) {
-                if (cell == 12 || existing.ContainsKey(cell)) continue;
+            for (int cell = 0; cell < BoardCellCount; cell++) {
+                if (cell == BoardAnchorCell || existing.ContainsKey(cell)) continue;
                 // Row 0 is on top: for example, cell 5 is column 1, row 1, which places it 1.12
                 // units along the sign's negative local X and 1.0 unit up from the anchor.
-                int c = cell % 4, r = cell / 4;
-                Vector3 pos = origin + rotation * new Vector3(c * -1.12f, (3 - r) * 0.5f, 0f);
+                int column = cell % BoardColumns, row = cell / BoardColumns;
+                Vector3 pos = origin + rotation * new Vector3(column * -1.12f, (3 - row) * 0.5f, 0f);
                 ServersideQoLZDO sign = PlacePiece(pos, Prefabs.Sign, rotation,
                     CreatorMarkers.DestructionTimeout);
                 if (sign == null) continue;
@@ -213,11 +213,11 @@ namespace BririVel
             Quaternion rotation = anchor.ZDO.GetRotation();
             Vector3 origin = anchor.ZDO.GetPosition();
             int created = 0;
-            for (int cell = 0; cell < 16; cell++) {
-                if (cell == 12 || existing.ContainsKey(cell)) continue;
-                int c = cell % 4, r = cell / 4;
+            for (int cell = 0; cell < StatsCellCount; cell++) {
+                if (cell == StatsAnchorCell || existing.ContainsKey(cell)) continue;
+                int column = cell % StatsColumns, row = cell / StatsColumns;
                 // Columns are 1.02 apart here, closer than the 1.12 of the stock board.
-                Vector3 pos = origin + rotation * new Vector3(c * -1.02f, (3 - r) * 0.5f, 0f);
+                Vector3 pos = origin + rotation * new Vector3(column * -1.02f, (3 - row) * 0.5f, 0f);
                 ServersideQoLZDO sign = PlacePiece(
                     pos, Prefabs.Sign, rotation, CreatorMarkers.DestructionTimeout);
                 if (sign == null) continue;
@@ -329,9 +329,9 @@ namespace BririVel
                     int stock = items.Where(item => ItemMatchesQuery(item, target.Key))
                         .Sum(item => item.m_stack);
                     return new TargetStatus(target.Key, stock, target.Value);
-                }).Where(x => x.Current < x.Target)
-                  .OrderBy(x => x.Target <= 0 ? 1d : (double)x.Current / x.Target)
-                  .ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)
+                }).Where(status => status.Current < status.Target)
+                  .OrderBy(status => status.Target <= 0 ? 1d : (double)status.Current / status.Target)
+                  .ThenBy(status => status.Name, StringComparer.CurrentCultureIgnoreCase)
                   .Take(3).ToList();
                 if (missing.Count == 0) {
                     string fulfilled = "<color=#80ffff>" +
@@ -342,16 +342,16 @@ namespace BririVel
                     WriteRequestText(sign, fulfilled);
                     continue;
                 }
-                StringBuilder b = new StringBuilder("<color=#80ffff>")
+                StringBuilder builder = new StringBuilder("<color=#80ffff>")
                     .Append(WarehouseLocalization.Text(language, "shopping.title"));
                 foreach (TargetStatus item in missing) {
                     // Everything listed is below target, so the entries are only red (none in
                     // stock) or orange (some); green can't be reached here.
                     string colour = item.Current <= 0 ? "#ff6666" : item.Current < item.Target ? "#ffb347" : "#80ff80";
-                    b.Append("\n<color=").Append(colour).Append('>').Append(item.Name).Append(' ')
+                    builder.Append("\n<color=").Append(colour).Append('>').Append(item.Name).Append(' ')
                      .Append(FormatAmount(item.Current)).Append('/').Append(FormatAmount(item.Target));
                 }
-                WriteRequestText(sign, b.ToString());
+                WriteRequestText(sign, builder.ToString());
             }
         }
     }

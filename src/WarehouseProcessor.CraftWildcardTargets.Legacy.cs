@@ -67,9 +67,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         {
             var scored = targets
                 .Select(t => new { Target = t, Distance = t.Aliases.Min(alias => LevenshteinDistance(alias, normalized)) })
-                .Where(x => x.Distance <= 2)
-                .OrderBy(x => x.Distance)
-                .ThenBy(x => x.Target.Priority)
+                .Where(candidate => candidate.Distance <= 2)
+                .OrderBy(candidate => candidate.Distance)
+                .ThenBy(candidate => candidate.Target.Priority)
                 .ToList();
             // A fuzzy match is accepted only when it is unambiguous: either it is the single
             // candidate, or it is strictly closer than the runner-up. Two targets tied at the best
@@ -98,7 +98,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         }
 
         var recipe = target.Recipe;
-        var resources = target.Resources.Where(x => x?.m_resItem != null && !x.m_upgraderResource && (x.GetAmount(level) > 0)).ToList();
+        var resources = target.Resources.Where(requirement => requirement?.m_resItem != null && !requirement.m_upgraderResource && (requirement.GetAmount(level) > 0)).ToList();
         // Alternative ingredients (Mead base water, for example) are listed as
         // several configured requirements, but Valheim consumes exactly one of
         // them. Search the full source set and request only the configured
@@ -108,7 +108,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             // Only one of several alternative ingredients is consumed, so the first one the stores
             // plus output can cover for the whole count is chosen. If none is covered, the first
             // listed one is requested anyway, so the reply still names a concrete shortfall.
-            var available = resources.FirstOrDefault(x => StockFor(stores, registry, output, x.m_resItem!.name) >= x.GetAmount(level) * count);
+            var available = resources.FirstOrDefault(requirement => StockFor(stores, registry, output, requirement.m_resItem!.name) >= requirement.GetAmount(level) * count);
             resources = new List<Piece.Requirement> { available ?? resources[0] };
         }
 
@@ -129,7 +129,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             // ingredients, e.g. 10 wood in output with 6 reserved leaves 4 usable.
             reserved.TryGetValue(itemName, out var previous);
             var already = Math.Max(0,
-            output.Items.Where(x => x != null && x.m_stack > 0 && ItemMatchesQuery(x, itemName)).Sum(x => x.m_stack) - previous);
+            output.Items.Where(item => item != null && item.m_stack > 0 && ItemMatchesQuery(item, itemName)).Sum(item => item.m_stack) - previous);
             // The full need is reserved even when only part is delivered, so later ingredients of
             // the same item see the output as claimed.
             reserved[itemName] = previous + need;
@@ -162,8 +162,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         IInventory output, string query)
     {
         return stores.Select(store => InventoryFor(registry, store)).Concat(new[] { output })
-            .Where(inv => inv != null).SelectMany(inv => inv!.Items)
-            .Where(x => x is { m_stack: > 0 } && ItemMatchesQuery(x, query)).Sum(x => x.m_stack);
+            .Where(inventory => inventory != null).SelectMany(inventory => inventory!.Items)
+            .Where(item => item is { m_stack: > 0 } && ItemMatchesQuery(item, query)).Sum(item => item.m_stack);
     }
 
     private string ProcessWildcardRequest(
@@ -293,7 +293,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         // At most 20 entries are read. Any malformed entry rejects the whole target list instead
         // of keeping a partial one.
         foreach (var raw in (payload ?? string.Empty).Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
-                     .Select(x => x.Trim()).Where(x => x.Length > 0).Take(20))
+                     .Select(entry => entry.Trim()).Where(entry => entry.Length > 0).Take(20))
         {
             if (!TryParseRequest(raw, out var item, out var amount)) return false;
             targets[item] = amount; // Duplicate item lines mean latest instruction wins.
@@ -302,7 +302,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     }
 
     private static string SerializeTargets(Dictionary<string, int> targets) =>
-        string.Join("\n", targets.Select(x => x.Key + "\t" + x.Value.ToString(CultureInfo.InvariantCulture)));
+        string.Join("\n", targets.Select(target => target.Key + "\t" + target.Value.ToString(CultureInfo.InvariantCulture)));
 
     internal static Dictionary<string, int> DeserializeTargets(string value)
     {
@@ -345,7 +345,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         if (existing != null)
         {
             // Independent creation attempts can race; remove nearby duplicates.
-            const float helpRange2 = 2.5f * 2.5f;
+            const float helpRange2 = HelpSignRange * HelpSignRange;
             // Only duplicates this processor placed itself, and within 2.5 m of the input sign,
             // are destroyed. Help signs players placed are never touched.
             foreach (var duplicate in _signs.Where(sign => !ReferenceEquals(sign, existing) && PlacedByWarehouse(sign) && sign.ZDO.GetBool(HelpChildKey) &&
@@ -414,10 +414,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     {
         var start = inputSign.ZDO.GetPosition();
         // Only help signs within 2.5 m of the IN sign count, nearest first.
-        return WorldObjectsNear(start).Where(x => x.GetBool(HelpChildKey) &&
-                                                 !string.IsNullOrWhiteSpace(x.GetString(HelpGroupKey)))
-            .Select(x => new { x, d = (x.GetPosition() - start).sqrMagnitude })
-            .Where(a => a.d <= 2.5f * 2.5f)
-            .OrderBy(a => a.d).Select(a => a.x).ToList();
+        return WorldObjectsNear(start).Where(zdo => zdo.GetBool(HelpChildKey) &&
+                                                 !string.IsNullOrWhiteSpace(zdo.GetString(HelpGroupKey)))
+            .Select(zdo => new { zdo, distance2 = (zdo.GetPosition() - start).sqrMagnitude })
+            .Where(candidate => candidate.distance2 <= HelpSignRange * HelpSignRange)
+            .OrderBy(candidate => candidate.distance2).Select(candidate => candidate.zdo).ToList();
     }
 }

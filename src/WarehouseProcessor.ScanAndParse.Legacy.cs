@@ -55,8 +55,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             }
             // The note search uses the label distance rather than the marker range, so storage
             // chests can be tagged from a different distance than endpoints.
-            float receiptDistance = ServersideQoL.ConfigBase<WarehouseConfig>.Instance.LabelDistance.Value;
-            float receiptDistance2 = receiptDistance * receiptDistance;
+            float labelDistance = WarehouseConfig.Instance.LabelDistance.Value;
+            float labelDistance2 = labelDistance * labelDistance;
             HashSet<ZDO> noteChests = [];
             foreach (PersistedSign sign in signs)
             {
@@ -70,7 +70,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
                     || !string.IsNullOrWhiteSpace(sign.Zdo.GetString(InfoWarehouseKey, string.Empty))
                     || !string.IsNullOrWhiteSpace(sign.Zdo.GetString(BoardWarehouseKey, string.Empty))
                     || !string.IsNullOrWhiteSpace(sign.Zdo.GetString(StatsWarehouseKey, string.Empty))) continue;
-                ZDO? chest = lookup.Nearest(sign.Zdo, receiptDistance2);
+                ZDO? chest = lookup.Nearest(sign.Zdo, labelDistance2);
                 if (chest is not null) noteChests.Add(chest);
             }
             signMs = total.ElapsedMilliseconds - phaseMs;
@@ -297,21 +297,21 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
     private static IEnumerable<Piece> BuildPieces() =>
         (ObjectDB.instance?.m_items ?? [])
-            .Where(item => (UnityEngine.Object)item != null && item.GetComponent<ItemDrop>() != null)
+            .Where(item => item != null && item.GetComponent<ItemDrop>() != null)
             .Select(item => item.GetComponent<ItemDrop>().m_itemData?.m_shared?.m_buildPieces)
-            .Where(table => (UnityEngine.Object)table != null)
+            .Where(table => table != null)
             .SelectMany(table => table.m_pieces, (table, go) => new
             {
                 table,
                 go
             })
-            .Where(a => (UnityEngine.Object)a.go != null)
-            .Select(a => a.go.GetComponent<Piece>())
+            .Where(pair => pair.go != null)
+            .Select(pair => pair.go.GetComponent<Piece>())
             .Where(piece =>
-                (UnityEngine.Object)piece != null &&
+                piece != null &&
                 piece.m_enabled &&
                 piece.m_resources != null &&
-                piece.m_resources.Any(x => (UnityEngine.Object)x?.m_resItem != null))
+                piece.m_resources.Any(requirement => requirement?.m_resItem != null))
             .Distinct();
 
     private static void CapturePieceNames(Localization localization, Dictionary<string, string> displayNames)
@@ -333,7 +333,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             Resources = r.m_resources,
             MaxLevel = Math.Max(1, r.m_item.m_itemData.m_shared.m_maxQuality),
             Priority = r.m_amount == 1 ? 0 : 1,
-            Aliases = new(RecipeAliases(r).Where(x => x.Length > 0))
+            Aliases = new(RecipeAliases(r).Where(alias => alias.Length > 0))
         }).ToList();
         foreach (Piece piece in BuildPieces())
         {
@@ -355,8 +355,8 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     // Recipes that are disabled, have no item or carry no usable requirements
     // are skipped.
     private static List<Recipe> CraftableRecipes() => (ObjectDB.instance?.m_recipes ?? [])
-        .Where(r => (UnityEngine.Object)r != null && r.m_enabled && (UnityEngine.Object)r.m_item != null
+        .Where(r => r != null && r.m_enabled && r.m_item != null
             && r.m_item.m_itemData?.m_shared != null && r.m_resources != null
-            && r.m_resources.Any(x => (UnityEngine.Object)x?.m_resItem != null))
+            && r.m_resources.Any(requirement => requirement?.m_resItem != null))
         .ToList();
 }
