@@ -32,7 +32,7 @@ namespace BririVel
                 var cells = statsGroup.GroupBy(x => x.ZDO.GetInt(StatsCellKey, -1)).ToDictionary(x => x.Key, x => x.First());
                 // Groups without cell 12 are not drawn at all, not even the header or the sleep
                 // screen.
-                if (!cells.TryGetValue(12, out _))
+                if (!cells.TryGetValue(StatsAnchorCell, out _))
                 {
                     continue;
                 }
@@ -58,7 +58,7 @@ namespace BririVel
                 }
                 // The wake distance is floored at 1, so a zero or negative setting still leaves
                 // some wake range.
-                var wakeDistance = Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.BoardWakeDistance.Value);
+                var wakeDistance = Mathf.Max(1f, WarehouseConfig.Instance.BoardWakeDistance.Value);
                 var awake = IsPanelAwake(peers, cells.Values, wakeDistance);
                 WriteBoardCell(cells, 0, "<color=#80ffff>" + WarehouseLocalization.Text(language, "stats.title") + "\n" + id.ToUpperInvariant());
                 // A sleeping board skips every history query and fills cells 4-15 with the sleep
@@ -76,9 +76,8 @@ namespace BririVel
                     }
                     continue;
                 }
-                var display = ConfigBase<WarehouseConfig>.Instance;
                 // Each page stays up for at least 3 seconds.
-                var pageSeconds = Math.Max(3f, display.BoardPageSeconds.Value);
+                var pageSeconds = Math.Max(3f, WarehouseConfig.Instance.BoardPageSeconds.Value);
                 // The network overview is a fifth page, shown only when the network has more than
                 // one warehouse id.
                 var pageCount = NetworkWarehouseIds(network).Count > 1 ? 5 : 4;
@@ -86,19 +85,19 @@ namespace BririVel
                 // counts Unix seconds, so every board with the same page time is on the same page.
                 // For example, with 10 s pages at 1,000,005 s, 100000 % 4 gives page 0. A manual
                 // page outside 1-4 falls into the default branch, the overview.
-                var automaticPage = control?.Page - 1 ?? (int)((WarehouseClock.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds / pageSeconds) % pageCount;
+                var currentPage = control?.Page - 1 ?? (int)((WarehouseClock.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds / pageSeconds) % pageCount;
                 // Default period per page: page 0 uses 1 day, page 3 uses 365 days, and the others
                 // use 30. Manual days replace these on every page.
-                var days = control?.Days ?? (automaticPage == 0 ? 1 : automaticPage == 3 ? 365 : 30);
-                WriteBoardCell(cells, 1, "<color=white>" + WarehouseLocalization.Text(language, "stats.period") + "\n" + (control?.Days != null ? WarehouseLocalization.Format(language, "stats.days", days) : automaticPage == 0 ? WarehouseLocalization.Text(language, "stats.today") : automaticPage == 1 ? "7 / 30 / " + 365 : WarehouseLocalization.Format(language, "stats.days", days)));
-                WriteBoardCell(cells, 2, $"<color=white>{WarehouseLocalization.Text(language, "board.page")}\n{automaticPage + 1} / {pageCount}");
+                var days = control?.Days ?? (currentPage == 0 ? 1 : currentPage == 3 ? 365 : 30);
+                WriteBoardCell(cells, 1, "<color=white>" + WarehouseLocalization.Text(language, "stats.period") + "\n" + (control?.Days != null ? WarehouseLocalization.Format(language, "stats.days", days) : currentPage == 0 ? WarehouseLocalization.Text(language, "stats.today") : currentPage == 1 ? "7 / 30 / " + 365 : WarehouseLocalization.Format(language, "stats.days", days)));
+                WriteBoardCell(cells, 2, $"<color=white>{WarehouseLocalization.Text(language, "board.page")}\n{currentPage + 1} / {pageCount}");
                 WriteBoardCell(cells, 3, "<color=white>" + WarehouseLocalization.Text(language, "stats.tracked_since") + "\n" + DayLabel(history.FirstDayKey, true));
                 // The window and per-item sums are computed once and shared by the pages below.
                 var window = history.Window(days);
                 var incoming = history.SumItems(days, true);
                 var outgoing = history.SumItems(days, false);
                 var lines = new List<BoardMessage>();
-                switch (automaticPage)
+                switch (currentPage)
                 {
                     case 0:
                     {
@@ -157,7 +156,7 @@ namespace BririVel
                         var hasConfidence = history.TrackedDays >= Math.Min(7, days);
                         // Without confidence this is empty, so the first-to-empty forecast below
                         // shows "-".
-                        var risingVisible = hasConfidence ? net : new Dictionary<string, int>();
+                        var eligible = hasConfidence ? net : new Dictionary<string, int>();
                         lines.Add(TokenAt(language, "stats.rising", risingAll, 0, "#80ff80"));
                         lines.Add(TokenAt(language, "stats.rising", risingAll, 1, "#80ff80"));
                         lines.Add(TokenAt(language, "stats.falling", fallingAll, 0, "#ff6666"));
@@ -165,7 +164,7 @@ namespace BririVel
                         // Days until empty equals stock divided by the average daily loss. For
                         // example, 120 in stock with a net of -300 over 30 days means 10 per day,
                         // so 12 days. Only items still in stock and losing count.
-                        var firstToEmpty = risingVisible.Where(x => x.Value < 0 && history.CurrentStock.GetValueOrDefault(x.Key) > 0).Select(x => new { x.Key, Days = history.CurrentStock.GetValueOrDefault(x.Key) / (-x.Value / (double)days) }).OrderBy(x => x.Days).FirstOrDefault();
+                        var firstToEmpty = eligible.Where(x => x.Value < 0 && history.CurrentStock.GetValueOrDefault(x.Key) > 0).Select(x => new { x.Key, Days = history.CurrentStock.GetValueOrDefault(x.Key) / (-x.Value / (double)days) }).OrderBy(x => x.Days).FirstOrDefault();
                         lines.Add(Metric(language, "stats.empty_first", firstToEmpty == null ? "-" : LocalizedTokenName(firstToEmpty.Key, language), "#ffb347"));
                         lines.Add(Metric(language, "stats.eta", firstToEmpty == null ? "-" : firstToEmpty.Days.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " d", "#ffb347"));
                         var currentWindow = history.Window(days);

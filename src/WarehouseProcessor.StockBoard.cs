@@ -22,15 +22,15 @@ namespace BririVel
                 .Select(group => new StockEntry(group.Key, LocalizedItemName(group.First(), language), group.Sum(item => item.m_stack)))
                 .OrderBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
-            int authoritative = stores.Count(store => registry.GetState(store) != null && !InventoryFor(registry, store).Items.Any(item => item != null && item.m_stack > 0));
-            int unverified = Math.Max(0, stores.Count - authoritative);
-            double occupancy = stores.Count == 0 ? 0 : (double)unverified / stores.Count;
+            int emptyChests = stores.Count(store => registry.GetState(store) != null && !InventoryFor(registry, store).Items.Any(item => item != null && item.m_stack > 0));
+            int occupiedChests = Math.Max(0, stores.Count - emptyChests);
+            double occupancy = stores.Count == 0 ? 0 : (double)occupiedChests / stores.Count;
             // Percent settings are clamped to 0–100 and turned into fractions.
-            double warningThreshold = Mathf.Clamp(ConfigBase<WarehouseConfig>.Instance.CapacityWarningPercent.Value, 0, 100) / 100.0;
+            double warningThreshold = Mathf.Clamp(WarehouseConfig.Instance.CapacityWarningPercent.Value, 0, 100) / 100.0;
             // Critical is clamped to lie between the warning setting and 100.
-            double criticalThreshold = Mathf.Clamp(ConfigBase<WarehouseConfig>.Instance.CapacityCriticalPercent.Value, ConfigBase<WarehouseConfig>.Instance.CapacityWarningPercent.Value, 100) / 100.0;
+            double criticalThreshold = Mathf.Clamp(WarehouseConfig.Instance.CapacityCriticalPercent.Value, WarehouseConfig.Instance.CapacityWarningPercent.Value, 100) / 100.0;
             string colour = occupancy >= criticalThreshold ? "#ff6666" : occupancy >= warningThreshold ? "#ffb347" : "#80ff80";
-            string occupancyValue = occupancy >= criticalThreshold ? WarehouseLocalization.Text(language, "board.expand") : unverified.ToString() + " / " + stores.Count.ToString();
+            string occupancyValue = occupancy >= criticalThreshold ? WarehouseLocalization.Text(language, "board.expand") : occupiedChests.ToString() + " / " + stores.Count.ToString();
             // A recorded no-space state overrides the colour and the value computed above.
             if (_noSpace.ContainsKey(id))
             {
@@ -45,18 +45,18 @@ namespace BririVel
                 // Signs are keyed by cell index; signs without one fall under -1. When two signs
                 // claim the same cell, the first is used.
                 Dictionary<int, ServersideQoLZDO> cells = group.GroupBy(sign => sign.ZDO.GetInt(BoardCellKey, -1)).ToDictionary(x => x.Key, x => x.First());
-                ServersideQoLZDO matrix;
-                if (!cells.TryGetValue(12, out matrix)) matrix = group.First();
-                float wakeDistance = Mathf.Max(1f, ConfigBase<WarehouseConfig>.Instance.BoardWakeDistance.Value);
-                bool artificialAwake = IsPanelAwake(peers, cells.Values, wakeDistance);
+                ServersideQoLZDO anchor;
+                if (!cells.TryGetValue(BoardAnchorCell, out anchor)) anchor = group.First();
+                float wakeDistance = Mathf.Max(1f, WarehouseConfig.Instance.BoardWakeDistance.Value);
+                bool awake = IsPanelAwake(peers, cells.Values, wakeDistance);
                 BoardVisitState visit;
                 // On first sight the baseline is stored with no changes. Going to sleep clears
                 // changes but keeps the baseline. Waking diffs against that baseline, then
                 // rebaselines and shows the summary for at least 2 s.
-                if (!_boardVisits.TryGetValue(group.Key, out visit)) { visit = new BoardVisitState { Awake = artificialAwake }; visit.Baseline = CloneSnapshot(stockByToken); _boardVisits[group.Key] = visit; }
-                else if (visit.Awake && !artificialAwake) { visit.Awake = false; visit.Changes.Clear(); }
-                else if (!visit.Awake && artificialAwake) { visit.Awake = true; visit.Changes = CalculateChanges(visit.Baseline, stockByToken); visit.Baseline = CloneSnapshot(stockByToken); visit.SummaryUntil = WarehouseClock.UtcNow.AddSeconds(Math.Max(2f, ConfigBase<WarehouseConfig>.Instance.VisitSummarySeconds.Value)); }
-                if (!artificialAwake)
+                if (!_boardVisits.TryGetValue(group.Key, out visit)) { visit = new BoardVisitState { Awake = awake }; visit.Baseline = CloneSnapshot(stockByToken); _boardVisits[group.Key] = visit; }
+                else if (visit.Awake && !awake) { visit.Awake = false; visit.Changes.Clear(); }
+                else if (!visit.Awake && awake) { visit.Awake = true; visit.Changes = CalculateChanges(visit.Baseline, stockByToken); visit.Baseline = CloneSnapshot(stockByToken); visit.SummaryUntil = WarehouseClock.UtcNow.AddSeconds(Math.Max(2f, WarehouseConfig.Instance.VisitSummarySeconds.Value)); }
+                if (!awake)
                 {
                     // A sleeping board drops any pending search notice, so waking never shows a
                     // stale one.
@@ -65,10 +65,10 @@ namespace BririVel
                     WriteBoardCell(cells, 1, "<color=#8090a0>" + WarehouseLocalization.Text(language, "board.display_sleeping"));
                     WriteBoardCell(cells, 2, "<color=white>" + WarehouseLocalization.Format(language, "board.wake", wakeDistance.ToString("0.#", CultureInfo.InvariantCulture)));
                     WriteBoardCell(cells, 3, "<color=" + colour + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + occupancyValue);
-                    SleepDisplayPolicy.Layout sleep = SleepDisplayPolicy.Create(WarehouseLocalization.Text(language, "board.sleep_word"), 12);
+                    SleepDisplayPolicy.Layout sleep = SleepDisplayPolicy.Create(WarehouseLocalization.Text(language, "board.sleep_word"), BoardPageSize);
                     // The sleep text fills cells 4–15, and label characters are tinted differently
                     // from padding.
-                    for (int cell = 0; cell < 12; cell++) { string cellColour = cell < sleep.LabelLength ? "#80ffff" : "#8090a0"; WriteBoardCell(cells, cell + 4, string.Format("<color={0}><size=200%>{1}", cellColour, sleep.Text[cell])); }
+                    for (int cell = 0; cell < BoardPageSize; cell++) { string cellColour = cell < sleep.LabelLength ? "#80ffff" : "#8090a0"; WriteBoardCell(cells, cell + 4, string.Format("<color={0}><size=200%>{1}", cellColour, sleep.Text[cell])); }
                     continue;
                 }
                 RequestSearchNotice searchNotice;
@@ -129,8 +129,8 @@ namespace BririVel
                 bool networkPage = control == null && NetworkWarehouseIds(network).Count > 1;
                 // Ceiling division, so an empty view still has one page. For example, 25 entries
                 // give 3 pages, or 4 with the network page.
-                int searchPages = Math.Max(1, (view.Count + 12 - 1) / 12), pages = searchPages + (networkPage ? 1 : 0);
-                double pageSeconds = Math.Max(2f, ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value);
+                int searchPages = Math.Max(1, (view.Count + BoardPageSize - 1) / BoardPageSize), pages = searchPages + (networkPage ? 1 : 0);
+                double pageSeconds = Math.Max(2f, WarehouseConfig.Instance.BoardPageSeconds.Value);
                 // Without a control, the page comes from Unix-epoch seconds divided by
                 // pageSeconds, modulo pages. Every board therefore rotates in step with no stored
                 // state. For example, pageSeconds 5, pages 3, 1000 s gives 200 % 3 = 2, the third
@@ -139,18 +139,18 @@ namespace BririVel
                 int page = control == null ? (int)(WarehouseClock.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds / pageSeconds) % pages : Mathf.Clamp(control.Page.GetValueOrDefault(1) - 1, 0, pages - 1);
                 if (networkPage && page == 0)
                 {
-                    var network2 = GetNetworkOverview(language, network, containers, markerRange2, registry);
+                    var overview = GetNetworkOverview(language, network, containers, markerRange2, registry);
                     WriteBoardCell(cells, 0, "<color=#80ffff>" + WarehouseLocalization.Text(language, "network.active"));
                     WriteBoardCell(cells, 1, "<color=white>" + WarehouseLocalization.Text(language, "network.local") + "\n" + id.ToUpperInvariant());
                     WriteBoardCell(cells, 2, string.Format("<color=white>{0}\n1 / {1}", WarehouseLocalization.Text(language, "board.page"), pages));
                     WriteBoardCell(cells, 3, "<color=" + colour + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + occupancyValue);
                     // Only the first 12 overview rows are shown. The overview holds one row per
                     // warehouse plus four totals.
-                    for (int cell = 0; cell < 12; cell++) WriteBoardCell(cells, cell + 4, cell < network2.Rows.Count ? "<color=white>" + network2.Rows[cell].Name + "\n<color=" + network2.Rows[cell].Color + ">" + network2.Rows[cell].Value : "<color=white>-");
+                    for (int cell = 0; cell < BoardPageSize; cell++) WriteBoardCell(cells, cell + 4, cell < overview.Rows.Count ? "<color=white>" + overview.Rows[cell].Name + "\n<color=" + overview.Rows[cell].Color + ">" + overview.Rows[cell].Value : "<color=white>-");
                     continue;
                 }
                 int searchPage = page - (networkPage ? 1 : 0);
-                List<StockEntry> shown = view.Skip(searchPage * 12).Take(12).ToList();
+                List<StockEntry> shown = view.Skip(searchPage * BoardPageSize).Take(BoardPageSize).ToList();
                 // The header shows the initials of the first and last entries on this page.
                 string range = shown.Count == 0 ? WarehouseLocalization.Text(language, "board.no_matches") : Initial(shown.First().Name) + " - " + Initial(shown.Last().Name);
                 WriteBoardCell(cells, 0, "<color=#80ffff>" + WarehouseLocalization.Text(language, "board.warehouse") + "\n" + id.ToUpperInvariant());
@@ -159,7 +159,7 @@ namespace BririVel
                 WriteBoardCell(cells, 1, "<color=" + modeColour + ">" + WarehouseLocalization.Text(language, "board.stock") + "\n" + filter);
                 WriteBoardCell(cells, 2, string.Format("<color={0}>{1}\n{2} / {3}", modeColour, WarehouseLocalization.Text(language, "board.page"), page + 1, pages));
                 WriteBoardCell(cells, 3, "<color=" + colour + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + occupancyValue);
-                for (int cell = 0; cell < 12; cell++) WriteBoardCell(cells, cell + 4, cell < shown.Count ? "<color=white>" + shown[cell].Name + "\n<color=#80ffff>" + FormatAmount(shown[cell].Amount) : "<color=white>-");
+                for (int cell = 0; cell < BoardPageSize; cell++) WriteBoardCell(cells, cell + 4, cell < shown.Count ? "<color=white>" + shown[cell].Name + "\n<color=#80ffff>" + FormatAmount(shown[cell].Amount) : "<color=white>-");
             }
         }
         private List<string> NetworkWarehouseIds(List<WarehouseNode> network)
@@ -184,7 +184,7 @@ namespace BririVel
             }));
             // The cached overview is reused only if the signature matches, it is not marked dirty,
             // and it is younger than the scan interval (minimum 3 s).
-            if (_networkOverview != null && !_networkOverviewDirty && _networkOverview.Signature == signature && (WarehouseClock.UtcNow - _networkOverviewAt).TotalSeconds < Math.Max(3f, ConfigBase<WarehouseConfig>.Instance.ScanInterval.Value)) return _networkOverview;
+            if (_networkOverview != null && !_networkOverviewDirty && _networkOverview.Signature == signature && (WarehouseClock.UtcNow - _networkOverviewAt).TotalSeconds < Math.Max(3f, WarehouseConfig.Instance.ScanInterval.Value)) return _networkOverview;
 
             List<BoardMessage> messages = new List<BoardMessage>();
             int chests = 0, stock = 0;
