@@ -114,14 +114,14 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         after ??= new Dictionary<string, StockEntry>(StringComparer.OrdinalIgnoreCase);
         return before.Keys.Union(after.Keys, StringComparer.OrdinalIgnoreCase)
             .Select(key => {
-                StockEntry start = before.TryGetValue(key, out StockEntry value) ? value : null;
-                StockEntry end = after.TryGetValue(key, out StockEntry value2) ? value2 : null;
+                StockEntry start = before.TryGetValue(key, out StockEntry beforeEntry) ? beforeEntry : null;
+                StockEntry end = after.TryGetValue(key, out StockEntry afterEntry) ? afterEntry : null;
                 return new StockChange(end?.Name ?? start?.Name ?? key, (end?.Amount ?? 0) - (start?.Amount ?? 0));
             })
             .Where(x => x.Amount != 0)
             .OrderByDescending(x => Math.Abs(x.Amount))
             .ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)
-            .Take(12)
+            .Take(BoardPageSize)
             .ToList();
     }
 
@@ -134,7 +134,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         WriteBoardCell(cells, 1, "<color=#ffb347>" + heading);
         WriteBoardCell(cells, 2, $"<color=white>{WarehouseLocalization.Text(language, "board.positions")}\n{messages.Count}");
         WriteBoardCell(cells, 3, "<color=" + capacityColor + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + capacityLabel);
-        for (int i = 0; i < 12; i++) {
+        for (int i = 0; i < BoardPageSize; i++) {
             string text = i < messages.Count ? "<color=white>" + messages[i].Name + "\n<color=" + messages[i].Color + ">" + messages[i].Value : "<color=white>-";
             WriteBoardCell(cells, i + 4, text);
         }
@@ -143,17 +143,17 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
     private static void WriteRequestSearchBoard(Dictionary<int, ServersideQoLZDO> cells, string id, string language, RequestSearchNotice search, string capacityColor, string capacityLabel) {
         // Ceiling division with a floor of one page: 25 matches give 3 pages, and 0 matches still
         // show "1 / 1".
-        int pages = Math.Max(1, (search.Matches.Count + 12 - 1) / 12);
+        int pages = Math.Max(1, (search.Matches.Count + BoardPageSize - 1) / BoardPageSize);
         double period = pages == 1 ? 10d : 8d;
         // The page advances every 8 s across pages and wraps. With 3 pages, 20 s elapsed gives
         // 20/8 = 2, shown as "3 / 3".
         int page = Math.Min(pages - 1, (int)((WarehouseClock.UtcNow - search.StartedAt).TotalSeconds / period) % pages);
-        List<RequestSuggestion> visible = search.Matches.Skip(page * 12).Take(12).ToList();
+        List<RequestSuggestion> visible = search.Matches.Skip(page * BoardPageSize).Take(BoardPageSize).ToList();
         WriteBoardCell(cells, 0, "<color=#80ffff>" + WarehouseLocalization.Text(language, "board.warehouse") + "\n" + id.ToUpperInvariant());
         WriteBoardCell(cells, 1, "<color=#ffb347>" + WarehouseLocalization.Text(language, "request.suggestions") + "\n" + search.Query.ToUpperInvariant());
         WriteBoardCell(cells, 2, $"<color=white>{WarehouseLocalization.Text(language, "board.page")}\n{page + 1} / {pages}");
         WriteBoardCell(cells, 3, "<color=" + capacityColor + ">" + WarehouseLocalization.Text(language, "board.chests") + "\n" + capacityLabel);
-        for (int index = 0; index < 12; index++) {
+        for (int index = 0; index < BoardPageSize; index++) {
             string text = "<color=white>-";
             if (index < visible.Count) {
                 var match = visible[index];
@@ -270,7 +270,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
     private static bool TryLabelCategory(string label, out WarehouseCategories.Category category) {
         category = WarehouseCategories.Category.None;
-        return !string.IsNullOrEmpty(label) && label.IndexOf("\u001F", StringComparison.Ordinal) < 0
+        return !string.IsNullOrEmpty(label) && label.IndexOf(LabelSeparator, StringComparison.Ordinal) < 0
             && WarehouseCategories.TryParse(Normalize(label), out category);
     }
 
@@ -285,7 +285,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
            && TryLabelCategory(label, out WarehouseCategories.Category category)
            && category == WarehouseCategories.Category.Misc;
 
-    private static string LabelForLog(string label) => PlainText(label ?? string.Empty).Replace("\u001F", " + ").Trim();
+    private static string LabelForLog(string label) => PlainText(label ?? string.Empty).Replace(LabelSeparator, " + ").Trim();
 
     /// <summary>
     /// Exact alias equality after normalising, not a substring search.
@@ -300,9 +300,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         string cacheKey = prefabName + "\u0001" + token;
         if (AliasCache.TryGetValue(cacheKey, out string[] cached)) return cached;
 
-        string lookupKey = token.Length > 0 && EnglishNames.TryGetValue(token, out string en) ? en : null;
-        string germanKey = token.Length > 0 && GermanNames.TryGetValue(token, out string de) ? de : null;
-        string[] aliases = WarehouseText.BuildAliases(prefabName, token, lookupKey, germanKey);
+        string englishName = token.Length > 0 && EnglishNames.TryGetValue(token, out string en) ? en : null;
+        string germanName = token.Length > 0 && GermanNames.TryGetValue(token, out string de) ? de : null;
+        string[] aliases = WarehouseText.BuildAliases(prefabName, token, englishName, germanName);
         AliasCache[cacheKey] = aliases;
         return aliases;
     }
@@ -326,11 +326,10 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             // lack the translated names.
             AliasCache.Clear();
             BuildAliasOwners();
-            string configPath = Paths.ConfigPath;
             // One row per token known in German, sorted by token. Names missing in a table leave
             // an empty column.
             File.WriteAllLines(
-                Path.Combine(configPath, "BririVel-items-en-de.tsv"),
+                Path.Combine(Paths.ConfigPath, "BririVel-items-en-de.tsv"),
                 new[] { "Prefab\tToken\tEnglish\tDeutsch" }.Concat(GermanNames.Keys.OrderBy(k => k).Select(token =>
                     Value(PrefabNames, token) + "\t" + token + "\t" +
                     Value(EnglishNames, token) + "\t" + Value(GermanNames, token))));

@@ -112,7 +112,7 @@ namespace BririVel
 
         private static bool PlacedByWarehouse(ServersideQoLZDO sign)
         {
-            Processor.CreatorMarkers markers = default;
+            CreatorMarkers markers = default;
             return sign.IsModCreator(ref markers) && markers == CreatorMarkers.Warehouse;
         }
 
@@ -192,10 +192,9 @@ namespace BririVel
             var match = Regex.Match((plain ?? string.Empty).Trim(), @"^(?<name>.*\D)\s+\d+$", RegexOptions.CultureInvariant);
             if (!match.Success) return false;
             var stripped = match.Groups["name"].Value.Trim();
-            var normalized = Normalize(plain);
             // The count is stripped only when the full text is not itself an alias but the
             // stripped name is one. An alias containing a number therefore stays whole.
-            if (AliasOwners.ContainsKey(normalized) || !AliasOwners.ContainsKey(Normalize(stripped))) return false;
+            if (AliasOwners.ContainsKey(Normalize(plain)) || !AliasOwners.ContainsKey(Normalize(stripped))) return false;
             name = stripped;
             return true;
         }
@@ -414,7 +413,7 @@ namespace BririVel
             _cyclePingAverage = _cyclePingMaximum = 0;
             _cycleLocalQualityMinimum = _cycleRemoteQualityMinimum = 1f;
             _cycleOutBytesPerSecond = _cycleInBytesPerSecond = 0f;
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) return;
+            if (ZNet.instance == null) return;
             try
             {
                 ZNet.instance.GetNetStats(out float localQuality, out float remoteQuality, out int ping,
