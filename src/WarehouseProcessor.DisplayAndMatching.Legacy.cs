@@ -18,13 +18,12 @@ namespace BririVel;
 
 public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<Sign>>
 {
-    private void CaptureStatsControl(string group, System.Collections.Generic.Dictionary<int, ServersideQoLZDO> cells, int cell, bool allowDays, bool allowPage)
+    private void CaptureStatsControl(string group, Dictionary<int, ServersideQoLZDO> cells, int cell, bool allowDays, bool allowPage)
     {
-        int result;
-        if (!cells.TryGetValue(cell, out var control)) return;
-        string rendered = control.ZDO.GetString(BoardRenderedTextKey, string.Empty);
-        string text = PlainText(control.Vars.GetText(""));
-        string plain = text.Trim();
+        int number;
+        if (!cells.TryGetValue(cell, out var record)) return;
+        string rendered = record.ZDO.GetString(BoardRenderedTextKey, string.Empty);
+        string plain = PlainText(record.Vars.GetText("")).Trim();
         // Only a player edit counts. The check skips boards that were never rendered, and text
         // that still equals what WriteBoardCell stored last.
         if (string.IsNullOrEmpty(rendered) || string.Equals(plain, rendered, StringComparison.Ordinal)) return;
@@ -43,7 +42,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         bool changed = false;
         // Numbers too large for int parse as -1 and are discarded.
         var numbers = Regex.Matches(plain, @"\d+").Cast<Match>()
-            .Select(match => int.TryParse(match.Value, out result) ? result : -1)
+            .Select(match => int.TryParse(match.Value, out number) ? number : -1)
             .Where(value => value >= 0)
             .ToList();
         if (allowDays)
@@ -159,12 +158,12 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
             .Where(x => x.Amount != 0)
             .OrderByDescending(x => Math.Abs(x.Amount))
             .ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)
-            .Take(12)
+            .Take(BoardPageSize)
             .ToList();
     }
 
     private static void WriteBoardMessage(Dictionary<int, ServersideQoLZDO> cells, string id, string language,
-        string heading, System.Collections.Generic.List<BoardMessage> messages, string capacityColor,
+        string heading, List<BoardMessage> messages, string capacityColor,
         string capacityLabel)
     {
         WriteBoardCell(cells, 0, $"<color=#80ffff>{WarehouseLocalization.Text(language, "board.warehouse")}\n{id.ToUpperInvariant()}");
@@ -172,7 +171,7 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         WriteBoardCell(cells, 2, $"<color=white>{WarehouseLocalization.Text(language, "board.positions")}\n{messages.Count}");
         WriteBoardCell(cells, 3, $"<color={capacityColor}>{WarehouseLocalization.Text(language, "board.chests")}\n{capacityLabel}");
         // Always fills all 12 message cells (4..15), so stale entries are cleared with "-".
-        for (int index = 0; index < 12; index++)
+        for (int index = 0; index < BoardPageSize; index++)
         {
             var text = index < messages.Count
                 ? $"<color=white>{messages[index].Name}\n<color={messages[index].Color}>{messages[index].Value}"
@@ -190,19 +189,19 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         string capacityLabel)
     {
         // Ceiling division with at least one page: 25 matches give 3 pages, 0 matches give 1.
-        int pages = Math.Max(1, (search.Matches.Count + 12 - 1) / 12);
+        int pages = Math.Max(1, (search.Matches.Count + BoardPageSize - 1) / BoardPageSize);
         double interval = pages == 1 ? 10.0 : 8.0;
         // The page turns every 8 seconds since the search started, or every 10 with one page, and
         // wraps. Min keeps the index in range.
         int page = Math.Min(pages - 1,
             (int)((WarehouseClock.UtcNow - search.StartedAt).TotalSeconds / interval) % pages);
-        var visible = search.Matches.Skip(page * 12).Take(12).ToList();
+        var visible = search.Matches.Skip(page * BoardPageSize).Take(BoardPageSize).ToList();
 
         WriteBoardCell(cells, 0, $"<color=#80ffff>{WarehouseLocalization.Text(language, "board.warehouse")}\n{id.ToUpperInvariant()}");
         WriteBoardCell(cells, 1, $"<color=#ffb347>{WarehouseLocalization.Text(language, "request.suggestions")}\n{search.Query.ToUpperInvariant()}");
         WriteBoardCell(cells, 2, $"<color=white>{WarehouseLocalization.Text(language, "board.page")}\n{page + 1} / {pages}");
         WriteBoardCell(cells, 3, $"<color={capacityColor}>{WarehouseLocalization.Text(language, "board.chests")}\n{capacityLabel}");
-        for (int cell = 0; cell < 12; cell++)
+        for (int cell = 0; cell < BoardPageSize; cell++)
         {
             string text = "<color=white>-";
             if (cell < visible.Count)
@@ -223,16 +222,16 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
 
     private static void WriteBoardCell(Dictionary<int, ServersideQoLZDO> cells, int cell, string text)
     {
-        if (!cells.TryGetValue(cell, out var control)) return;
-        if (!string.Equals(control.Vars.GetText(""), text, StringComparison.Ordinal))
+        if (!cells.TryGetValue(cell, out var record)) return;
+        if (!string.Equals(record.Vars.GetText(""), text, StringComparison.Ordinal))
         {
             // Ownership is claimed before writing so the change is made by the owner.
-            if (!control.IsOwnerOrUnassigned()) control.ClaimOwnership();
-            control.Vars.SetText(text);
+            if (!record.IsOwnerOrUnassigned()) record.ClaimOwnership();
+            record.Vars.SetText(text);
             // Stores the tag-free text that was written so CaptureStatsControl can tell a player
             // edit from the board's own output. This must stay in step with how
             // CaptureStatsControl trims.
-            control.ZDO.Set(BoardRenderedTextKey, PlainText(text).Trim());
+            record.ZDO.Set(BoardRenderedTextKey, PlainText(text).Trim());
         }
     }
 

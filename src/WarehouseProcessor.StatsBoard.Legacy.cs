@@ -31,10 +31,10 @@ namespace BririVel
                 // claiming the same slot never both get written.
                 Dictionary<int, ServersideQoLZDO> cells = statsGroup.GroupBy(x =>
                     x.ZDO.GetInt(StatsCellKey, -1)).ToDictionary(x => x.Key, x => x.First());
-                ServersideQoLZDO header;
+                ServersideQoLZDO anchor;
                 // A group without a sign at cell 12 is treated as incomplete and is skipped before
                 // any cell is written.
-                if (!cells.TryGetValue(12, out header))
+                if (!cells.TryGetValue(StatsAnchorCell, out anchor))
                 {
                     continue;
                 }
@@ -59,7 +59,7 @@ namespace BririVel
                 // The wake distance is clamped to at least 1, so a zero or negative config value
                 // cannot leave every board permanently asleep.
                 float boardRange = Mathf.Max(1.0f,
-                    ConfigBase<WarehouseConfig>.Instance.BoardWakeDistance.Value);
+                    WarehouseConfig.Instance.BoardWakeDistance.Value);
                 bool awake = IsPanelAwake(peers, cells.Values, boardRange);
                 WriteBoardCell(cells, 0,
                     "<color=#80ffff>" + WarehouseLocalization.Text(language, "stats.title") +
@@ -90,8 +90,8 @@ namespace BririVel
                 }
                 // Page time is clamped to at least 3 seconds, so a tiny config value cannot flip
                 // pages on every tick.
-                double page = Math.Max(3.0,
-                    ConfigBase<WarehouseConfig>.Instance.BoardPageSeconds.Value);
+                double pageSeconds = Math.Max(3.0,
+                    WarehouseConfig.Instance.BoardPageSeconds.Value);
                 // The network overview page exists only when more than one valid node is present;
                 // otherwise paging cycles through pages 0 to 3.
                 int pageCount = network.Count(x => x.Valid) > 1 ? 5 : 4;
@@ -99,19 +99,18 @@ namespace BririVel
                 // Unix seconds by the page time, so every board shows the same page at once. For
                 // example, with 10-second pages and 5 pages, second 1234 gives 123 % 5 = page 3.
                 int currentPage = control?.Page.HasValue == true ? control.Page.Value - 1 :
-                    (int)(((double)(WarehouseClock.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds) /
-                        page) % pageCount;
+                    (int)((WarehouseClock.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds /
+                        pageSeconds) % pageCount;
                 // Without a manual period, page 0 shows 1 day, page 3 shows 90 days, and all other
                 // pages show 30 days.
                 int selectedDays = control?.Days ?? (currentPage == 0 ? 1 : currentPage == 3 ? 90 : 30);
-                var selectedCells = cells;
                 string periodValue = control?.Days.HasValue == true ?
                     WarehouseLocalization.Format(language, "stats.days", selectedDays) :
                     currentPage == 0 ? WarehouseLocalization.Text(language, "stats.today") :
                     currentPage == 1 ? "7 / 30 / 90" :
                     WarehouseLocalization.Format(language, "stats.days", selectedDays);
                 WriteBoardCell(
-                    selectedCells, 1, "<color=white>" +
+                    cells, 1, "<color=white>" +
                     WarehouseLocalization.Text(language, "stats.period") + "\n" + periodValue);
                 WriteBoardCell(cells, 2,
                     "<color=white>" + WarehouseLocalization.Text(language, "board.page") +
@@ -194,18 +193,18 @@ namespace BririVel
                 {
                     // Net change per item is input minus output, and an item seen on only one side
                     // counts as 0 on the other.
-                    var allTokens = incoming.Keys.Union(outgoing.Keys)
+                    var net = incoming.Keys.Union(outgoing.Keys)
                         .ToDictionary(k => k,
                             k => (incoming.TryGetValue(k, out int inValue) ? inValue : 0) -
                                  (outgoing.TryGetValue(k, out int outValue) ? outValue : 0));
-                    List<KeyValuePair<string, int>> rising = allTokens.Where(x => x.Value > 0)
+                    List<KeyValuePair<string, int>> rising = net.Where(x => x.Value > 0)
                         .OrderByDescending(x => x.Value).Take(2).ToList();
-                    List<KeyValuePair<string, int>> falling = allTokens.Where(x => x.Value < 0)
+                    List<KeyValuePair<string, int>> falling = net.Where(x => x.Value < 0)
                         .OrderBy(x => x.Value).Take(2).ToList();
                     // Estimates need at least min(7, period) tracked days; until then the eligible
                     // set is empty, so no empty-first item is shown.
                     bool confidence = history.TrackedDays >= Math.Min(7, selectedDays);
-                    Dictionary<string, int> eligible = confidence ? allTokens :
+                    Dictionary<string, int> eligible = confidence ? net :
                         new Dictionary<string, int>();
                     // Days until empty equals stock divided by the average daily net loss. For
                     // example, a stock of 300 with a net -600 over 30 days is 20 per day, so 15
@@ -288,7 +287,7 @@ namespace BririVel
                 }
                 else
                 {
-                    WarehouseProcessor.NetworkOverview overview = GetNetworkOverview(
+                    NetworkOverview overview = GetNetworkOverview(
                         language, network, containers, markerRange2, registry);
                     messages.AddRange(overview.Rows);
                     // Overview rows are padded to twelve entries, because the render loop below
@@ -299,7 +298,7 @@ namespace BririVel
                     }
                     // On the overview page cell 1 shows a network heading in place of the period
                     // written earlier.
-                    WriteBoardCell(selectedCells, 1, "<color=#80ffff>" +
+                    WriteBoardCell(cells, 1, "<color=#80ffff>" +
                         WarehouseLocalization.Text(language, "network.statistics"));
                 }
                 // Every page branch must supply at least twelve messages; page 1 gives exactly

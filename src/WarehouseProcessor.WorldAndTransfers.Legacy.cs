@@ -28,9 +28,9 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         var result = new StringBuilder();
         // Tags are removed before letters and digits are filtered, so "<b>Ore Box</b>" normalizes
         // to "orebox".
-        foreach (var representation in Regex.Replace(value ?? string.Empty, "<.*?>", string.Empty).ToLowerInvariant())
-            if (char.IsLetterOrDigit(representation))
-                result.Append(representation);
+        foreach (var character in Regex.Replace(value ?? string.Empty, "<.*?>", string.Empty).ToLowerInvariant())
+            if (char.IsLetterOrDigit(character))
+                result.Append(character);
         return result.ToString();
     }
 
@@ -217,12 +217,12 @@ public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<S
         var match = Regex.Match((plain ?? string.Empty).Trim(), @"^(?<name>.*\D)\s+\d+$", RegexOptions.CultureInvariant);
         if (!match.Success)
             return false;
-        var value = match.Groups["name"].Value.Trim();
+        var stripped = match.Groups["name"].Value.Trim();
         // If the whole label is already an alias, it is kept as is. This keeps a room name that
         // ends in digits from being cut down to a different alias.
-        if (AliasOwners.ContainsKey(Normalize(plain)) || !AliasOwners.ContainsKey(Normalize(value)))
+        if (AliasOwners.ContainsKey(Normalize(plain)) || !AliasOwners.ContainsKey(Normalize(stripped)))
             return false;
-        name = value;
+        name = stripped;
         return true;
     }
 
