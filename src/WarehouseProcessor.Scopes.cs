@@ -12,7 +12,7 @@ namespace BririVel
         {
             public string id;
 
-            public WarehouseProcessor.WarehouseNode localNode;
+            public WarehouseNode localNode;
 
             public float signRadius;
 
@@ -37,18 +37,18 @@ namespace BririVel
             /// <summary>
             /// Warehouse ids match case-insensitively.
             /// </summary>
-            internal bool MatchesId(WarehouseProcessor.WarehouseNode x)
+            internal bool MatchesId(WarehouseNode node)
             {
-                return x.Id.Equals(this.id, StringComparison.OrdinalIgnoreCase);
+                return node.Id.Equals(this.id, StringComparison.OrdinalIgnoreCase);
             }
 
             /// <summary>
             /// Compares squared distances, so the radius is squared too; radius 10 means a squared
             /// distance of at most 100.
             /// </summary>
-            internal bool InNodeRadius(ServersideQoLZDO x)
+            internal bool InNodeRadius(ServersideQoLZDO chest)
             {
-                return WarehouseProcessor.Distance2(x, this.localNode.Input) <= this.localNode.Radius * this.localNode.Radius;
+                return Distance2(chest, this.localNode.Input) <= this.localNode.Radius * this.localNode.Radius;
             }
 
             /// <summary>
@@ -57,28 +57,28 @@ namespace BririVel
             /// </summary>
             internal bool SignInRange(ServersideQoLZDO sign)
             {
-                return WarehouseProcessor.Distance2(sign, this.localNode.Input) <= this.signRadius * this.signRadius || WarehouseProcessor.LinkedInside(sign, this.localNode);
+                return Distance2(sign, this.localNode.Input) <= this.signRadius * this.signRadius || LinkedInside(sign, this.localNode);
             }
 
             /// <summary>
             /// radius2 is already squared, so no square root is needed.
             /// </summary>
-            internal bool OptedInInRange(ServersideQoLZDO x)
+            internal bool OptedInInRange(ServersideQoLZDO chest)
             {
-                return this.optedIn.Contains(x) && WarehouseProcessor.Distance2(x, this.input) <= this.radius2;
+                return this.optedIn.Contains(chest) && Distance2(chest, this.input) <= this.radius2;
             }
 
             /// <summary>
             /// Opt-in is checked first; the container policy is consulted only for opted-in chests.
             /// </summary>
-            internal bool CanManageContainer(ServersideQoLZDO x)
+            internal bool CanManageContainer(ServersideQoLZDO chest)
             {
-                return this.optedIn.Contains(x) && WarehouseContainerPolicy.CanManage(this.endpoints.Contains(x), this.ignored.Contains(x), this.owner.IsPrivateContainer(x), false, true);
+                return this.optedIn.Contains(chest) && WarehouseContainerPolicy.CanManage(this.endpoints.Contains(chest), this.ignored.Contains(chest), this.owner.IsPrivateContainer(chest), false, true);
             }
 
-            internal bool InInputRadius(ServersideQoLZDO x)
+            internal bool InInputRadius(ServersideQoLZDO chest)
             {
-                return WarehouseProcessor.Distance2(x, this.input) <= this.radius2;
+                return Distance2(chest, this.input) <= this.radius2;
             }
 
             /// <summary>
@@ -86,22 +86,22 @@ namespace BririVel
             /// has an inventory. The list is not deduplicated, so checking the same chest twice
             /// adds it twice.
             /// </summary>
-            internal bool HoldsOnlyWarehouseItems(ServersideQoLZDO x)
+            internal bool HoldsOnlyWarehouseItems(ServersideQoLZDO chest)
             {
-                if (WarehouseProcessor.ContainsOnlyWarehouseItems(this.owner.InventoryFor(this.registry, x)))
+                if (ContainsOnlyWarehouseItems(this.owner.InventoryFor(this.registry, chest)))
                 {
                     return true;
                 }
-                if (this.owner.InventoryFor(this.registry, x) != null)
+                if (this.owner.InventoryFor(this.registry, chest) != null)
                 {
-                    this.quarantined.Add(x);
+                    this.quarantined.Add(chest);
                 }
                 return false;
             }
 
-            internal float DistanceToInput(ServersideQoLZDO x)
+            internal float DistanceToInput(ServersideQoLZDO chest)
             {
-                return WarehouseProcessor.Distance2(x, this.input);
+                return Distance2(chest, this.input);
             }
 
             /// <summary>
@@ -109,14 +109,13 @@ namespace BririVel
             /// </summary>
             internal IEnumerable<ItemDrop.ItemData> ItemsOf(ServersideQoLZDO store)
             {
-                ServersideQoL.Processors.ContainerState.IInventory iInventory = this.owner.InventoryFor(this.registry, store);
-                IEnumerable<ItemDrop.ItemData> enumerable = ((iInventory != null) ? iInventory.Items : null);
-                return enumerable ?? Enumerable.Empty<ItemDrop.ItemData>();
+                ContainerState.IInventory inventory = this.owner.InventoryFor(this.registry, store);
+                return ((inventory != null) ? inventory.Items : null) ?? Enumerable.Empty<ItemDrop.ItemData>();
             }
 
-            internal bool IsMiscChest(ServersideQoLZDO x)
+            internal bool IsMiscChest(ServersideQoLZDO chest)
             {
-                return this.owner.IsMiscChest(x, this.labels);
+                return this.owner.IsMiscChest(chest, this.labels);
             }
         }
 
@@ -131,9 +130,9 @@ namespace BririVel
             /// <summary>
             /// Priority is looked up per chest, warehouse id and item shared name.
             /// </summary>
-            internal int FillPriorityOf(ServersideQoLZDO x)
+            internal int FillPriorityOf(ServersideQoLZDO chest)
             {
-                return this.scope.owner.FillPriority(x, this.scope.id, this.item.m_shared.m_name);
+                return this.scope.owner.FillPriority(chest, this.scope.id, this.item.m_shared.m_name);
             }
         }
 
@@ -152,22 +151,22 @@ namespace BririVel
             /// when IsSingleItemType holds for its inventory and this item. TryGetValue overwrites
             /// label on every call, setting it to null on a miss.
             /// </summary>
-            internal bool Accepts(ServersideQoLZDO x)
+            internal bool Accepts(ServersideQoLZDO chest)
             {
-                return this.itemScope.scope.labels.TryGetValue(x, out this.label) ? this.itemScope.scope.owner.LabelMatches(x, this.label, this.itemScope.item, this.itemScope.scope.registry) : WarehouseProcessor.IsSingleItemType(this.itemScope.scope.owner.InventoryFor(this.itemScope.scope.registry, x), this.itemScope.item);
+                return this.itemScope.scope.labels.TryGetValue(chest, out this.label) ? this.itemScope.scope.owner.LabelMatches(chest, this.label, this.itemScope.item, this.itemScope.scope.registry) : IsSingleItemType(this.itemScope.scope.owner.InventoryFor(this.itemScope.scope.registry, chest), this.itemScope.item);
             }
 
             /// <summary>
             /// Ranking prefers chests already holding the item (2) over chests whose label matches
             /// (1); anything else ranks 0. Existing contents win even when a label also matches.
             /// </summary>
-            internal int MatchRank(ServersideQoLZDO x)
+            internal int MatchRank(ServersideQoLZDO chest)
             {
-                if (WarehouseProcessor.HasItem(this.itemScope.scope.owner.InventoryFor(this.itemScope.scope.registry, x), this.itemScope.item))
+                if (HasItem(this.itemScope.scope.owner.InventoryFor(this.itemScope.scope.registry, chest), this.itemScope.item))
                 {
                     return 2;
                 }
-                if (this.itemScope.scope.labels.TryGetValue(x, out this.label) && this.itemScope.scope.owner.LabelMatches(x, this.label, this.itemScope.item, this.itemScope.scope.registry))
+                if (this.itemScope.scope.labels.TryGetValue(chest, out this.label) && this.itemScope.scope.owner.LabelMatches(chest, this.label, this.itemScope.item, this.itemScope.scope.registry))
                 {
                     return 1;
                 }
@@ -209,7 +208,7 @@ namespace BririVel
             /// </summary>
             internal float DistanceToSource(ServersideQoLZDO targetZdo)
             {
-                return WarehouseProcessor.Distance2(targetZdo, this.sourceZdo);
+                return Distance2(targetZdo, this.sourceZdo);
             }
         }
 
@@ -243,7 +242,7 @@ namespace BririVel
             /// </summary>
             internal bool Accepts(ServersideQoLZDO targetZdo)
             {
-                return this.itemScope.source.scope.labels.TryGetValue(targetZdo, out this.label) ? this.itemScope.source.scope.owner.LabelMatches(targetZdo, this.label, this.itemScope.item, this.itemScope.source.scope.registry) : WarehouseProcessor.IsSingleItemType(this.itemScope.source.scope.owner.InventoryFor(this.itemScope.source.scope.registry, targetZdo), this.itemScope.item);
+                return this.itemScope.source.scope.labels.TryGetValue(targetZdo, out this.label) ? this.itemScope.source.scope.owner.LabelMatches(targetZdo, this.label, this.itemScope.item, this.itemScope.source.scope.registry) : IsSingleItemType(this.itemScope.source.scope.owner.InventoryFor(this.itemScope.source.scope.registry, targetZdo), this.itemScope.item);
             }
 
             /// <summary>
@@ -252,7 +251,7 @@ namespace BririVel
             /// </summary>
             internal int MatchRank(ServersideQoLZDO targetZdo)
             {
-                if (WarehouseProcessor.HasItem(this.itemScope.source.scope.owner.InventoryFor(this.itemScope.source.scope.registry, targetZdo), this.itemScope.item))
+                if (HasItem(this.itemScope.source.scope.owner.InventoryFor(this.itemScope.source.scope.registry, targetZdo), this.itemScope.item))
                 {
                     return 2;
                 }
@@ -280,9 +279,8 @@ namespace BririVel
 
             internal IEnumerable<ItemDrop.ItemData> ItemsOf(ServersideQoLZDO store)
             {
-                ServersideQoL.Processors.ContainerState.IInventory iInventory = this.owner.InventoryFor(this.registry, store);
-                IEnumerable<ItemDrop.ItemData> enumerable = ((iInventory != null) ? iInventory.Items : null);
-                return enumerable ?? Enumerable.Empty<ItemDrop.ItemData>();
+                ContainerState.IInventory inventory = this.owner.InventoryFor(this.registry, store);
+                return ((inventory != null) ? inventory.Items : null) ?? Enumerable.Empty<ItemDrop.ItemData>();
             }
 
             /// <summary>
@@ -292,12 +290,11 @@ namespace BririVel
             /// </summary>
             internal int StorePriority(ServersideQoLZDO store)
             {
-                ServersideQoL.Processors.ContainerState.IInventory obj = this.owner.InventoryFor(this.registry, store);
-                IEnumerable<ItemDrop.ItemData> enumerable = ((obj != null) ? obj.Items : null);
-                return (enumerable ?? Enumerable.Empty<ItemDrop.ItemData>()).Where(this.MatchesToken).Select(delegate (ItemDrop.ItemData item)
+                ContainerState.IInventory inventory = this.owner.InventoryFor(this.registry, store);
+                return (((inventory != null) ? inventory.Items : null) ?? Enumerable.Empty<ItemDrop.ItemData>()).Where(this.MatchesToken).Select(delegate (ItemDrop.ItemData item)
                 {
-                    int num = this.owner.FillPriority(store, this.id, item.m_shared?.m_name);
-                    return (num != int.MaxValue) ? num : 1;
+                    int priority = this.owner.FillPriority(store, this.id, item.m_shared?.m_name);
+                    return (priority != int.MaxValue) ? priority : 1;
                 }).DefaultIfEmpty(1)
                     .Max();
             }
@@ -308,7 +305,7 @@ namespace BririVel
             /// </summary>
             internal bool MatchesToken(ItemDrop.ItemData item)
             {
-                return this.token != null && item != null && item.m_stack > 0 && item.m_shared != null && item.m_shared.m_name == this.token && WarehouseProcessor.ItemMatchesQuery(item, this.query);
+                return this.token != null && item != null && item.m_stack > 0 && item.m_shared != null && item.m_shared.m_name == this.token && ItemMatchesQuery(item, this.query);
             }
         }
 
@@ -323,8 +320,8 @@ namespace BririVel
             /// </summary>
             internal int ItemPriority(ItemDrop.ItemData item)
             {
-                int num = this.query.owner.FillPriority(this.store, this.query.id, item.m_shared?.m_name);
-                return (num != int.MaxValue) ? num : 1;
+                int priority = this.query.owner.FillPriority(this.store, this.query.id, item.m_shared?.m_name);
+                return (priority != int.MaxValue) ? priority : 1;
             }
         }
 
@@ -343,12 +340,12 @@ namespace BririVel
             /// <summary>
             /// A missing inventory, or one holding only null or zero stacks, counts as empty.
             /// </summary>
-            internal bool HasItems(ServersideQoLZDO x)
+            internal bool HasItems(ServersideQoLZDO store)
             {
-                ServersideQoL.Processors.ContainerState.IInventory iInventory = this.owner.InventoryFor(this.registry, x);
-                if (iInventory != null)
+                ContainerState.IInventory inventory = this.owner.InventoryFor(this.registry, store);
+                if (inventory != null)
                 {
-                    return iInventory.Items.Any((ItemDrop.ItemData i) => i != null && i.m_stack > 0);
+                    return inventory.Items.Any((ItemDrop.ItemData i) => i != null && i.m_stack > 0);
                 }
                 return false;
             }
@@ -357,11 +354,11 @@ namespace BririVel
             /// Depleted means the net change is negative and the item is still listed in
             /// CurrentStock.
             /// </summary>
-            internal bool IsDepleted(KeyValuePair<string, int> x)
+            internal bool IsDepleted(KeyValuePair<string, int> netChange)
             {
-                if (x.Value < 0)
+                if (netChange.Value < 0)
                 {
-                    return this.history.CurrentStock.ContainsKey(x.Key);
+                    return this.history.CurrentStock.ContainsKey(netChange.Key);
                 }
                 return false;
             }
