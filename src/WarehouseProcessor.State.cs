@@ -11,18 +11,18 @@ using static BririVel.WarehouseText;
 
 namespace BririVel
 {
-    public sealed partial class WarehouseProcessor : ServersideQoL.Processor<ServersideQoL.ProcessorPrefabInfo<Sign>>
+    public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<Sign>>
     {
-        private readonly HashSet<ServersideQoL.ServersideQoLZDO> _signs = [];
-        private readonly Dictionary<ServersideQoL.ServersideQoLZDO, string> _labelItemTokens = [];
+        private readonly HashSet<ServersideQoLZDO> _signs = [];
+        private readonly Dictionary<ServersideQoLZDO, string> _labelItemTokens = [];
         // warehouse each sign's chest label was written for
-        private readonly Dictionary<ServersideQoL.ServersideQoLZDO, string> _labelWarehouseIds = [];
+        private readonly Dictionary<ServersideQoLZDO, string> _labelWarehouseIds = [];
         // priority each chest label was last written with
-        private readonly Dictionary<ServersideQoL.ServersideQoLZDO, int> _labelPriorities = [];
-        private readonly Dictionary<ServersideQoL.ServersideQoLZDO, DateTime> _requestClearAt = [];
+        private readonly Dictionary<ServersideQoLZDO, int> _labelPriorities = [];
+        private readonly Dictionary<ServersideQoLZDO, DateTime> _requestClearAt = [];
         private readonly Dictionary<string, DateTime> _orphanBoardSeenAt = new(StringComparer.Ordinal);
         private readonly Dictionary<string, BoardControl> _boardControls = new(StringComparer.Ordinal);
-        private readonly Dictionary<ServersideQoL.ServersideQoLZDO, DateTime> _helpPendingAt = [];
+        private readonly Dictionary<ServersideQoLZDO, DateTime> _helpPendingAt = [];
         private readonly Dictionary<string, DateTime> _boardEnsurePendingAt = new(StringComparer.Ordinal);
         private readonly HashSet<string> _boardReadyGroups = new(StringComparer.Ordinal);
         private readonly Dictionary<string, DateTime> _statsEnsurePendingAt = new(StringComparer.Ordinal);
@@ -44,7 +44,7 @@ namespace BririVel
         private readonly Dictionary<string, DateTime> _lastCompleted = new(StringComparer.OrdinalIgnoreCase);
 
         // spatial index per warehouse group
-        private readonly Dictionary<List<ServersideQoL.ServersideQoLZDO>, SpatialLookup<ServersideQoL.ServersideQoLZDO>> _spatialLookups = [];
+        private readonly Dictionary<List<ServersideQoLZDO>, SpatialLookup<ServersideQoLZDO>> _spatialLookups = [];
         private readonly Dictionary<string, DateTime> _slowCycleLoggedAt = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, DateTime> _slowSampleAt = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, DateTime> _transferDiagnosticAt = new(StringComparer.OrdinalIgnoreCase);
@@ -128,7 +128,7 @@ namespace BririVel
         /// Static, so it is shared by every processor instance. Being a set, an inventory added
         /// twice is held once.
         /// </summary>
-        private static readonly HashSet<ServersideQoL.Processors.ContainerState.IInventory> PendingInventorySaves = [];
+        private static readonly HashSet<ContainerState.IInventory> PendingInventorySaves = [];
 
         private static readonly Dictionary<string, string> PieceEnglishNames = [];
         private static readonly Dictionary<string, string> PieceGermanNames = [];
@@ -141,12 +141,12 @@ namespace BririVel
         private static readonly FieldInfo ObjectsByIdField = typeof(ZDOMan).GetField("m_objectsByID", BindingFlags.NonPublic | BindingFlags.Instance);
 
         private sealed class FillOrder(
-            ServersideQoL.ServersideQoLZDO sign,
-            ServersideQoL.ServersideQoLZDO chest,
+            ServersideQoLZDO sign,
+            ServersideQoLZDO chest,
             string payload)
         {
-            public ServersideQoL.ServersideQoLZDO Sign { get; } = sign;
-            public ServersideQoL.ServersideQoLZDO Chest { get; } = chest;
+            public ServersideQoLZDO Sign { get; } = sign;
+            public ServersideQoLZDO Chest { get; } = chest;
             public string Payload { get; } = payload;
         }
 
@@ -204,10 +204,10 @@ namespace BririVel
         }
 
         private sealed class Request(
-            ServersideQoL.ServersideQoLZDO sign,
+            ServersideQoLZDO sign,
             string payload)
         {
-            public ServersideQoL.ServersideQoLZDO Sign { get; } = sign;
+            public ServersideQoLZDO Sign { get; } = sign;
             public string Payload { get; } = payload;
         }
 
@@ -269,14 +269,14 @@ namespace BririVel
 
         private sealed class WarehouseNode(
             string id,
-            ServersideQoL.ServersideQoLZDO sign,
-            ServersideQoL.ServersideQoLZDO input,
+            ServersideQoLZDO sign,
+            ServersideQoLZDO input,
             float radius,
             string language)
         {
             public string Id { get; } = id;
-            public ServersideQoL.ServersideQoLZDO Sign { get; } = sign;
-            public ServersideQoL.ServersideQoLZDO Input { get; } = input;
+            public ServersideQoLZDO Sign { get; } = sign;
+            public ServersideQoLZDO Input { get; } = input;
             public float Radius { get; } = radius;
             public string Language { get; } = language;
             public Vector3 Position => Input.ZDO.GetPosition();
@@ -405,9 +405,9 @@ namespace BririVel
             }
         }
 
-        private readonly Dictionary<ServersideQoL.ServersideQoLZDO, ServersideQoL.Processors.ContainerState.IInventory> _inventoryIndex = [];
+        private readonly Dictionary<ServersideQoLZDO, ContainerState.IInventory> _inventoryIndex = [];
         private readonly Dictionary<ZDOID, DateTime> _inputInUseSince = [];
-        private readonly Dictionary<string, ServersideQoL.ServersideQoLZDO> _boardAnchors = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, ServersideQoLZDO> _boardAnchors = new(StringComparer.Ordinal);
 
         private readonly StringBuilder _cycleDetail = new();
         private readonly Dictionary<string, DateTime> _compactAt = new(StringComparer.OrdinalIgnoreCase);
@@ -419,16 +419,16 @@ namespace BririVel
         /// _warmQueued mirrors this queue so membership can be tested without scanning it. Both
         /// must be changed together to stay in step.
         /// </summary>
-        private readonly Queue<ServersideQoL.ServersideQoLZDO> _warmQueue = [];
-        private readonly HashSet<ServersideQoL.ServersideQoLZDO> _warmQueued = [];
-        private readonly HashSet<ServersideQoL.ServersideQoLZDO> _chestLinkChecked = [];
-        private readonly Dictionary<ServersideQoL.ServersideQoLZDO, StatsCacheEntry> _statsCache = [];
+        private readonly Queue<ServersideQoLZDO> _warmQueue = [];
+        private readonly HashSet<ServersideQoLZDO> _warmQueued = [];
+        private readonly HashSet<ServersideQoLZDO> _chestLinkChecked = [];
+        private readonly Dictionary<ServersideQoLZDO, StatsCacheEntry> _statsCache = [];
         private readonly Dictionary<string, string> _skipReported = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Keyed by list reference, because List does not override equality. A newly built list for
         /// the same group starts with an empty memo, and the same holds for _spatialLookups.
         /// </summary>
-        private readonly Dictionary<List<ServersideQoL.ServersideQoLZDO>, Dictionary<(ServersideQoL.ServersideQoLZDO, float), ServersideQoL.ServersideQoLZDO>> _nearestMemo = [];
+        private readonly Dictionary<List<ServersideQoLZDO>, Dictionary<(ServersideQoLZDO, float), ServersideQoLZDO>> _nearestMemo = [];
         private readonly Dictionary<string, DateTime> _miscJanitorAt = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _quarantineReported = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<ZDO> _worldSigns = [];
