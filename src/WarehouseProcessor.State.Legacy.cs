@@ -15,7 +15,7 @@ namespace BririVel
 {
     [Processor("1f3823e7-1db0-4857-b8b8-e377bd8cd191")]
     [RunAfter<ContainerRegistryProcessor>]
-    public sealed partial class WarehouseProcessor : ServersideQoL.Processor<ProcessorPrefabInfo<Sign>>
+    public sealed partial class WarehouseProcessor : Processor<ProcessorPrefabInfo<Sign>>
     {
         private readonly HashSet<ServersideQoLZDO> _signs = new HashSet<ServersideQoLZDO>();
 
@@ -473,14 +473,14 @@ namespace BririVel
             public string DisplayName(string language)
             {
                 if(Item!=null)
-                    return WarehouseProcessor.LocalizedItemName(Item,language);
+                    return LocalizedItemName(Item,language);
 
-                string label;
-                Dictionary<string,string> labels=WarehouseLocalization.Resolve(language)=="de"
-                    ?WarehouseProcessor.PieceGermanNames
-                    :WarehouseProcessor.PieceEnglishNames;
-                return labels.TryGetValue(Token??string.Empty,out label) && !string.IsNullOrWhiteSpace(label)
-                    ?label
+                string resolved;
+                Dictionary<string,string> source=WarehouseLocalization.Resolve(language)=="de"
+                    ?PieceGermanNames
+                    :PieceEnglishNames;
+                return source.TryGetValue(Token??string.Empty,out resolved) && !string.IsNullOrWhiteSpace(resolved)
+                    ?resolved
                     :Name;
             }
         }
