@@ -77,7 +77,7 @@ namespace BririVel
             float foodStamina)
         {
             string type = itemType ?? string.Empty;
-            string item = BaseName(token);
+            string baseName = BaseName(token);
             switch (category)
             {
                 case Category.Ore:
@@ -85,11 +85,11 @@ namespace BririVel
                     // "scrap". For example, "$item_ironscrap" matches and "$item_somecore" does
                     // not.
                     return type == "Material" &&
-                           ((item.EndsWith("ore", StringComparison.Ordinal) &&
-                             !item.EndsWith("core", StringComparison.Ordinal)) ||
-                            item.EndsWith("scrap", StringComparison.Ordinal));
+                           ((baseName.EndsWith("ore", StringComparison.Ordinal) &&
+                             !baseName.EndsWith("core", StringComparison.Ordinal)) ||
+                            baseName.EndsWith("scrap", StringComparison.Ordinal));
                 case Category.Bars:
-                    return type == "Material" && BarTokens.Contains(item);
+                    return type == "Material" && BarTokens.Contains(baseName);
                 case Category.Food:
                     // Food and Meads split consumables on whether they give food or food stamina,
                     // so each consumable lands in exactly one of the two.

@@ -106,11 +106,11 @@ internal sealed class WarehouseStatsHistory
 
     public List<Day> PreviousWindow(int days)
     {
-        var fromToday = WarehouseClock.UtcNow.Date;
+        var today = WarehouseClock.UtcNow.Date;
         // The previous window is the same length just before the current one; for days = 7 it runs
         // 13 to 7 days ago.
-        var minimum = Key(fromToday.AddDays(-(Math.Max(1, days) * 2 - 1)));
-        var maximum = Key(fromToday.AddDays(-Math.Max(1, days)));
+        var minimum = Key(today.AddDays(-(Math.Max(1, days) * 2 - 1)));
+        var maximum = Key(today.AddDays(-Math.Max(1, days)));
         return _days.Values.Where(x => x.Key >= minimum && x.Key <= maximum).ToList();
     }
 
@@ -197,11 +197,11 @@ internal sealed class WarehouseStatsHistory
 
     private static void ParseMap(string? value, Dictionary<string, int> map)
     {
-        foreach (var item in (value ?? "").Split([','], StringSplitOptions.RemoveEmptyEntries))
+        foreach (var entry in (value ?? "").Split([','], StringSplitOptions.RemoveEmptyEntries))
         {
             // Splits at the last '=' and skips entries with an empty name or a bad amount.
-            var i = item.LastIndexOf('='); if (i <= 0 || !int.TryParse(item.Substring(i + 1), out var amount)) continue;
-            map[Uri.UnescapeDataString(item.Substring(0, i))] = amount;
+            var separator = entry.LastIndexOf('='); if (separator <= 0 || !int.TryParse(entry.Substring(separator + 1), out var amount)) continue;
+            map[Uri.UnescapeDataString(entry.Substring(0, separator))] = amount;
         }
     }
 }
