@@ -136,23 +136,23 @@ internal sealed class SpatialLookup<T> where T : class
         // linearly instead of walking cells.
         if (radiusSquared > 4096f)
         {
-            Entry found = null; float distance = radiusSquared;
+            Entry found = null; float bestSquared = radiusSquared;
             foreach (List<Entry> values in cells.Values) foreach (Entry entry in values)
             {
                 float dx = entry.X - x, dy = entry.Y - y, dz = entry.Z - z;
-                float next = dx * dx + dy * dy + dz * dz;
+                float squared = dx * dx + dy * dy + dz * dz;
                 // A candidate exactly on the radius boundary is accepted, because the starting
                 // best distance equals radiusSquared rather than something smaller.
-                if (next > distance) continue;
+                if (squared > bestSquared) continue;
                 // Equal distances are resolved by insertion order: by default the earlier item
                 // wins, and with preferLastOnTie the later one wins, so results never depend on
                 // dictionary enumeration order.
-                if (next == distance && found != null)
+                if (squared == bestSquared && found != null)
                     if (preferLastOnTie ? entry.Order < found.Order : entry.Order > found.Order) continue;
                 // The filter runs only after the distance test, so include is never called for
                 // items that could not win.
                 if (include != null && !include(entry.Item)) continue;
-                found = entry; distance = next;
+                found = entry; bestSquared = squared;
             }
             return found == null ? null : found.Item;
         }
